@@ -63,8 +63,8 @@ public class Converter
 
         if (end2 == -1) throw new Exception("[ENVIRONMENT_BED_1] not terminated");
 
-        int length1 = end - start;
-        int length2 = end2 - start2;
+        int length1 = end - start + 1;
+        int length2 = end2 - start2 + 1;
 
         // Copying is positional, so the two sections must line up key for key.
         if (length1 != length2) throw new Exception("[ENVIRONMENT_BED_X] mismatch");
@@ -126,8 +126,8 @@ public class Converter
 
         if (end2 == -1) throw new Exception("[ENVIRONMENT_BED_PARASITIC_1] not terminated");
 
-        int length1 = end - start;
-        int length2 = end2 - start2;
+        int length1 = end - start + 1;
+        int length2 = end2 - start2 + 1;
 
         if (length1 != length2) throw new Exception("[ENVIRONMENT_BED_X] mismatch");
 

@@ -250,7 +250,7 @@ namespace MiriTor.Service
             bool moreInput = true;
             // Shift is allowed so upper-case letters work; other modifier combinations are
             // rejected.
-            if ((cki.Modifiers == ConsoleModifiers.None) || (cki.Modifiers == ConsoleModifiers.Shift))
+            if ((cki.Modifiers == 0) || (cki.Modifiers == ConsoleModifiers.Shift))
             {
                 switch (cki.Key)
                 {

@@ -99,7 +99,7 @@ namespace MiriTor.Win32
             uint openMode = (uint)PipeAccess.DUPLEX;
             if (overlapped)
             {
-                openMode |= FileFlags.FILE_FLAG_OVERLAPPED;
+                openMode |= (uint)FileFlags.OVERLAPPED;
             }
 
             // Message type and message read mode are set together, because Win32 rejects message

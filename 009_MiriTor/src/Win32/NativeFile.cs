@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.Configuration.Install;
 using System.Runtime.InteropServices;
 using System.Net.Sockets;
-using System.Windows.Forms;
 
 
 	//***************************************
