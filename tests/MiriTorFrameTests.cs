@@ -40,6 +40,19 @@ namespace Dyno.Tests
         }
 
         [Fact]
+        public void UdpDiscoveryCarriesNulPaddedSyncString()
+        {
+            byte[] datagram = UDPPacket.ToByteArray(new DiscoveryMessage("Test producer"));
+
+            Assert.Equal(14 + 6 + 32, datagram.Length);
+            Assert.Equal("MiriTor\0\0\0\0\0\0\0", System.Text.Encoding.ASCII.GetString(datagram, 0, 14));
+            var msg = Assert.IsType<DiscoveryMessage>(UDPPacket.GetMessage(datagram));
+            Assert.Equal("Test producer", msg.Identifier);
+            datagram[3] = (byte)'x';
+            Assert.Throws<ArgumentException>(() => UDPPacket.GetMessage(datagram));
+        }
+
+        [Fact]
         public void OversizedLengthIsRejected()
         {
             Assert.Equal(TCPPacket.RxStatus.InvalidSize, TCPPacket.GetRxStatus(new byte[] { 0x04, 0x09, 0, 0 }));

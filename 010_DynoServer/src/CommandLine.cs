@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.IO;
@@ -82,6 +83,19 @@ namespace DynoServer
 				strRootDataDirectory = sTmpRegRootData;
 
 			return strRootDataDirectory;
+		}
+
+		// Where pings go: the registry value, or the broadcast address when it is not set.
+		public const string KEY_PING_ADDRESS 	= "Ping Address";
+		private static IPAddress pingAddress = null;
+		public static IPAddress GetPingAddress()
+		{
+			if (pingAddress == null)
+			{
+				string sTmpRegPing = RegRead(KEY_PING_ADDRESS, KEY_SUBKEY);
+				pingAddress = (sTmpRegPing == null || sTmpRegPing.Length == 0) ? IPAddress.Broadcast : IPAddress.Parse(sTmpRegPing);
+			}
+			return pingAddress;
 		}
 
 		//cache

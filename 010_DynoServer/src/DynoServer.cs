@@ -18,6 +18,15 @@ namespace DynoServer
         public static ushort[] allocatedDiscoveryPorts = new ushort[] { 52123, 59748, 63123 };
         public static ushort dynoServerPingPort = 62987;
 
+        //================================================================================
+        //
+        // Protocol version (discovery identifier and ping)
+        //
+        //================================================================================
+        public const byte PROTOCOL_VERSION_MAJOR = 1;
+        public const byte PROTOCOL_VERSION_MINOR = 0;
+        public const byte PROTOCOL_VERSION_PATCH = 0;
+
 		//================================================================================
         //
         // Local IP Address Process

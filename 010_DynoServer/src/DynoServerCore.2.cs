@@ -297,7 +297,7 @@ namespace DynoServer
             if (UDP_RxPacket.Length == UDP_SERVER_DISCOVERY_SIZE_PACKET)
             {
 
-                if (Encoding.ASCII.GetString(UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_SYNC_STRING, UDP_SERVER_DISCOVERY_SIZE_SYNC_STRING - 1) == UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING)   // don't test terminating null character
+                if (Encoding.ASCII.GetString(UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_SYNC_STRING, UDP_SERVER_DISCOVERY_SIZE_SYNC_STRING).TrimEnd('\0') == UDP_SERVER_DISCOVERY_VALUE_SYNC_STRING)   // NUL-padded field
                 {
                     if (IPAddress.NetworkToHostOrder(BitConverter.ToInt32(UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_COMMAND)) == UDP_SERVER_DISCOVERY_VALUE_COMMAND &&
                         (UInt16)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(UDP_RxPacket, UDP_SERVER_DISCOVERY_POSITION_VERSION)) == UDP_SERVER_DISCOVERY_VALUE_VERSION)

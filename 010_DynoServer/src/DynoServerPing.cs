@@ -14,7 +14,7 @@ namespace DynoServer
         //Heartbeat/UDP messages are Network Byte (Big-Endian) ordered
         private const int UDP_SERVER_PING_RUNTIME_WINDOW = 5;    // runtime () in seconds
         private const int UDP_SERVER_PING_SIZE_PACKET = 68;     // byte lenght of packet
-        private const int UDP_SERVER_PING_SIZE_DYNO_SYNC_STRING = 14; // 13 chars + terminating null character
+        private const int UDP_SERVER_PING_SIZE_DYNO_SYNC_STRING = 14; // sync string padded with NULs
         private const string UDP_SERVER_PING_VALUE_SYNC_STRING = "MiriTor";
         private const int UDP_SERVER_PING_VALUE_COMMAND = 16;
         private const int UDP_SERVER_PING_VALUE_VERSION = 1;
@@ -75,7 +75,7 @@ namespace DynoServer
 
             try
             {
-                IPEndPoint endPoint = new IPEndPoint(System.Net.IPAddress.Broadcast, (int)DynoServer.dynoServerPingPort);
+                IPEndPoint endPoint = new IPEndPoint(CommandLine.GetPingAddress(), (int)DynoServer.dynoServerPingPort);
 
                 // allow for broadcast of UDP packet
                 udpClient.EnableBroadcast = true;
@@ -329,7 +329,7 @@ namespace DynoServer
             if (RxMessage.Length == UDP_SERVER_PING_SIZE_PACKET)
             {
 
-                if (Encoding.ASCII.GetString(RxMessage, 0, UDP_SERVER_PING_SIZE_DYNO_SYNC_STRING - 1) == UDP_SERVER_PING_VALUE_SYNC_STRING)   // don't test terminating null character
+                if (Encoding.ASCII.GetString(RxMessage, 0, UDP_SERVER_PING_SIZE_DYNO_SYNC_STRING).TrimEnd('\0') == UDP_SERVER_PING_VALUE_SYNC_STRING)   // NUL-padded field
                 {
                     if (IPAddress.NetworkToHostOrder(BitConverter.ToInt32(RxMessage, UDP_SERVER_PING_POSITION_COMMAND)) == UDP_SERVER_PING_VALUE_COMMAND &&
                         (UInt16)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(RxMessage, UDP_SERVER_PING_POSITION_VERSION)) == UDP_SERVER_PING_VALUE_VERSION)

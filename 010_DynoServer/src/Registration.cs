@@ -175,6 +175,16 @@ namespace DynoServer
                                     isComplete = true;
                                     break;
 
+                                case ServerCommands.TCP_SERVER_VERBOSE_MODE_VALUE_COMMAND:
+                                    if (rxVersion == ServerCommands.TCP_SERVER_VERBOSE_MODE_VALUE_VERSION &&
+                                        rxBuffer.Length == ServerCommands.TCP_SERVER_VERBOSE_MODE_VALUE_LENGTH)
+                                    {
+                                        ServerCommands.processVerboseCommand(rxBuffer);
+                                    }
+
+                                    isComplete = true;
+                                    break;
+
                                 case ServerCommands.TCP_SERVER_STATUS_REQUEST_VALUE_COMMAND:
                                     if (rxVersion == ServerCommands.TCP_SERVER_STATUS_REQUEST_VALUE_VERSION &&
                                         rxBuffer.Length == ServerCommands.TCP_SERVER_STATUS_REQUEST_VALUE_LENGTH)

@@ -21,7 +21,7 @@ namespace DynoServer
 
         public const int TCP_SERVER_STATUS_REPLY_VALUE_COMMAND = 14;
         public const int TCP_SERVER_STATUS_REPLY_VALUE_VERSION = 0;
-        public const int TCP_SERVER_STATUS_REPLY_VALUE_LENGTH = 28;
+        public const int TCP_SERVER_STATUS_REPLY_VALUE_LENGTH = 27;
 
         public const int TCP_SERVER_KILL_SERVER_VALUE_COMMAND = 15;
         public const int TCP_SERVER_KILL_SERVER_VALUE_VERSION = 0;

@@ -57,9 +57,9 @@ namespace MiriTor.DynoServer
 		{
 			if (data.Length - offset < length || length < HEADER_SIZE)
 				throw new ArgumentException("Invalid Length","data");
-			// The sync bytes are compared as an ASCII string over all 14 header bytes.
+			// The sync field is 14 bytes, NUL-padded; it is compared without the padding.
 			string s = Encoding.ASCII.GetString(data, offset, SYNC_STRING_SIZE);
-			if (s != SYNC_STRING)
+			if (s.TrimEnd('\0') != SYNC_STRING.TrimEnd('\0'))
 				throw new ArgumentException("Invalid sync string");
 			return ServerMessage.Create(data, offset + HEADER_SIZE, length - HEADER_SIZE);
 		}
@@ -74,7 +74,7 @@ namespace MiriTor.DynoServer
 			if (data.Length - offset < length || length < HEADER_SIZE)
 				return null;
 			string s = Encoding.ASCII.GetString(data, offset, SYNC_STRING_SIZE);
-			if (s != SYNC_STRING)
+			if (s.TrimEnd('\0') != SYNC_STRING.TrimEnd('\0'))
 				return null;
 			return ServerMessage.MessageType(data, offset + HEADER_SIZE, length - HEADER_SIZE);
 		}
@@ -88,9 +88,8 @@ namespace MiriTor.DynoServer
 		{
 			if (length > buffer.Length - offset || length < HEADER_SIZE)
 				throw new ArgumentOutOfRangeException("Invalid buffer size");
-			// The sync string is copied for SYNC_STRING_SIZE bytes, so its ASCII encoding must be
-			// at least that long or Array.Copy throws.
-			Array.Copy(Encoding.ASCII.GetBytes(SYNC_STRING), 0, buffer, offset, SYNC_STRING_SIZE);
+			// The sync string is padded with NULs to fill its SYNC_STRING_SIZE bytes.
+			Array.Copy(Encoding.ASCII.GetBytes(SYNC_STRING.PadRight(SYNC_STRING_SIZE, '\0')), 0, buffer, offset, SYNC_STRING_SIZE);
 			return SYNC_STRING_SIZE + msg.CopyToArray(buffer, offset + SYNC_STRING_SIZE, length - SYNC_STRING_SIZE);
 		}
 		
