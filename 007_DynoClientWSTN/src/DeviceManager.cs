@@ -57,7 +57,7 @@ namespace DynoClientWSTN
             // OnWeatherTimer marks the data as invalid.
             this.weatherTimer = new Timer(OnWeatherTimer, this, 0, TIMER_INTERVAL);
             this.lastError = null;
-            this.connectStatus = IOStatus.NONE;
+            this.connectStatus = IOStatus.None;
         }
 
 
@@ -120,7 +120,7 @@ namespace DynoClientWSTN
             bool bValid = false;
 
             TimeSpan elapsed = DateTime.Now.Subtract(this.connection.LastMessageTime);
-            if (elapsed < weatherValidTime && connection.GetStatus() != eConnectionStatus.DISCONNECTED)
+            if (elapsed < weatherValidTime && connection.GetStatus() != eConnectionStatus.Closed)
             {
                 bValid = true;
             }
@@ -131,7 +131,7 @@ namespace DynoClientWSTN
         {
             string msg = string.Format("WSTN Connect ({0})", ioStatus.ToString());
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, msg);
-            if (ioStatus == IOStatus.OK)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 // The device serial is trimmed of zeros and padded or cut to 8 bytes before it
                 // becomes the producer serial. An empty result leaves the producer serial

@@ -6,6 +6,7 @@ using MiriTor.IO;
 using MiriTor.Connection;
 using MiriTor.Utilities;
 using MiriTor.WeatherStation;
+using MiriTor.Service;
 
 namespace DynoClientWSTN
 {
@@ -19,7 +20,7 @@ namespace DynoClientWSTN
         private MiriTor.IO.IOStatus connectStatus;
         private MiriTor.IO.IOStatus discoveryStatus;
         private string lastError;
-        private ProducerConnection connection = new ProducerConnection("Weather Station", eProducerType.WEATHER_STATION, eDynoGeneration.GEN_2);
+        private ProducerConnection connection = new ProducerConnection("Weather Station", eProducerType.WeatherStation, eDynoGeneration.Digital);
 
         public DeviceConnection DeviceConnection { get { return client.DeviceConnection; } }
         public DDLogger Log { get { return client.Log; } }
@@ -44,8 +45,8 @@ namespace DynoClientWSTN
             this.connection.onSend = this.OnSend;
             this.connection.onError = this.OnError;
             this.connection.onClose = this.OnClose;
-            this.discoveryStatus = IOStatus.NONE;
-            this.connectStatus = IOStatus.NONE;
+            this.discoveryStatus = IOStatus.None;
+            this.connectStatus = IOStatus.None;
             this.lastError = null;
         }
 
@@ -60,7 +61,7 @@ namespace DynoClientWSTN
 
         public void Run(object callbackData)
         {
-            this.connection.ConnectAndRunWithRetries(callbackData);
+            this.connection.ConnectAndRunWithRetries(DynoService.GetServerAddress(client.Config), callbackData);
         }
 
         #region Private Members
@@ -74,7 +75,7 @@ namespace DynoClientWSTN
         {
             string msg = string.Format(" Server Discover ({0})", ioStatus.ToString());
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, msg);
-            if (ioStatus == IOStatus.OK)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 Log.LogStatus(msg);
                 if (localEP != null)
@@ -108,7 +109,7 @@ namespace DynoClientWSTN
         {
             string msg = string.Format("Server Connect ({0})", ioStatus.ToString());
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, " Server Connect (" + ioStatus.ToString() + ")");
-            if (ioStatus == IOStatus.OK)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 // Clearing this lets the next error be logged even if its text matches the one
                 // before the connection came back.
@@ -135,7 +136,7 @@ namespace DynoClientWSTN
 
         private void OnRegister(IOStatus ioStatus, object state)
         {
-            if (ioStatus == IOStatus.OK)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 this.lastError = null;
             }
@@ -150,8 +151,8 @@ namespace DynoClientWSTN
             Log.LogStatus(msg);
             // Resetting both states here means the next discovery or connect attempt, whatever its
             // result, is logged.
-            this.discoveryStatus = IOStatus.NONE;
-            this.connectStatus = IOStatus.NONE;
+            this.discoveryStatus = IOStatus.None;
+            this.connectStatus = IOStatus.None;
             this.lastError = null;
         }
 

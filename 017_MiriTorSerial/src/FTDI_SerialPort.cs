@@ -502,13 +502,13 @@ namespace MiriTor.Serial
             // With overlapped set, the Read and Write overloads that take a null overlapped
             // pointer should not be relied on. Use the IntPtr overloads together with
             // GetOverlappedResult.
-            uint overlappedFlag = (uint)(overlapped ? FileFlag.FILE_FLAG_OVERLAPPED : 0);
+            uint overlappedFlag = (uint)(overlapped ? FileFlags.OVERLAPPED : 0);
             int fileHandle = FT_W32_CreateFile(
                 serialNumber,
-                MiriTor.Win32.FileAccess.GenericRead | MiriTor.Win32.FileAccess.GenericWrite,
+                MiriTor.Win32.FileAccess.GENERIC_READ | MiriTor.Win32.FileAccess.GENERIC_WRITE,
                 0,
                 IntPtr.Zero,
-                CreationDisposition.OpenExisting,
+                CreationDisposition.OPEN_EXISTING,
                 overlappedFlag | FT_OPEN_BY_SERIAL_NUMBER,
                 IntPtr.Zero);
 
@@ -523,13 +523,13 @@ namespace MiriTor.Serial
 
         public static FTDI_SerialPort OpenByDescription(string description, bool overlapped)
         {
-            uint overlappedFlag = (uint)(overlapped ? FileFlag.FILE_FLAG_OVERLAPPED : 0);
+            uint overlappedFlag = (uint)(overlapped ? FileFlags.OVERLAPPED : 0);
             int fileHandle = FT_W32_CreateFile(
                 description,
-                MiriTor.Win32.FileAccess.GenericRead | MiriTor.Win32.FileAccess.GenericWrite,
+                MiriTor.Win32.FileAccess.GENERIC_READ | MiriTor.Win32.FileAccess.GENERIC_WRITE,
                 0,
                 IntPtr.Zero,
-                CreationDisposition.OpenExisting,
+                CreationDisposition.OPEN_EXISTING,
                 overlappedFlag | FT_OPEN_BY_DESCRIPTION,
                 IntPtr.Zero);
 
@@ -542,13 +542,13 @@ namespace MiriTor.Serial
 
         public static FTDI_SerialPort OpenByLocation(uint location, bool overlapped)
         {
-            uint overlappedFlag = (uint)(overlapped ? FileFlag.FILE_FLAG_OVERLAPPED : 0);
+            uint overlappedFlag = (uint)(overlapped ? FileFlags.OVERLAPPED : 0);
             int fileHandle = FT_W32_CreateFile(
                 location,
-                MiriTor.Win32.FileAccess.GenericRead | MiriTor.Win32.FileAccess.GenericWrite,
+                MiriTor.Win32.FileAccess.GENERIC_READ | MiriTor.Win32.FileAccess.GENERIC_WRITE,
                 0,
                 IntPtr.Zero,
-                CreationDisposition.OpenExisting,
+                CreationDisposition.OPEN_EXISTING,
                 overlappedFlag | FT_OPEN_BY_LOCATION,
                 IntPtr.Zero);
 

@@ -384,11 +384,15 @@ namespace MiriTor.Serial
                 port.Dispose();
                 port = null;
             }
-            // Names are tried as a native COM port first and then as an FTDI device. A name that
-            // neither parser accepts ends in an ArgumentException and leaves the port null.
+            // Names are tried as a native COM port first, then as a device path, then as an FTDI
+            // device. A name that no parser accepts ends in an ArgumentException and leaves the port null.
             if (NativeSerialPort.ParseName(config.portName))
             {
                 port = NativeSerialPort.Open(config.portName);
+            }
+            else if (PathSerialPort.ParseName(config.portName))
+            {
+                port = PathSerialPort.Open(config.portName);
             }
             else if (FTDI_SerialPort.ParseName(config.portName))
             {
@@ -434,16 +438,16 @@ namespace MiriTor.Serial
             // Set parity and parity check
             switch (config.parity)
             {
-                case Parity.Even: dcb.Parity = Win32.Parity.EVENPARITY; break;
-                case Parity.Odd: dcb.Parity = Win32.Parity.ODDPARITY; break;
-                case Parity.Mark: dcb.Parity = Win32.Parity.MARKPARITY; break;
-                case Parity.Space: dcb.Parity = Win32.Parity.SPACEPARITY; break;
+                case Parity.Even: dcb.Parity = Win32.Parity.EVEN; break;
+                case Parity.Odd: dcb.Parity = Win32.Parity.ODD; break;
+                case Parity.Mark: dcb.Parity = Win32.Parity.MARK; break;
+                case Parity.Space: dcb.Parity = Win32.Parity.SPACE; break;
                 case Parity.None:
-                default: dcb.Parity = Win32.Parity.NOPARITY; break;
+                default: dcb.Parity = Win32.Parity.NONE; break;
             }
             // Parity checking is switched on only when a parity mode other than none is chosen.
             // Mark and space also enable it.
-            if (dcb.Parity != Win32.Parity.NOPARITY) dcb.Flags |= DCBFlags.fParity;
+            if (dcb.Parity != Win32.Parity.NONE) dcb.Flags |= DCBFlags.fParity;
 
             // Byte Size            
             dcb.ByteSize = (byte)config.dataBits;
@@ -452,14 +456,14 @@ namespace MiriTor.Serial
             switch (config.stopBits)
             {
                 case StopBits.Two:
-                    dcb.StopBits = Win32.StopBits.TWOSTOPBITS;
+                    dcb.StopBits = Win32.StopBits.TWO;
                     break;                
                 case StopBits.OnePointFive:
-                    dcb.StopBits = Win32.StopBits.ONE5STOPBITS;
+                    dcb.StopBits = Win32.StopBits.ONE5;
                     break;
                 default:
                 case StopBits.One:
-                    dcb.StopBits = Win32.StopBits.ONESTOPBIT;
+                    dcb.StopBits = Win32.StopBits.ONE;
                     break;
             }
 
@@ -474,10 +478,10 @@ namespace MiriTor.Serial
             switch (config.handshake)
             {
                 case Handshake.RequestToSend:
-                    dcb.Flags |= DCBFlags.fRtsControlEnable;
+                    dcb.Flags |= DCBFlags.fRtsControl_ENABLE;
                     break;
                 case Handshake.RequestToSendXOnXOff:
-                    dcb.Flags |= DCBFlags.fDtrControlHandshake;
+                    dcb.Flags |= DCBFlags.fDtrControl_HANDSHAKE;
                     break;
                 case Handshake.XOnXOff:
                     dcb.Flags |= DCBFlags.fOutX | DCBFlags.fInX;

@@ -13,7 +13,7 @@ namespace MiriTor.WeatherStation
         public WeatherStatus_Packet()
         {
             // hard code send ids
-            SetId(eDeviceId.ID_RM_DRUM, eDeviceId.ID_BROADCAST);
+            SetId(eDeviceId.WEATHER_STATION, eDeviceId.ALL);
 
             // remap cmd code names
             Cmd = (eCmd)37;
@@ -49,7 +49,7 @@ namespace MiriTor.WeatherStation
         public WeatherData_Packet(byte dataType)
         {
             // hard code send ids
-            SetId(eDeviceId.ID_RM_DRUM, eDeviceId.ID_BROADCAST);
+            SetId(eDeviceId.WEATHER_STATION, eDeviceId.ALL);
 
             // remap cmd code names
             Cmd = (eCmd)CMD_WEATHER_DATA;

@@ -34,8 +34,15 @@ namespace MiriTor.Utilities
 
     ~DDReporter()
     {
-      Stop();
-      timer.Dispose();
+      // At process exit Mono may refuse the timer's thread; a finalizer must not throw.
+      try
+      {
+        Stop();
+        timer.Dispose();
+      }
+      catch
+      {
+      }
     }
 
     public bool Append

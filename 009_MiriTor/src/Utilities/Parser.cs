@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
 
 namespace MiriTor.Utilities
 {
@@ -68,6 +72,95 @@ namespace MiriTor.Utilities
 				if (a[i] != b[i])
 					return false;
 			return true;
+		}
+
+		/// <summary>
+		/// Returns the first complete line (ASCII, ended by CR or LF) in data, or null when none
+		/// is there yet. CR/LF runs before and after the line are skipped and counted in nUsed, so
+		/// a line ending split across two reads never gives an empty line.
+		/// </summary>
+		public static string GetLine(byte[] data, int offset, int length, out int nUsed)
+		{
+			nUsed = 0;
+			int start = offset;
+			int end = offset + length;
+			while (start < end && (data[start] == '\r' || data[start] == '\n'))
+				start++;
+			int eol = start;
+			while (eol < end && data[eol] != '\r' && data[eol] != '\n')
+				eol++;
+			if (eol == end)
+				return null;
+			string line = Encoding.ASCII.GetString(data, start, eol - start);
+			while (eol < end && (data[eol] == '\r' || data[eol] == '\n'))
+				eol++;
+			nUsed = eol - offset;
+			return line;
+		}
+
+		/// <summary>
+		/// Reads KEY=VALUE lines; blank lines and lines starting with '*' are skipped. Keys and
+		/// values are trimmed; a later key replaces an earlier one.
+		/// </summary>
+		public static Dictionary<string, string> ParseDictFile(string fileName, bool caseSensitive)
+		{
+			Dictionary<string, string> dict = new Dictionary<string, string>(
+				caseSensitive ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
+			foreach (string raw in File.ReadAllLines(fileName))
+			{
+				string line = raw.Trim();
+				int eq = line.IndexOf('=');
+				if (line.Length == 0 || line[0] == '*' || eq <= 0)
+					continue;
+				dict[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+			}
+			return dict;
+		}
+
+		/// <summary>
+		/// Sets value and returns true only when the key is present and holds a number.
+		/// </summary>
+		public static bool FindDouble(Dictionary<string, string> dict, string key, ref double value)
+		{
+			string s;
+			double d;
+			if (dict == null || !dict.TryGetValue(key, out s)
+				|| !double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+				return false;
+			value = d;
+			return true;
+		}
+
+		/// <summary>
+		/// Accepts true/false, yes/no and 1/0 in any case.
+		/// </summary>
+		public static bool FindBool(Dictionary<string, string> dict, string key, ref bool value)
+		{
+			string s;
+			if (dict == null || !dict.TryGetValue(key, out s))
+				return false;
+			switch (s.Trim().ToUpperInvariant())
+			{
+				case "TRUE": case "YES": case "1": value = true; return true;
+				case "FALSE": case "NO": case "0": value = false; return true;
+				default: return false;
+			}
+		}
+
+		/// <summary>
+		/// Drops the zero bytes at both ends of data.
+		/// </summary>
+		public static void TrimZero(ref byte[] data)
+		{
+			int start = 0;
+			int end = data.Length;
+			while (start < end && data[start] == 0)
+				start++;
+			while (end > start && data[end - 1] == 0)
+				end--;
+			byte[] trimmed = new byte[end - start];
+			Array.Copy(data, start, trimmed, 0, trimmed.Length);
+			data = trimmed;
 		}
 	}
 }

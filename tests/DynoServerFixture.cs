@@ -1,0 +1,143 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using MiriTor.DynoServer;
+using MiriTor.IO;
+using Xunit;
+
+namespace Dyno.Tests
+{
+    /// <summary>
+    /// One DynoServer, run by mono-service as a user runs it, with its registry pointing the data
+    /// directory at a temporary folder and its pings at 127.0.0.1.
+    /// </summary>
+    public class DynoServerFixture : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "dynoserver-" + Guid.NewGuid().ToString("N"));
+        public readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DynoServer.exe");
+        private readonly Process server;
+
+        public DynoServerFixture()
+        {
+            WriteRegistry("dyno 7.1", "<value name=\"DATA DIRECTORY\" type=\"string\">" + Root + "/data</value>\n" +
+                "<value name=\"PING ADDRESS\" type=\"string\">127.0.0.1</value>\n");
+            WriteRegistry("dyno", "<value name=\"Data Directory\" type=\"string\">" + Root + "/data</value>\n");
+            Directory.CreateDirectory(Path.Combine(Root, "data", "Common"));
+            server = StartService("DynoServer.exe");
+        }
+
+        private void WriteRegistry(string key, string values)
+        {
+            string dir = Path.Combine(Root, "reg", "LocalMachine", "software", "miritor", key);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"), "<values>\n" + values + "</values>\n");
+        }
+
+        /// <summary>
+        /// Runs a service exe of the test's output folder under mono-service, as a user runs it.
+        /// </summary>
+        public Process StartService(string exe)
+        {
+            return Start("mono-service", "--no-daemon -l:" + Root + "/" + exe + ".lock " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe));
+        }
+
+        public Process Start(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "reg");
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(psi);
+        }
+
+        public string Run(params string[] args)
+        {
+            using (var p = Start("mono", Exe + " " + string.Join(" ", args)))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        public string Report()
+        {
+            try
+            {
+                using (var s = new FileStream(Path.Combine(Root, "data", "DynoServer", "Logs", "ReportLog.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    return new StreamReader(s).ReadToEnd();
+            }
+            catch (IOException) { return ""; }
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (sw.Elapsed.TotalSeconds > seconds) return false;
+                Thread.Sleep(200);
+            }
+            return true;
+        }
+
+        public static bool Discovered()
+        {
+            IPEndPoint local;
+            ClientConnection.DiscoveryReply reply;
+            return new ClientConnection("probe").Discover(IPAddress.Loopback, out local, out reply) == IOStatus.Succeeded;
+        }
+
+        public void WaitForServer()
+        {
+            Assert.True(WaitFor(Discovered, 60), "the DynoServer never answered discovery");
+        }
+
+        /// <summary>
+        /// Sends one request over a fresh registration connection and returns the reply frame.
+        /// </summary>
+        public static byte[] Request(ServerMessage request)
+        {
+            IPEndPoint local;
+            ClientConnection.DiscoveryReply reply;
+            Assert.Equal(IOStatus.Succeeded, new ClientConnection("request").Discover(IPAddress.Loopback, out local, out reply));
+            using (var tcp = new TcpClient())
+            {
+                tcp.Connect(IPAddress.Loopback, reply.message.PortNumber);
+                tcp.ReceiveTimeout = 5000;
+                byte[] frame = TCPPacket.ToByteArray(request);
+                tcp.GetStream().Write(frame, 0, frame.Length);
+                byte[] buffer = new byte[1032];
+                int n = 0;
+                while (n < 2 || n < (buffer[0] << 8 | buffer[1]))
+                    n += tcp.GetStream().Read(buffer, n, buffer.Length - n);
+                Array.Resize(ref buffer, n);
+                return buffer;
+            }
+        }
+
+        public static ProducerListReplyMessage.ProducerData[] Producers()
+        {
+            int used;
+            return ((ProducerListReplyMessage)TCPPacket.GetMessage(Request(new ProducerListRequestMessage()), out used)).GetProducers();
+        }
+
+        public static void Stop(Process p)
+        {
+            try { p.Kill(); p.WaitForExit(5000); } catch { }
+        }
+
+        public void Dispose()
+        {
+            Stop(server);
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+
+    [CollectionDefinition("DynoServer")]
+    public class DynoServerCollection : ICollectionFixture<DynoServerFixture>
+    {
+    }
+}
