@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using MiriTor.Connection;
 using MiriTor.DynoServer;
 using MiriTor.IO;
 using Xunit;
@@ -122,6 +125,55 @@ namespace Dyno.Tests
         {
             int used;
             return ((ProducerListReplyMessage)TCPPacket.GetMessage(Request(new ProducerListRequestMessage()), out used)).GetProducers();
+        }
+
+        /// <summary>
+        /// Starts a fake device on a pty, the client service that reads it (its .cfg names the
+        /// pty, the server at 127.0.0.1 and cfg's lines), and a consumer registered on the
+        /// producer of the given type.
+        /// </summary>
+        public ClientRun StartClient(string service, string fakeArgs, string cfg, eProducerType type, eConnectMode mode)
+        {
+            WaitForServer();
+            var run = new ClientRun();
+            string tty = Path.Combine(Root, service + ".tty");
+            File.WriteAllText(Path.Combine(Root, "data", "Common", service + ".cfg"),
+                "SERIAL_PORT=" + tty + "\r\nSERVER_ADDRESS=127.0.0.1\r\n" + cfg);
+            run.device = Start("socat", "pty,link=" + tty + ",raw,echo=0 \"EXEC:mono "
+                + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FakeDevices.exe") + " " + fakeArgs + "\"");
+            run.client = StartService(service + ".exe");
+            ProducerListReplyMessage.ProducerData[] found = null;
+            Assert.True(WaitFor(() => (found = Producers().Where(p => p.DynoType == (ushort)type).ToArray()).Length > 0, 30), "no producer");
+            run.consumer.onRecv = (m, d) => { var c = m as CANDataMessage; if (c != null && !c.IsHeartbeat) run.packets.Add(c); };
+            new Thread(() => run.consumer.ConnectAndRun(IPAddress.Loopback, found[0].ID, mode, null)) { IsBackground = true }.Start();
+            return run;
+        }
+
+        public class ClientRun : IDisposable
+        {
+            public Process device;
+            public Process client;
+            public readonly ConsumerConnection consumer = new ConsumerConnection("Test consumer");
+            public readonly BlockingCollection<CANDataMessage> packets = new BlockingCollection<CANDataMessage>();
+
+            /// <summary>
+            /// Waits up to 20 s for a packet that matches.
+            /// </summary>
+            public bool Seen(Func<CANDataMessage, bool> match)
+            {
+                CANDataMessage m;
+                var sw = Stopwatch.StartNew();
+                while (sw.Elapsed.TotalSeconds < 20 && packets.TryTake(out m, 20000))
+                    if (match(m)) return true;
+                return false;
+            }
+
+            public void Dispose()
+            {
+                consumer.Stop();
+                Stop(client);
+                Stop(device);
+            }
         }
 
         public static void Stop(Process p)

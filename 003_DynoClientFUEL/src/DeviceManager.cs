@@ -53,7 +53,7 @@ namespace DynoClientFUEL
             connection.sendFuelData = SendFuelFlowPacket;
 
             lastError = null;
-            connectStatus = IOStatus.IDLE;
+            connectStatus = IOStatus.None;
         }
         public void Shutdown()
         {
@@ -82,7 +82,7 @@ namespace DynoClientFUEL
         {
             var ss = String.Format("FUEL FLOW Connect ({0})", ioStatus.ToString());
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, ss);
-            if (ioStatus == IOStatus.COMPLETE)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 // A serial read back as null or empty after trimming is left as is; a non-empty
                 // one is padded or cut to exactly 8 bytes.
@@ -93,6 +93,7 @@ namespace DynoClientFUEL
                     if (snum.Length != 0)
                     {
                         Array.Resize<byte>(ref snum, 8);
+                        ServerConnection.ProducerSerial = snum;
                     }
                 }
 

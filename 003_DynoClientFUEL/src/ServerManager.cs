@@ -5,6 +5,7 @@ using MiriTor.DynoServer;
 using MiriTor.FuelFlow;
 using MiriTor.IO;
 using MiriTor.Utilities;
+using MiriTor.Service;
 
 
 namespace DynoClientFUEL
@@ -15,7 +16,7 @@ namespace DynoClientFUEL
 	/// </summary>
 	internal class ServerManager
 	{
-		private ProducerConnection connection = new ProducerConnection( "Fuel Flow", eProducerType.FUEL_FLOW, eDynoGeneration.BRACK_GEN2 );
+		private ProducerConnection connection = new ProducerConnection( "Fuel Flow", eProducerType.FuelFlow, eDynoGeneration.Digital );
 
 		private readonly Core client;
         private IOStatus connectStatus;
@@ -49,8 +50,8 @@ namespace DynoClientFUEL
 			connection.onSend = OnSend;
 			connection.onError = OnError;
 			connection.onClose = OnClose;
-            discoveryStatus = IOStatus.IDLE;
-            connectStatus = IOStatus.IDLE;
+            discoveryStatus = IOStatus.None;
+            connectStatus = IOStatus.None;
             lastError = null;
         }
 		public void Shutdown()
@@ -62,7 +63,7 @@ namespace DynoClientFUEL
         }
         public void Run( object callbackData )
         {
-            connection.ConnectAndRunWithRetries( callbackData );
+            connection.ConnectAndRunWithRetries( DynoService.GetServerAddress( client.Config ), callbackData );
         }
         private void OnDiscover(IOStatus ioStatus,
                                 IPEndPoint localEP,
@@ -73,7 +74,7 @@ namespace DynoClientFUEL
 			// differ from the last one, to avoid repeated entries while retrying.
 			var ss = string.Format( " Server Discover ({0})", ioStatus.ToString() );
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, ss);
-            if (ioStatus == IOStatus.COMPLETE)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 Log.LogStatus(ss);
                 if (localEP != null)
@@ -101,7 +102,7 @@ namespace DynoClientFUEL
             // Discovery & Connect are pretty much the same, so tell us that we're trying to connect ...
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, " Server Connect (" + ioStatus.ToString() + ")");
 			var ss = string.Format( "Server Connect ({0})", ioStatus.ToString() );
-            if (ioStatus == IOStatus.COMPLETE)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 // A successful connect clears the last error so the next identical error is logged
                 // again.
@@ -127,7 +128,7 @@ namespace DynoClientFUEL
         }
 		private void OnRegister( IOStatus ioStatus, object state )
 		{
-            if (ioStatus == IOStatus.COMPLETE)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 lastError = null;
             }
@@ -141,8 +142,8 @@ namespace DynoClientFUEL
 			Log.LogStatus( ss );
 			// After close both statuses reset to IDLE, so the first status of the next attempt is
 			// always logged.
-			discoveryStatus = IOStatus.IDLE;
-			connectStatus = IOStatus.IDLE;
+			discoveryStatus = IOStatus.None;
+			connectStatus = IOStatus.None;
 			lastError = null;
 		}
 		private void OnRecv( ServerMessage message, object state )

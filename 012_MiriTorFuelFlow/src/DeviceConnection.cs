@@ -353,7 +353,7 @@ namespace MiriTor.FuelFlow
 		{
 			byte[] txPkt = new byte[TX_PKT_SIZE];
 
-			if ((RxServerReqMsg.Cmd == DynoCAN_Packet.eCmd.CanModCommand) &&
+			if ((RxServerReqMsg.Cmd == DynoCAN_Packet.eCmd.DEVICE_CONTROL_1) &&
 				(RxServerReqMsg.Param == CMD_RESET_FLOW_METER))
 			{
 				int index = 0;

@@ -14,8 +14,8 @@ namespace MiriTor.FuelFlow
 		/// </summary>
 		public FuelData_Packet() : base()
 		{
-			SetId(eDeviceId.CAN_1, eDeviceId.MASTER);
-			Cmd = DynoCAN_Packet.eCmd.CanModQueue;
+			SetId(eDeviceId.FUEL_FLOW, eDeviceId.PIT_MASTER);
+			Cmd = DynoCAN_Packet.eCmd.CURRENT_STATE;
 			data[0] = 0x00;
 			data[1] = 0x00;
 
@@ -24,8 +24,8 @@ namespace MiriTor.FuelFlow
 
 		public FuelData_Packet(byte pktId) : base()
 		{
-			SetId(eDeviceId.CAN_1, eDeviceId.MASTER);
-			Cmd = DynoCAN_Packet.eCmd.CanModQueue;
+			SetId(eDeviceId.FUEL_FLOW, eDeviceId.PIT_MASTER);
+			Cmd = DynoCAN_Packet.eCmd.CURRENT_STATE;
 			data[0] = pktId;
 			data[1] = 0x00;
 			SetTimestamp(0);
@@ -40,12 +40,12 @@ namespace MiriTor.FuelFlow
 
 		/// <summary>
 		/// Rounds and clamps to 0..65535, so negative or oversized values saturate rather than
-		/// wrap. A negative input that rounds below zero makes Convert.ToUInt32 throw.
+		/// wrap.
 		/// </summary>
 		public void SetUnsignedValue(byte pktId, float value)
 		{
 			data[0] = pktId;
-			UInt32 tempValue = Convert.ToUInt32(Math.Round(value));
+			Int64 tempValue = Convert.ToInt64(Math.Round(value));
 
 			if(tempValue <= UInt16.MinValue)
 				SetDataValue(UInt16.MinValue);

@@ -300,7 +300,7 @@ namespace MiriTor.GasAnalyzer
         private void OnStatusReqTimedEvent(Object source, ElapsedEventArgs args)
         {
             // Requests are only sent while the serial link is up, even if the timer stays enabled.
-            if (connectionStatus == eConnectionStatus.CONNECTED)
+            if (connectionStatus == eConnectionStatus.Running)
             {
                 GasSendStatusCmd();
             }
@@ -315,7 +315,7 @@ namespace MiriTor.GasAnalyzer
         // periodic request to get subsystem status
         private void OnSubStatusReqTimedEvent(Object source, ElapsedEventArgs args)
         {
-            if (connectionStatus == eConnectionStatus.CONNECTED)
+            if (connectionStatus == eConnectionStatus.Running)
             {
                 GasSendSubStatusCmd();
             }
@@ -336,7 +336,7 @@ namespace MiriTor.GasAnalyzer
             // stop timer
             InitTmr.Enabled = false;
 
-            if (connectionStatus == eConnectionStatus.CONNECTED)
+            if (connectionStatus == eConnectionStatus.Running)
             {
                 InitialiseDevice();
             }
@@ -347,7 +347,7 @@ namespace MiriTor.GasAnalyzer
         {
             // On disconnect all progress is dropped, so the next connection starts again from
             // UNKNOWN with a fresh reset.
-            if (connectionStatus != eConnectionStatus.CONNECTED)
+            if (connectionStatus != eConnectionStatus.Running)
             {
                 // disconnected clear Tx data and wait for comms
                 ClearTxData();
@@ -664,6 +664,9 @@ namespace MiriTor.GasAnalyzer
                         else
                         {
                             StatusReqTimerOn(false);
+                            // Sub-status polling keeps replies coming in DEVICE_RDY, where server
+                            // requests are served, as after zeroing.
+                            SubStatusReqTimerOn(true);
                             currentState = eStateType.DEVICE_RDY;
                             deviceInitialised = true;   // now device can be used
                             deviceInialising = false;   // device was already warm so goto ready state
@@ -943,16 +946,14 @@ namespace MiriTor.GasAnalyzer
                         throw new ApplicationException("Invalid message size");
 
                     case GasMessage.ParseStatus.BadSynch:
-                        // processed is set to size rather than added, so the bytes of earlier good
-                        // frames in this call are not included in the return value.
-                        processed = size;        // update
+                        processed += size;        // update
                         done = false;           // no more to process
                         LogInfo("Bad Synch");
                         break;
 
                     case GasMessage.ParseStatus.BadCrc:
                         done = false; // no more to process
-                        processed = size;
+                        processed += size;
                         LogInfo("Bad CRC");
                         break;
 
@@ -1006,8 +1007,8 @@ namespace MiriTor.GasAnalyzer
             byte cmd;
 
             // only interest in this destination id 
-            if ((RxServerReqMsg.DestId == eDeviceId.DEVID_GAS_ANALYSER) &&
-                (RxServerReqMsg.Cmd == DynoCAN_Packet.eCmd.CMD_GAS_CMD))
+            if ((RxServerReqMsg.DestId == eDeviceId.GAS_INTERFACE) &&
+                (RxServerReqMsg.Cmd == DynoCAN_Packet.eCmd.DEVICE_CONTROL_1))
             {
 
                 switch (RxServerReqMsg.Param)

@@ -16,8 +16,8 @@ namespace MiriTor.GasAnalyzer
         /// </summary>
         public GasData_Packet(byte dataType)  // use when filling using setValue
         {
-            SetId(eDeviceId.DEVID_GAS_ANALYSER, eDeviceId.DEVID_NO_ADDRESSING);
-            Cmd = eCmd.CMD_GAS_DATA;
+            SetId(eDeviceId.GAS_INTERFACE, eDeviceId.ALL);
+            Cmd = eCmd.CURRENT_STATE;
             data[0] = dataType;
             data[1] = 0;
         }

@@ -215,14 +215,15 @@ namespace MiriTor.Serial
         }
 
         /// <summary>
-        /// Reads until Stop (Stopped), RX_TIMEOUT of silence (Timeout) or too many errors
-        /// (Failed); a port failure throws.
+        /// Reads, with the status Running, until Stop (Stopped), RX_TIMEOUT of silence (Timeout)
+        /// or too many errors (Failed); a port failure throws.
         /// </summary>
         protected IOStatus RunMainLoop(object callbackData)
         {
             byte[] buffer = new byte[RX_BLOCKSIZE * 4];
             int count = 0;
             int lastRx = Environment.TickCount;
+            connectionStatus = eConnectionStatus.Running;
             while (true)
             {
                 if (buffer.Length - count < RX_BLOCKSIZE)
