@@ -1,5 +1,9 @@
+using System.Linq;
 using System.Text;
+using MiriTor.Connection;
 using MiriTor.GasAnalyzer;
+using MiriTor.SerialDyno;
+using MiriTor.USBDyno;
 using Xunit;
 using FuelMessage = MiriTor.FuelFlow.DeviceMessage;
 
@@ -25,6 +29,41 @@ namespace Dyno.Tests
             byte[] nak = { 0x15, 0xBC, 0, 0, 0 };
             Assert.Equal(GasMessage.ParseStatus.Nack, GasMessage.Parse(nak, out msg, out used));
             Assert.Equal(5, used);
+        }
+
+        [Fact]
+        public void UsbFrameIsTakenAsSoonAsItIsCompleteAndCrcIsChecked()
+        {
+            var flush = new DynoCAN_Packet();
+            flush.id = 0x20;
+            flush.cmd = (byte)DynoCAN_Packet.eCmd.DynoStatusResponse;
+            flush.data = new byte[] { (byte)DynoCAN_Packet.DynoStatusResponseParam.Flush, 0, 0xA5, 0x55 };
+            flush.Timestamp = 0xA0A0;
+            byte[] frame = flush.ToWrappedArray();
+            USBMessage msg;
+            int used;
+
+            Assert.Equal(USBMessage.ParseStatus.Done, USBMessage.Parse(frame, out msg, out used));
+            Assert.Equal(frame.Length, used);
+            Assert.True(msg.IsFlushResponse());
+            Assert.Equal(0xA0A0, msg.Timestamp);
+
+            frame[frame.Length - 1] ^= 1;
+            Assert.Equal(USBMessage.ParseStatus.Done, USBMessage.Parse(frame, out msg, out used));
+            Assert.False(msg.IsPktValid);
+            Assert.Equal(1, used);
+        }
+
+        [Fact]
+        public void SerialDynoFramesCarryChecksumAndResync()
+        {
+            byte[] frame = SerialPacket.ToByteArray(new DynoTypeReqMessage());
+            Assert.Equal(new byte[] { 0x37, 0x55, 0xA0, 5, 5, 1, 0, 0, 0 }, frame.Take(9));
+            Assert.Equal(SerialPacket.RxStatus.Done, SerialPacket.GetRxStatus(frame));
+            Assert.Equal(SerialPacket.RxStatus.MoreData, SerialPacket.GetRxStatus(frame, 0, frame.Length - 1));
+            Assert.Equal(SerialPacket.RxStatus.BadSync, SerialPacket.GetRxStatus(frame, 1, frame.Length - 1));
+            frame[5] ^= 1;
+            Assert.Equal(SerialPacket.RxStatus.BadCheck, SerialPacket.GetRxStatus(frame));
         }
 
         [Fact]

@@ -21,6 +21,10 @@ namespace Dyno.Tests
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "dynoserver-" + Guid.NewGuid().ToString("N"));
         public readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DynoServer.exe");
+        /// <summary>
+        /// What the started processes wrote to stderr; the fake devices log what they receive.
+        /// </summary>
+        public readonly ConcurrentQueue<string> Errors = new ConcurrentQueue<string>();
         private readonly Process server;
 
         public DynoServerFixture()
@@ -49,10 +53,13 @@ namespace Dyno.Tests
 
         public Process Start(string file, string args)
         {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "reg");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            return Process.Start(psi);
+            Process p = Process.Start(psi);
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) Errors.Enqueue(e.Data); };
+            p.BeginErrorReadLine();
+            return p;
         }
 
         public string Run(params string[] args)
@@ -134,6 +141,11 @@ namespace Dyno.Tests
         /// </summary>
         public ClientRun StartClient(string service, string fakeArgs, string cfg, eProducerType type, eConnectMode mode)
         {
+            return StartClient(service, fakeArgs, cfg, p => p.DynoType == (ushort)type, mode);
+        }
+
+        public ClientRun StartClient(string service, string fakeArgs, string cfg, Func<ProducerListReplyMessage.ProducerData, bool> producer, eConnectMode mode)
+        {
             WaitForServer();
             var run = new ClientRun();
             string tty = Path.Combine(Root, service + ".tty");
@@ -143,7 +155,7 @@ namespace Dyno.Tests
                 + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FakeDevices.exe") + " " + fakeArgs + "\"");
             run.client = StartService(service + ".exe");
             ProducerListReplyMessage.ProducerData[] found = null;
-            Assert.True(WaitFor(() => (found = Producers().Where(p => p.DynoType == (ushort)type).ToArray()).Length > 0, 30), "no producer");
+            Assert.True(WaitFor(() => (found = Producers().Where(producer).ToArray()).Length > 0, 30), "no producer");
             run.consumer.onRecv = (m, d) => { var c = m as CANDataMessage; if (c != null && !c.IsHeartbeat) run.packets.Add(c); };
             new Thread(() => run.consumer.ConnectAndRun(IPAddress.Loopback, found[0].ID, mode, null)) { IsBackground = true }.Start();
             return run;

@@ -54,7 +54,7 @@ namespace DynoClientSerial
             connection.onClose=    OnClose;
 
             lastError= null;
-            connectStatus= IOStatus.Initialised;
+            connectStatus= IOStatus.None;
         }
 
         public void Shutdown()
@@ -86,7 +86,7 @@ namespace DynoClientSerial
         {
             string txt= string.Format("Dyno Connect ({0})", ioStatus.ToString());
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, txt);
-            if (ioStatus == IOStatus.Connected)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 lastError= null;
                 Log.LogStatus(txt);

@@ -4,6 +4,7 @@ using System.Net;
 using MiriTor.IO;
 using MiriTor.Connection;
 using MiriTor.Utilities;
+using MiriTor.Service;
 using MiriTor.DynoServer;
 using MiriTor.SerialDyno;
 using MiriTor.Serial;
@@ -18,7 +19,7 @@ namespace DynoClientSerial
     /// </summary>
     internal class ServerManager
     {
-        readonly ProducerConnection connection= new ProducerConnection("Serial Dyno", eProducerType.CANconverter, eDynoGeneration.Mk4);
+        readonly ProducerConnection connection= new ProducerConnection("Serial Dyno", eProducerType.CANconverter, eDynoGeneration.Digital);
         readonly Core client;
 
         IOStatus connectStatus, discoveryStatus;
@@ -59,9 +60,9 @@ namespace DynoClientSerial
             connection.onError     = OnError;
             connection.onClose     = OnClose;
 
-            // Both status fields start equal to Initialised so the first non-connected result of
+            // Both status fields start equal to None so the first non-connected result of
             // each stage is logged.
-            discoveryStatus= connectStatus= IOStatus.Initialised;
+            discoveryStatus= connectStatus= IOStatus.None;
             lastError= null;
         }
 
@@ -79,7 +80,7 @@ namespace DynoClientSerial
         {
             // Retries are handled by the connection itself; this call blocks on the server thread
             // until Stop.
-            connection.ConnectAndRunWithRetries(callbackData);
+            connection.ConnectAndRunWithRetries(DynoService.GetServerAddress(client.Config), callbackData);
         }
 
 
@@ -92,7 +93,7 @@ namespace DynoClientSerial
             string txt=" Server Discover (" + ioStatus.ToString() + ")";
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, txt);
 
-            if (ioStatus == IOStatus.Connected)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 Log.LogStatus(txt);
                 if (localEP != null)
@@ -123,7 +124,7 @@ namespace DynoClientSerial
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, " Server Connect (" + ioStatus.ToString() + ")");
 
             // On Connected the remembered error is cleared so the next server error is logged.
-            if (ioStatus == IOStatus.Connected)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 lastError= null;
                 Log.LogStatus(txt);
@@ -143,7 +144,7 @@ namespace DynoClientSerial
 
         void OnRegister(IOStatus  ioStatus, object state)
         {
-            if (ioStatus == IOStatus.Connected)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 lastError= null;
             }
@@ -161,7 +162,7 @@ namespace DynoClientSerial
             Log.LogStatus(txt);
 
             // Resetting the remembered statuses makes the next attempt log its first result again.
-            discoveryStatus= connectStatus= IOStatus.Initialised;
+            discoveryStatus= connectStatus= IOStatus.None;
             lastError= null;
         }
 

@@ -48,9 +48,9 @@ namespace DynoClientUSB
             connection.Initialise();
 
             lastError = null;
-            // Cancel acts as "no status yet", so the first non-success connect result is always
+            // None acts as "no status yet", so the first non-success connect result is always
             // logged.
-            connectStatus = IOStatus.Cancel;
+            connectStatus = IOStatus.None;
         }
 
         public void Shutdown()
@@ -119,7 +119,7 @@ namespace DynoClientUSB
 
             // Failed connects are logged only when the status changes, so a repeating retry
             // failure writes one log line instead of one per attempt.
-            if (ioStatus == IOStatus.Success)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 // FTDI-specific tuning applies only when the native port is an FTDI device; other
                 // ports keep their defaults.
@@ -129,7 +129,7 @@ namespace DynoClientUSB
 
                     ftdi.SetFlowControl(FTDI_SerialPort.FT_FLOW_RTS_CTS, (byte)'\0', (byte)'\0');
                     // Purging both buffers drops stale bytes left from before this connection.
-                    ftdi.Purge(FTDI_SerialPort.FT_PURGE.FT_PURGE_RX | FTDI_SerialPort.FT_PURGE.FT_PURGE_TX);
+                    ftdi.Purge(FTDI_SerialPort.FT_PURGE.PURGE_RX | FTDI_SerialPort.FT_PURGE.PURGE_TX);
                     ftdi.SetResetPipeRetryCount(100);
                     ftdi.SetLatencyTimer(2);
                     ftdi.SetUSBParameters(64, 64);

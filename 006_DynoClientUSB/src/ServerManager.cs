@@ -6,6 +6,7 @@ using MiriTor.DynoServer;
 using MiriTor.IO;
 using MiriTor.USBDyno;
 using MiriTor.Utilities;
+using MiriTor.Service;
 
 namespace DynoClientUSB
 {
@@ -16,7 +17,7 @@ namespace DynoClientUSB
     class ServerManager
     {
         readonly Core client;
-        readonly ProducerConnection connection = new ProducerConnection("Digital Dyno (USB)", eProducerType.ProducerTypeUSB, eDynoGeneration.Generation2);
+        readonly ProducerConnection connection = new ProducerConnection("Digital Dyno (USB)", eProducerType.ProducerTypeUSB, eDynoGeneration.Digital);
 
         IOStatus connectStatus;
         IOStatus discoveryStatus;
@@ -45,10 +46,10 @@ namespace DynoClientUSB
             connection.onError = OnError;
             connection.onClose = OnClose;
          
-            // Cancel marks "no status yet" so the first failed discovery or connect after start is
+            // None marks "no status yet" so the first failed discovery or connect after start is
             // logged.
-            discoveryStatus = IOStatus.Cancel; 
-            connectStatus = IOStatus.Cancel; 
+            discoveryStatus = IOStatus.None; 
+            connectStatus = IOStatus.None; 
             lastError = null;
         }
 
@@ -66,7 +67,7 @@ namespace DynoClientUSB
         public void Run(Object callbackData)
         {
             // Blocks on the calling thread, reconnecting until Stop is called.
-            connection.ConnectAndRunWithRetries(callbackData);
+            connection.ConnectAndRunWithRetries(DynoService.GetServerAddress(client.Config), callbackData);
         }
 
         private void OnDiscover(IOStatus ioStatus, IPEndPoint localEP, ProducerConnection.DiscoveryReply reply, Object state)
@@ -76,7 +77,7 @@ namespace DynoClientUSB
 
             // Only success is always logged; repeated failures are logged only when the status
             // differs from the previous one.
-            if (ioStatus == IOStatus.Success)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 Log.LogStatus(txt);
 
@@ -113,7 +114,7 @@ namespace DynoClientUSB
             // The console line carries a leading space and endpoint details, unlike the log text.
             Console.Write("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, " Server Connect (" + ioStatus.ToString() + ")");
 
-            if (ioStatus == IOStatus.Success)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 lastError = null;
                 Log.LogStatus(txt);                
@@ -147,7 +148,7 @@ namespace DynoClientUSB
         {
             // A successful registration resets error suppression so a later error is logged even
             // if the text matches.
-            if (ioStatus == IOStatus.Success)
+            if (ioStatus == IOStatus.Succeeded)
                 lastError = null;
 
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, " Server Register (" + ioStatus.ToString() + ")");
@@ -162,10 +163,10 @@ namespace DynoClientUSB
 
             Log.LogStatus(txt);
 
-            // Resetting to Cancel after close makes the next discovery and connect failures log
+            // Resetting to None after close makes the next discovery and connect failures log
             // again.
-            discoveryStatus = IOStatus.Cancel;  
-            connectStatus = IOStatus.Cancel;  
+            discoveryStatus = IOStatus.None;  
+            connectStatus = IOStatus.None;  
             lastError = null;
         }
 

@@ -162,7 +162,7 @@ namespace MiriTor.SerialDyno
                 DataMessage data = (DataMessage)message;
                 // Only a DAQ Timing packet updates the offset. Every data packet, including this
                 // one, is then shifted into host time.
-                if ((DynoCAN_Packet.eCmd)data.packet.Cmd == DynoCAN_Packet.eCmd.Timing && (eDeviceId)data.packet.SourceId == eDeviceId.DAQ) {
+                if ((DynoCAN_Packet.eCmd)data.packet.Cmd == DynoCAN_Packet.eCmd.Timing && (eDeviceId)data.packet.SourceId == eDeviceId.COMMS_BOX) {
                     UpdateTimeOffset(data.packet.Timestamp);
                 }
                 // Each message updates lastMsgTime, so any traffic keeps the link counted as

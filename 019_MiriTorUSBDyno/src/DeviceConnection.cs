@@ -139,7 +139,6 @@ namespace MiriTor.USBDyno
             
             // create a timer and save it before we sent any msgs (we need saved copy as it needs to be disposed)
             Timer timer = new Timer(new TimerCallback(OnTimer), this, 0, DeviceConnection.FlushInterval);
-            SendFlush();
             try
             {
                 return RunMainLoop(callbackData);
@@ -247,7 +246,7 @@ namespace MiriTor.USBDyno
             // Tweak time offset in timestamp if a ping.
             if (flushResponseReceived &&
                 message.Cmd == DynoCAN_Packet.eCmd.LogMessage &&
-                message.SourceId == eDeviceId.Dyno &&
+                message.SourceId == eDeviceId.PIT_MASTER &&
                 message.Param == (byte)DynoCAN_Packet.LogParam.StatusUpdate)
             {
                 // Only StatusUpdate log messages from the Dyno feed the offset, and only after the

@@ -190,7 +190,7 @@ namespace MiriTor.USBDyno
 			}
 
 			// Check for insufficient data...
-			if (l >= size) 
+			if (l > size) 
 				return ParseStatus.MoreData;
 
             // Copy (and discard) the sync count and length...

@@ -2,7 +2,8 @@
 // device, each speaking the device's side of its serial protocol on stdin/stdout. Run it under
 // socat to give it a serial line:
 //   socat pty,link=/tmp/wstn,raw,echo=0 EXEC:"mono FakeDevices.exe wstn 21.5 45 1013.25"
-// Modes: wstn (weather station), fuel (fuel-flow meter), gas (gas analyser).
+// Modes: wstn (weather station), fuel (fuel-flow meter), gas (gas analyser), sdyno (serial
+// dyno), usb (USB dyno). What a device receives and acts on is also written to stderr.
 // The values it sends come from its arguments or its own counters.
 using System;
 using System.Globalization;
@@ -27,10 +28,18 @@ namespace FakeDevices
                 case "gas":
                     GasAnalyser(output, args);
                     return 0;
+                case "sdyno":
+                    SerialDyno(output, args);
+                    return 0;
+                case "usb":
+                    UsbDyno(output, args);
+                    return 0;
                 default:
                     Console.Error.WriteLine("Usage: FakeDevices wstn [tempC humidity% pressure]");
                     Console.Error.WriteLine("       FakeDevices fuel [freq1Hz freq2Hz]");
                     Console.Error.WriteLine("       FakeDevices gas [warmingPolls co2 co hc o2]");
+                    Console.Error.WriteLine("       FakeDevices sdyno [dynoType [serial]]");
+                    Console.Error.WriteLine("       FakeDevices usb [dynoType]");
                     return 1;
             }
         }
@@ -42,6 +51,21 @@ namespace FakeDevices
                 output.Write(bytes, 0, bytes.Length);
                 output.Flush();
             }
+        }
+
+        /// <summary>
+        /// Calls send with a counter every ms milliseconds on a background thread.
+        /// </summary>
+        static void Every(int ms, Action<ushort> send)
+        {
+            new Thread(() =>
+            {
+                for (ushort n = 0; ; n++)
+                {
+                    send(n);
+                    Thread.Sleep(ms);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         static double Arg(string[] args, int index, double ramp)
@@ -144,14 +168,7 @@ namespace FakeDevices
                 for (int i = 0; i < values.Length; i++) { d[1 + 2 * i] = (byte)(values[i] >> 8); d[2 + 2 * i] = (byte)values[i]; }
                 return d;
             };
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    Thread.Sleep(1000);
-                    if (dataOn) reply(0xBC, gasData());
-                }
-            }) { IsBackground = true }.Start();
+            Every(1000, n => { if (dataOn) reply(0xBC, gasData()); });
 
             Stream input = Console.OpenStandardInput();
             var buffer = new System.Collections.Generic.List<byte>();
@@ -181,6 +198,121 @@ namespace FakeDevices
                     default: Send(output, new byte[] { 0x15, cmd, 0, 0, 0 }); break;
                 }
                 Console.Error.WriteLine("gas: command {0:X2}", cmd);
+            }
+        }
+
+        static string Hex(System.Collections.Generic.IEnumerable<byte> bytes)
+        {
+            return BitConverter.ToString(System.Linq.Enumerable.ToArray(bytes));
+        }
+
+        /// <summary>
+        /// The serial dyno: frames "37 55 A0 len payload chk" (chk = FF minus the byte sum from the
+        /// sync to the payload's end; payload = type byte + body). It answers type-5 requests
+        /// (serial number, dyno type, time) with type-6 replies and a group-definition request
+        /// (type 4) with a type-2 definition, and streams type-3 data for group 1 (two fields,
+        /// big-endian) from its own counter every 100 ms. Type-1 packets from the host are logged.
+        /// </summary>
+        static void SerialDyno(Stream output, string[] args)
+        {
+            ushort dynoType = (ushort)Arg(args, 1, 1);
+            string serial = args.Length > 2 ? args[2] : "SD000001";
+            var start = System.Diagnostics.Stopwatch.StartNew();
+            Action<byte[]> frame = payload =>
+            {
+                byte[] f = new byte[payload.Length + 5];
+                f[0] = 0x37; f[1] = 0x55; f[2] = 0xA0; f[3] = (byte)payload.Length;
+                payload.CopyTo(f, 4);
+                byte chk = 0xFF;
+                for (int i = 0; i < f.Length - 1; i++) chk -= f[i];
+                f[f.Length - 1] = chk;
+                Send(output, f);
+            };
+            Every(100, n =>
+            {
+                ushort ts = (ushort)start.ElapsedMilliseconds;
+                frame(new byte[] { 3, 1, (byte)ts, (byte)(ts >> 8), (byte)(n >> 8), (byte)n, (byte)((2 * n) >> 8), (byte)(2 * n) });
+            });
+
+            Stream input = Console.OpenStandardInput();
+            var buffer = new System.Collections.Generic.List<byte>();
+            int b;
+            while ((b = input.ReadByte()) >= 0)
+            {
+                buffer.Add((byte)b);
+                if (buffer.Count <= 3 && buffer[buffer.Count - 1] != new byte[] { 0x37, 0x55, 0xA0 }[buffer.Count - 1]) { buffer.Clear(); continue; }
+                if (buffer.Count < 5 || buffer.Count < buffer[3] + 5) continue;
+                byte chk = 0xFF;
+                for (int i = 0; i < buffer.Count - 1; i++) chk -= buffer[i];
+                byte[] payload = buffer.GetRange(4, buffer[3]).ToArray();
+                bool good = chk == buffer[buffer.Count - 1];
+                buffer.Clear();
+                if (!good) { Console.Error.WriteLine("sdyno: bad checksum"); continue; }
+                if (payload[0] == 5 && payload.Length >= 5)
+                {
+                    uint cmd = BitConverter.ToUInt32(payload, 1);
+                    byte[] reply;
+                    if (cmd == 0) reply = System.Text.Encoding.ASCII.GetBytes(serial.Length > 8 ? serial.Substring(0, 8) : serial);
+                    else if (cmd == 1) reply = new byte[] { (byte)dynoType, (byte)(dynoType >> 8) };
+                    else reply = BitConverter.GetBytes((uint)start.ElapsedMilliseconds);
+                    byte[] msg = new byte[5 + reply.Length];
+                    msg[0] = 6;
+                    BitConverter.GetBytes(cmd).CopyTo(msg, 1);
+                    reply.CopyTo(msg, 5);
+                    frame(msg);
+                }
+                else if (payload[0] == 4 && payload.Length >= 2)
+                {
+                    frame(new byte[] { 2, payload[1], 0x20, 10, 0x20, 11 });
+                }
+                Console.Error.WriteLine("sdyno: type {0} {1}", payload[0], Hex(payload));
+            }
+        }
+
+        /// <summary>
+        /// The USB dyno: frames "A0 len body", body = 8-byte packet + CRC16 (low byte first), each
+        /// A0 in the body followed by 00, len counting the whole frame. It answers the flush and
+        /// the dyno-type request and streams a data packet (cmd 0F, param 1, its counter) every
+        /// 100 ms. Packets from the host are logged.
+        /// </summary>
+        static void UsbDyno(Stream output, string[] args)
+        {
+            ushort dynoType = (ushort)Arg(args, 1, 2);
+            var start = System.Diagnostics.Stopwatch.StartNew();
+            Action<byte[]> packet = p =>
+            {
+                ushort ts = (ushort)start.ElapsedMilliseconds;
+                p[6] = (byte)ts; p[7] = (byte)(ts >> 8);
+                ushort crc = MiriTor.Utilities.CrcCalc.Calculate_CRC16(p, 8);
+                var f = new System.Collections.Generic.List<byte> { 0xA0, 0 };
+                foreach (byte x in new byte[] { p[0], p[1], p[2], p[3], p[4], p[5], p[6], p[7], (byte)crc, (byte)(crc >> 8) })
+                {
+                    f.Add(x);
+                    if (x == 0xA0) f.Add(0);
+                }
+                f[1] = (byte)f.Count;
+                Send(output, f.ToArray());
+            };
+            Every(100, n => packet(new byte[] { 0x20, 0x0F, 1, 0, (byte)n, (byte)(n >> 8), 0, 0 }));
+
+            Stream input = Console.OpenStandardInput();
+            var frame = new System.Collections.Generic.List<byte>();
+            int b;
+            while ((b = input.ReadByte()) >= 0)
+            {
+                if (frame.Count == 0) { if (b == 0xA0) frame.Add(0xA0); continue; }
+                frame.Add((byte)b);
+                if (frame.Count < 2 || frame.Count < frame[1]) continue;
+                var body = new System.Collections.Generic.List<byte>();
+                for (int i = 2; i < frame.Count; i++) { body.Add(frame[i]); if (frame[i] == 0xA0) i++; }
+                frame.Clear();
+                byte[] p = body.ToArray();
+                if (p.Length < 10 || (ushort)(p[8] | p[9] << 8) != MiriTor.Utilities.CrcCalc.Calculate_CRC16(p, 8)) { Console.Error.WriteLine("usb: bad frame"); continue; }
+                Console.Error.WriteLine("usb: packet {0}", Hex(System.Linq.Enumerable.Take(p, 8)));
+                if (p[1] == (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.DynoStatusRequest && p[2] == (byte)MiriTor.Connection.DynoCAN_Packet.DynoStatusRequestParam.Flush)
+                    packet(new byte[] { 0x20, (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.DynoStatusResponse, (byte)MiriTor.Connection.DynoCAN_Packet.DynoStatusResponseParam.Flush, 0, 0xA5, 0x55, 0, 0 });
+                else if (p[1] == (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.Configuration_Dyno && p[2] == (byte)MiriTor.Connection.DynoCAN_Packet.Configuration_DynoParam.Type)
+                    packet(new byte[] { 0x20, (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.Configuration_Dyno, (byte)MiriTor.Connection.DynoCAN_Packet.Configuration_DynoParam.Type, 0, (byte)dynoType, (byte)(dynoType >> 8), 0, 0 });
             }
         }
     }

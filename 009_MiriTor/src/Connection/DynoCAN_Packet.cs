@@ -40,8 +40,24 @@ namespace MiriTor.Connection
             HFR_PARAMETER = 0x05,
             SET_CONFIG = 0x2F,
             GET_CONFIG = 0x3F,
-            BLUETOOTH_ADDR = 0xD1
+            BLUETOOTH_ADDR = 0xD1,
+
+            // Names the dyno links use for the codes above
+            Timing = TIMEMODE,
+            CalData_D16 = CURRENT_STATE,
+            LogMessage = PING,
+            DynoStatusRequest = GET_STATE,
+            DynoStatusResponse = GET_STATE,
+            Configuration_Dyno = GET_CONFIG
         }
+
+        /// <summary>
+        /// Param (data[0]) values of the dyno link commands.
+        /// </summary>
+        public enum LogParam : byte { StatusUpdate = 1 }
+        public enum DynoStatusRequestParam : byte { Flush = 1 }
+        public enum DynoStatusResponseParam : byte { Flush = 1 }
+        public enum Configuration_DynoParam : byte { Type = 1 }
 
         /// <summary>
         /// Command codes overlap eCmd for many values, so a raw cmd byte can be read through either

@@ -21,6 +21,16 @@ namespace MiriTor.Connection
         OBDII = 21,
         WeatherStation = 22,
         GasAnalyzer = 23,
-        FuelFlow = 24
+        FuelFlow = 24,
+
+        // Dyno client names: a dyno whose type is not known yet, and the USB dyno's models
+        CANconverter = UnknownDyno,
+        ProducerTypeUSB = UnknownDyno,
+        ProducerTypeInvalid = UnknownDyno,
+        ProducerType2d = Chassis2WD,
+        ProducerType3d = Chassis4WD,
+        ProducerTypeXT2 = Chassis2WD,
+        ProducerTypeXT6 = Chassis4WD,
+        ProducerTypeXL6 = Chassis4WD
     }
 }

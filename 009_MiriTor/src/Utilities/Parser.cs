@@ -42,6 +42,16 @@ namespace MiriTor.Utilities
 			return new byte[] { (byte)value, (byte)(value >> 8) };
 		}
 
+		public static UInt32 GetUInt32_LE(byte[] data, int offset)
+		{
+			return data[offset] | ((UInt32)data[offset + 1] << 8) | ((UInt32)data[offset + 2] << 16) | ((UInt32)data[offset + 3] << 24);
+		}
+
+		public static byte[] GetBytes_LE(UInt32 value)
+		{
+			return new byte[] { (byte)value, (byte)(value >> 8), (byte)(value >> 16), (byte)(value >> 24) };
+		}
+
 		public static float GetFloat32_LE(byte[] data, int offset)
 		{
 			byte[] b = new byte[4];
