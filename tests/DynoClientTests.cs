@@ -1,5 +1,6 @@
 using System.Linq;
 using MiriTor.Connection;
+using MiriTor.DynoServer;
 using Xunit;
 
 namespace Dyno.Tests
@@ -30,6 +31,33 @@ namespace Dyno.Tests
                 Assert.True(run.Seen(m => m.PacketCmd == DynoCAN_Packet.eCmd.CalData_D16 && m.PacketParam == 11), "no group value");
                 run.consumer.Send(Command(7));
                 Assert.True(DynoServerFixture.WaitFor(() => fx.Errors.Any(l => l.StartsWith("sdyno: type 1 01-02-2F-07")), 10), "frame not at the dyno");
+            }
+        }
+
+        [Fact]
+        public void ObdRequestFromConsumerIsAnsweredWithAdapterValue()
+        {
+            using (var run = fx.StartClient("DynoClientOBDII", "obd 1000", "", eProducerType.OBDII, eConnectMode.Controller))
+            {
+                // Status packets (flags in data[2]) say when the adapter has been set up (0x20).
+                Assert.True(run.Seen(m => m.PacketCmd == DynoCAN_Packet.eCmd.OBD2_STATUS && (m.Packet.data[2] & 0x20) != 0), "adapter not set up");
+                var on = new DynoCAN_Packet();
+                on.SetId(eDeviceId.PC, eDeviceId.OBD2);
+                on.Cmd = DynoCAN_Packet.eCmd.OBD2_STATUS;
+                on.Param = 0x80;
+                run.consumer.Send(on);
+                Assert.True(run.Seen(m => m.PacketCmd == DynoCAN_Packet.eCmd.OBD2_STATUS && (m.Packet.data[2] & 0x80) != 0), "run not on");
+
+                var request = new DynoCAN_Packet();
+                request.SetId(eDeviceId.PC, eDeviceId.OBD2);
+                request.Cmd = DynoCAN_Packet.eCmd.OBD2_DATA;
+                request.Param = 0x0C;
+                request.Sub = 0x10;
+                run.consumer.Send(request);
+                CANDataMessage answer = null;
+                Assert.True(run.Seen(m => m.PacketCmd == DynoCAN_Packet.eCmd.OBD2_DATA && m.PacketParam == 0x0C && (answer = m) != null), "no answer");
+                string sent = string.Format("obd: 010C -> 41 0C {0:X2} {1:X2}", answer.PacketData() >> 8, answer.PacketData() & 0xFF);
+                Assert.Contains(sent, fx.Errors);
             }
         }
 

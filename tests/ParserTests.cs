@@ -27,6 +27,15 @@ namespace Dyno.Tests
         }
 
         [Fact]
+        public void HexLinesParseAndTextDoesNot()
+        {
+            Assert.Equal(new byte[] { 0x41, 0x0C, 0x1A, 0xF8 }, Parser.ParseHexLine("41 0C 1A F8"));
+            Assert.Null(Parser.ParseHexLine("NO DATA"));
+            Assert.Null(Parser.ParseHexLine("ELM327 v1.5"));
+            Assert.Null(Parser.ParseHexLine("41 0"));
+        }
+
+        [Fact]
         public void GetLineWaitsForLineEndAndSkipsLeftoverLineEnds()
         {
             byte[] data = Encoding.ASCII.GetBytes("\nabc\r\ndef");

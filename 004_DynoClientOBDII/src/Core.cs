@@ -44,10 +44,10 @@ namespace DynoClientOBDII
          double val = 0;
 
          // Device reset & retry timeout parameters
-         if (Parser.FindDouble(service.Config, "Device_Reset_Time", out val) && (val >= 0.001) && (val <= 60))
+         if (Parser.FindDouble(service.Config, "Device_Reset_Time", ref val) && (val >= 0.001) && (val <= 60))
             deviceManager.Connection.resetTimeout = (int)(val * 1000);
 
-         if (Parser.FindDouble(service.Config, "Device_Retry_Time", out val) && (val >= 0.001) && (val <= 3600))
+         if (Parser.FindDouble(service.Config, "Device_Retry_Time", ref val) && (val >= 0.001) && (val <= 3600))
             deviceManager.Connection.retryTimeout = (int)(val * 1000);
 
          // Keep track of all active connections for our periodic report

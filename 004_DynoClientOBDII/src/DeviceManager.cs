@@ -27,7 +27,7 @@ namespace DynoClientOBDII
       /// Last connect status seen, so a failing connect is logged only when its status changes
       /// rather than on every retry.
       /// </summary>
-      private IO.IOStatus connectStatus = IO.IOStatus.Invalid;
+      private IO.IOStatus connectStatus = IO.IOStatus.None;
 
       private readonly Core client;
 
@@ -65,7 +65,7 @@ namespace DynoClientOBDII
          // communication is established.
          connection.sendObd2Data = SendObd2Data; // callback once comms established
          lastError = null;
-         connectStatus = IO.IOStatus.Invalid;
+         connectStatus = IO.IOStatus.None;
       }
 
       public void Shutdown()
@@ -130,7 +130,7 @@ namespace DynoClientOBDII
 
          Console.WriteLine(String.Format("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, str));
 
-         if (ioStatus == IO.IOStatus.Success)
+         if (ioStatus == IO.IOStatus.Succeeded)
          {
             byte[] serial = connection.GetDeviceSerial();
             if (serial != null)
@@ -187,7 +187,7 @@ namespace DynoClientOBDII
          // Clears the producer serial so a different adapter connected later does not report the
          // old one, and resets status so the next failure is logged.
          ServerConnection.ProducerSerial = null;
-         connectStatus = IO.IOStatus.Invalid;
+         connectStatus = IO.IOStatus.None;
       }
    }
 }

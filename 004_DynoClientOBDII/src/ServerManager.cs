@@ -21,13 +21,13 @@ namespace DynoClientOBDII
       /// </summary>
       private readonly Core client;    // Main application
 
-      private IO.IOStatus connectStatus = IO.IOStatus.Invalid;     // Track status changes
-      private IO.IOStatus discoveryStatus = IO.IOStatus.Invalid;   // Track status changes
+      private IO.IOStatus connectStatus = IO.IOStatus.None;     // Track status changes
+      private IO.IOStatus discoveryStatus = IO.IOStatus.None;   // Track status changes
 
       /// <summary>
       /// The type and generation values passed here are what the server sees for this producer.
       /// </summary>
-      private ProducerConnection connection = new ProducerConnection("OBDII", eProducerType.OBD_II, eDynoGeneration.DynoTune);
+      private ProducerConnection connection = new ProducerConnection("OBDII", eProducerType.OBDII, eDynoGeneration.Digital);
 
       /// <summary>
       /// Holds the last error text so repeated identical server errors are logged once.
@@ -61,8 +61,8 @@ namespace DynoClientOBDII
          connection.onClose = OnClose;
 
          // Statuses are reset on each start so the first failure after a restart is always logged.
-         discoveryStatus = IO.IOStatus.Invalid;
-         connectStatus = IO.IOStatus.Invalid;
+         discoveryStatus = IO.IOStatus.None;
+         connectStatus = IO.IOStatus.None;
       }
 
       public void Shutdown()
@@ -77,7 +77,7 @@ namespace DynoClientOBDII
       public void Run(object callbackData)
       {
          // Blocks this thread, reconnecting after failures until Stop is called.
-         connection.ConnectAndRunWithRetries(callbackData);
+         connection.ConnectAndRunWithRetries(MiriTor.Service.DynoService.GetServerAddress(client.Config), callbackData);
       }
 
       private void OnDiscover(IO.IOStatus ioStatus, IPEndPoint localEP, ProducerConnection.DiscoveryReply reply, object state)
@@ -88,7 +88,7 @@ namespace DynoClientOBDII
          // the final WriteLine ends it.
          Console.Write(String.Format("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, str));
 
-         if (ioStatus == IO.IOStatus.Success)
+         if (ioStatus == IO.IOStatus.Succeeded)
          {
             Log.LogStatus(str);
 
@@ -126,7 +126,7 @@ namespace DynoClientOBDII
          // line.
          Console.Write(String.Format("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, " Server Connect (" + ioStatus.ToString() + ")"));
 
-         if (ioStatus == IO.IOStatus.Success)
+         if (ioStatus == IO.IOStatus.Succeeded)
          {
             Log.LogStatus(str);
 
@@ -174,8 +174,8 @@ namespace DynoClientOBDII
          Log.LogStatus(str);
 
          // Both statuses are reset so the first failure after a close is logged again.
-         discoveryStatus = IO.IOStatus.Invalid;
-         connectStatus = IO.IOStatus.Invalid;
+         discoveryStatus = IO.IOStatus.None;
+         connectStatus = IO.IOStatus.None;
       }
 
       /// <summary>

@@ -696,9 +696,9 @@ namespace MiriTor.OBD2
 
         protected override IOStatus DoRun(object callbackData)
         {
-            if(connectionStatus != eConnectionStatus.Ready)
+            if(connectionStatus != eConnectionStatus.Connected)
                 throw new InvalidOperationException("not connected");
-            IOStatus status = IOStatus.OK;
+            IOStatus status = IOStatus.Succeeded;
             try
             {
                 reinitRequiredFlag = false;
@@ -908,7 +908,7 @@ namespace MiriTor.OBD2
             WaitHandle[] waitHandles = new WaitHandle[] { queueStopEvent, nextRequestEvent  };
             
             bool moreRequests = true;
-            IOStatus ioStatus = IOStatus.OK;
+            IOStatus ioStatus = IOStatus.Succeeded;
             Exception innerException = null;
             queueStopEvent.Reset();
             while (moreRequests)
@@ -943,7 +943,7 @@ namespace MiriTor.OBD2
                         continue;
 
                     default:    // impossible
-                         ioStatus = IOStatus.UnknownError;
+                         ioStatus = IOStatus.Error;
                          innerException = new ApplicationException("Impossible WaitEvent reply");
                          moreRequests = false;
                          throw ( innerException);

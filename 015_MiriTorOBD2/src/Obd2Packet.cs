@@ -11,7 +11,7 @@ namespace MiriTor.OBD2
         protected Obd2_Packet(DynoCAN_Packet.eCmd cmd)
         {
             // Every packet is addressed from the OBD2 device to the connection.
-            SetId(eDeviceId.Obd2, eDeviceId.Connection);
+            SetId(eDeviceId.OBD2, eDeviceId.PC);
             this.Cmd = cmd;
         }
 
@@ -67,7 +67,7 @@ namespace MiriTor.OBD2
     public class Obd2_DataPacket : Obd2_Packet
     {
         public Obd2_DataPacket() : 
-            base( eCmd.ObdData)
+            base( eCmd.OBD2_DATA)
         {
         }
     }
@@ -75,7 +75,7 @@ namespace MiriTor.OBD2
     public class Obd2_StatusPacket : Obd2_Packet 
     {
         public Obd2_StatusPacket()
-            : base( eCmd.ObdStatus)
+            : base( eCmd.OBD2_STATUS)
         {
         }
     }

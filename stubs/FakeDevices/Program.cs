@@ -3,7 +3,7 @@
 // socat to give it a serial line:
 //   socat pty,link=/tmp/wstn,raw,echo=0 EXEC:"mono FakeDevices.exe wstn 21.5 45 1013.25"
 // Modes: wstn (weather station), fuel (fuel-flow meter), gas (gas analyser), sdyno (serial
-// dyno), usb (USB dyno). What a device receives and acts on is also written to stderr.
+// dyno), usb (USB dyno), obd (ELM327 OBD-II adapter). What a device receives and acts on is also written to stderr.
 // The values it sends come from its arguments or its own counters.
 using System;
 using System.Globalization;
@@ -34,12 +34,16 @@ namespace FakeDevices
                 case "usb":
                     UsbDyno(output, args);
                     return 0;
+                case "obd":
+                    ObdAdapter(output, args);
+                    return 0;
                 default:
                     Console.Error.WriteLine("Usage: FakeDevices wstn [tempC humidity% pressure]");
                     Console.Error.WriteLine("       FakeDevices fuel [freq1Hz freq2Hz]");
                     Console.Error.WriteLine("       FakeDevices gas [warmingPolls co2 co hc o2]");
                     Console.Error.WriteLine("       FakeDevices sdyno [dynoType [serial]]");
                     Console.Error.WriteLine("       FakeDevices usb [dynoType]");
+                    Console.Error.WriteLine("       FakeDevices obd [startRpm]");
                     return 1;
             }
         }
@@ -313,6 +317,42 @@ namespace FakeDevices
                     packet(new byte[] { 0x20, (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.DynoStatusResponse, (byte)MiriTor.Connection.DynoCAN_Packet.DynoStatusResponseParam.Flush, 0, 0xA5, 0x55, 0, 0 });
                 else if (p[1] == (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.Configuration_Dyno && p[2] == (byte)MiriTor.Connection.DynoCAN_Packet.Configuration_DynoParam.Type)
                     packet(new byte[] { 0x20, (byte)MiriTor.Connection.DynoCAN_Packet.eCmd.Configuration_Dyno, (byte)MiriTor.Connection.DynoCAN_Packet.Configuration_DynoParam.Type, 0, (byte)dynoType, (byte)(dynoType >> 8), 0, 0 });
+            }
+        }
+
+        /// <summary>
+        /// An ELM327 adapter: each command ends with CR; each reply ends with a blank line and the
+        /// prompt ">". ATZ gives the banner, other AT commands OK; mode 1 answers PID 0C (engine
+        /// speed, rpm x 4, rising 50 rpm a request from the start value) and PIDs 00/20/40 (the
+        /// supported-PID bitmaps), and NO DATA to anything else.
+        /// </summary>
+        static void ObdAdapter(Stream output, string[] args)
+        {
+            double rpm = Arg(args, 1, 800);
+            Stream input = Console.OpenStandardInput();
+            var line = new System.Text.StringBuilder();
+            int b;
+            while ((b = input.ReadByte()) >= 0)
+            {
+                if (b != '\r' && b != '\n') { line.Append((char)b); continue; }
+                string cmd = line.ToString().Replace(" ", "").ToUpperInvariant();
+                line.Clear();
+                if (cmd.Length == 0) continue;
+                string reply;
+                if (cmd == "ATZ") reply = "\r\nELM327 v1.5";
+                else if (cmd.StartsWith("AT")) reply = "OK";
+                else if (cmd == "010C")
+                {
+                    int v = (int)(rpm * 4);
+                    reply = string.Format("41 0C {0:X2} {1:X2}", (v >> 8) & 0xFF, v & 0xFF);
+                    rpm += 50;
+                }
+                else if (cmd == "0100") reply = "41 00 BE 1F A8 13";
+                else if (cmd == "0120") reply = "41 20 80 01 A0 01";
+                else if (cmd == "0140") reply = "41 40 40 00 00 00";
+                else reply = "NO DATA";
+                Console.Error.WriteLine("obd: {0} -> {1}", cmd, reply.Trim());
+                Send(output, System.Text.Encoding.ASCII.GetBytes(reply + "\r\n\r\n>"));
             }
         }
     }

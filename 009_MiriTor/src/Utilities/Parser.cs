@@ -109,6 +109,22 @@ namespace MiriTor.Utilities
 		}
 
 		/// <summary>
+		/// Hex bytes of a text line such as "41 0C 1A F8" (spaces optional); null when the line
+		/// holds anything but pairs of hex digits.
+		/// </summary>
+		public static byte[] ParseHexLine(string line)
+		{
+			string hex = line.Replace(" ", "").Replace("\t", "");
+			if (hex.Length % 2 != 0)
+				return null;
+			byte[] bytes = new byte[hex.Length / 2];
+			for (int i = 0; i < bytes.Length; i++)
+				if (!byte.TryParse(hex.Substring(2 * i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out bytes[i]))
+					return null;
+			return bytes;
+		}
+
+		/// <summary>
 		/// Reads KEY=VALUE lines; blank lines and lines starting with '*' are skipped. Keys and
 		/// values are trimmed; a later key replaces an earlier one.
 		/// </summary>
