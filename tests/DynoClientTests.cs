@@ -62,6 +62,16 @@ namespace Dyno.Tests
         }
 
         [Fact]
+        public void EcuChannelsReachConsumerThroughCanAdapter()
+        {
+            using (var run = fx.StartClient("DynoClientECU", "ecu haltech1 1234", "CAN_SPEED=500\r\n", eProducerType.oldECU, eConnectMode.Listener))
+            {
+                Assert.True(run.Seen(m => m.PacketCmd == DynoCAN_Packet.eCmd.ECU_DATA && m.PacketParam == 0 && m.PacketData() == 1234), "no channel 0 of 1234");
+                Assert.True(fx.Errors.Contains("ecu: S6"), "CAN speed not set");
+            }
+        }
+
+        [Fact]
         public void UsbDynoPacketsReachConsumerAfterOneFlushAndServerFrameReachesDyno()
         {
             // Raw type 2 is a "3d" dyno.

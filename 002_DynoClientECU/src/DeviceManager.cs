@@ -5,7 +5,6 @@ using MiriTor.ECU;
 using MiriTor.CAN;
 using MiriTor.IO;
 using MiriTor.Connection;
-using MiriTor.Device;
 using MiriTor.DynoServer;
 
 namespace DynoClientECU
@@ -101,7 +100,7 @@ namespace DynoClientECU
             // Update console
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss:ffff} {1}", DateTime.Now, msg);
             // Log connect event on change of status
-            if (ioStatus == IOStatus.Complete)
+            if (ioStatus == IOStatus.Succeeded)
             {
                 // A completed connect clears the remembered error, so an error repeated after a
                 // reconnect is logged again.

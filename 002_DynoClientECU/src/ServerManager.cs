@@ -18,7 +18,7 @@ namespace DynoClientECU
         string lastError;
         readonly Core client;
         //-------------------------------------------------------------
-        ProducerConnection connection = new ProducerConnection("ECU", eProducerType.Primary, eDynoGeneration.Two_ECU);
+        ProducerConnection connection = new ProducerConnection("ECU", eProducerType.oldECU, eDynoGeneration.Digital);
         //#############################################################################################
         public ServerManager(Core client)
         {
@@ -55,7 +55,7 @@ namespace DynoClientECU
         {
             // This call loops through discovery, connect and retries until Stop is called, and so
             // blocks the server thread.
-            connection.ConnectAndRunWithRetries(callbackData);   // Run as a background thread
+            connection.ConnectAndRunWithRetries(MiriTor.Service.DynoService.GetServerAddress(client.Config), callbackData);   // Run as a background thread
         }
         //#############################################################################################
         void OnDiscover(IOStatus ioStatus, IPEndPoint localEP, ClientConnection.DiscoveryReply reply, Object state)

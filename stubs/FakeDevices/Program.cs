@@ -3,7 +3,7 @@
 // socat to give it a serial line:
 //   socat pty,link=/tmp/wstn,raw,echo=0 EXEC:"mono FakeDevices.exe wstn 21.5 45 1013.25"
 // Modes: wstn (weather station), fuel (fuel-flow meter), gas (gas analyser), sdyno (serial
-// dyno), usb (USB dyno), obd (ELM327 OBD-II adapter). What a device receives and acts on is also written to stderr.
+// dyno), usb (USB dyno), obd (ELM327 OBD-II adapter), ecu (SLCAN CAN adapter with an ECU). What a device receives and acts on is also written to stderr.
 // The values it sends come from its arguments or its own counters.
 using System;
 using System.Globalization;
@@ -37,6 +37,9 @@ namespace FakeDevices
                 case "obd":
                     ObdAdapter(output, args);
                     return 0;
+                case "ecu":
+                    EcuAdapter(output, args);
+                    return 0;
                 default:
                     Console.Error.WriteLine("Usage: FakeDevices wstn [tempC humidity% pressure]");
                     Console.Error.WriteLine("       FakeDevices fuel [freq1Hz freq2Hz]");
@@ -44,6 +47,7 @@ namespace FakeDevices
                     Console.Error.WriteLine("       FakeDevices sdyno [dynoType [serial]]");
                     Console.Error.WriteLine("       FakeDevices usb [dynoType]");
                     Console.Error.WriteLine("       FakeDevices obd [startRpm]");
+                    Console.Error.WriteLine("       FakeDevices ecu haltech1|motec1|motec3|haltech2 [channel0]");
                     return 1;
             }
         }
@@ -353,6 +357,96 @@ namespace FakeDevices
                 else reply = "NO DATA";
                 Console.Error.WriteLine("obd: {0} -> {1}", cmd, reply.Trim());
                 Send(output, System.Text.Encoding.ASCII.GetBytes(reply + "\r\n\r\n>"));
+            }
+        }
+
+        /// <summary>
+        /// A serial-line CAN adapter ("SLCAN": commands end with CR, answered with CR, or BEL when
+        /// unknown; frames "tIIILDD..") with an ECU behind it. After "O" it sends one frame set of
+        /// the chosen ECU type every 100 ms until "C": channel 0 carries the given value, the other
+        /// bytes come from its frame counter; markers and checksums as the ECU sends them.
+        /// </summary>
+        static void EcuAdapter(Stream output, string[] args)
+        {
+            string type = args.Length > 1 ? args[1] : "haltech1";
+            ushort channel0 = (ushort)Arg(args, 2, 1234);
+            bool open = false;
+            Action<uint, byte[]> frame = (id, data) =>
+            {
+                var sb = new System.Text.StringBuilder(string.Format("t{0:X3}{1}", id, data.Length));
+                foreach (byte x in data) sb.AppendFormat("{0:X2}", x);
+                sb.Append('\r');
+                Send(output, System.Text.Encoding.ASCII.GetBytes(sb.ToString()));
+            };
+            Func<int, int, byte[][]> packets = (count, n) =>
+            {
+                var p = new byte[count][];
+                for (int i = 0; i < count; i++)
+                {
+                    p[i] = new byte[8];
+                    for (int j = 0; j < 8; j++) p[i][j] = (byte)(n + i * 8 + j);
+                }
+                p[0][0] = (byte)(channel0 >> 8); p[0][1] = (byte)channel0;
+                return p;
+            };
+            Func<byte[][], int, int, byte> sum = (p, last, lastBytes) =>
+            {
+                byte total = 0;
+                for (int i = 0; i <= last; i++)
+                    for (int j = 0; j < (i == last ? lastBytes : 8); j++) total += p[i][j];
+                return total;
+            };
+            Every(100, n =>
+            {
+                if (!open) return;
+                if (type == "haltech1")
+                {
+                    byte[][] p = packets(5, n);
+                    p[3][6] = 30; p[3][7] = 0xFC;
+                    p[4] = new byte[] { 0xFB, 0xFA, 0 };
+                    p[4][2] = sum(p, 4, 2);
+                    for (int i = 0; i < 5; i++) frame((uint)(0x10 + i), p[i]);
+                }
+                else if (type == "motec1")
+                {
+                    byte[][] p = packets(18, n);
+                    p[17][3] = 139; p[17][4] = 0xFC; p[17][5] = 0xFB; p[17][6] = 0xFA;
+                    p[17][7] = sum(p, 17, 7);
+                    foreach (byte[] d in p) frame(0x5F0, d);
+                }
+                else if (type == "motec3")
+                {
+                    byte[][] p = packets(22, n);
+                    p[0][0] = 0x82; p[0][1] = 0x81; p[0][2] = 0x80;
+                    p[0][4] = (byte)(channel0 >> 8); p[0][5] = (byte)channel0;
+                    byte[] all = new byte[176];
+                    for (int i = 0; i < 22; i++) p[i].CopyTo(all, 8 * i);
+                    uint crc = MiriTor.Utilities.CrcCalc.Calculate_CRC32(all, 172);
+                    p[21][4] = (byte)(crc >> 24); p[21][5] = (byte)(crc >> 16); p[21][6] = (byte)(crc >> 8); p[21][7] = (byte)crc;
+                    foreach (byte[] d in p) frame(0x5F1, d);
+                }
+                else
+                {
+                    uint[] ids = { 0x360, 0x361, 0x362, 0x363, 0x368, 0x369, 0x36A, 0x36B, 0x36C, 0x36D, 0x36E, 0x36F,
+                        0x370, 0x371, 0x372, 0x373, 0x374, 0x375, 0x3E0, 0x3E1, 0x3E2, 0x3E3, 0x3E4 };
+                    byte[][] p = packets(ids.Length, n);
+                    for (int i = 0; i < ids.Length; i++) frame(ids[i], p[i]);
+                }
+            });
+
+            Stream input = Console.OpenStandardInput();
+            var line = new System.Text.StringBuilder();
+            int b;
+            while ((b = input.ReadByte()) >= 0)
+            {
+                if (b != '\r') { line.Append((char)b); continue; }
+                string cmd = line.ToString();
+                line.Clear();
+                bool known = cmd == "O" || cmd == "C" || cmd == "V" || (cmd.Length == 2 && cmd[0] == 'S' && cmd[1] >= '0' && cmd[1] <= '8') || cmd.StartsWith("t");
+                if (cmd == "O") open = true;
+                if (cmd == "C") open = false;
+                Console.Error.WriteLine("ecu: {0}", cmd);
+                Send(output, new byte[] { (byte)(known ? '\r' : '\a') });
             }
         }
     }

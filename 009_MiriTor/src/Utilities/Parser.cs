@@ -42,6 +42,15 @@ namespace MiriTor.Utilities
 			return new byte[] { (byte)value, (byte)(value >> 8) };
 		}
 
+		/// <summary>
+		/// A 16-bit word read from memory in host order, taken as big-endian: on a little-endian
+		/// host the bytes of 0x3412 give 0x1234.
+		/// </summary>
+		public static UInt16 GetUInt16_BE(UInt16 value)
+		{
+			return BitConverter.IsLittleEndian ? (UInt16)((value << 8) | (value >> 8)) : value;
+		}
+
 		public static UInt32 GetUInt32_LE(byte[] data, int offset)
 		{
 			return data[offset] | ((UInt32)data[offset + 1] << 8) | ((UInt32)data[offset + 2] << 16) | ((UInt32)data[offset + 3] << 24);
