@@ -1,4 +1,3 @@
-using DynoDotNet;
 using SqlLiteWrapper;
 
 namespace DBConfig
