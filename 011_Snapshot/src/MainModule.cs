@@ -62,8 +62,10 @@ namespace Snapshot
 
 		private static MainForm main;
 
-		[DllImport("kernel32", EntryPoint = "GetTickCount", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-		private static extern long GetTickCount();
+		private static long GetTickCount()
+		{
+			return Environment.TickCount;
+		}
 
 		private static ReadOnlyCollection<string> CommandLineArgs
 		{
@@ -662,7 +664,7 @@ namespace Snapshot
 					if (!File.Exists(LogFile))
 					{
 						string directoryName = Path.GetDirectoryName(LogFile);
-						if (!Directory.Exists(directoryName))
+						if (!string.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
 						{
 							Directory.CreateDirectory(directoryName);
 						}

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+using MSWORD = Microsoft.Office.Interop.Word;
 
 namespace Snapshot
 {
@@ -691,7 +692,11 @@ namespace Snapshot
 					{
 						tableDefinition = lineDefinition.TableDef;
 						table = RuntimeHelpers.GetObjectValue(Snapshot.SnapWrite.CreateTable(RuntimeHelpers.GetObjectValue(document), RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null)), tableDefinition));
-						Snapshot.SnapWrite.SetColumnWidths(pageWidth, RuntimeHelpers.GetObjectValue(table), tableDefinition.ColumnWidths, false);
+						// A title table has no column widths and keeps the full width.
+						if (tableDefinition.ColumnWidths != null)
+						{
+							Snapshot.SnapWrite.SetColumnWidths(pageWidth, RuntimeHelpers.GetObjectValue(table), tableDefinition.ColumnWidths, false);
+						}
 						// A layout 51 table is kept from splitting across pages, and its rows grow
 						// with their content.
 						NewLateBinding.LateSet(RuntimeHelpers.GetObjectValue(table), null, "AllowPageBreaks", new object[]
@@ -1000,12 +1005,12 @@ namespace Snapshot
 									"Unit",
 									"Count"
 								}, null, null, true);
-								// In layout 51, every cell of row 2 receives the graphic named in
-								// the second column entry. Colour is still applied from each
-								// cell's own column entry.
+								// In layout 51, row 2's one cell receives the graphic named in its
+								// column entry. Colour is still applied from the cell's own column
+								// entry.
 								if (tableRow == 2)
 								{
-									string graphicFile = columns[1].Text;
+									string graphicFile = columns[0].Text;
 									if (File.Exists(graphicFile))
 									{
 										object[] pictureArgs = new object[]
