@@ -15,6 +15,7 @@ namespace Dyno.Tests
     /// DBConfig against a database made from its schema.sql, with this process's registry (Mono
     /// keeps it under MONO_REGISTRY_PATH, set here before anything reads it).
     /// </summary>
+    [Collection("WinForms")]
     public class DBConfigTests
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "dbconfig-" + Guid.NewGuid().ToString("N"));

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows.Forms;
-using SL;
 
 namespace DynoConfigurator
 {
@@ -723,7 +722,7 @@ namespace DynoConfigurator
             }
             // Any other error shows the worker's own status text and leaves the form open for a
             // retry.
-            if (objMsg.eResponseCode != FtErrReponses.ERR_OK)
+            if (objMsg.eResponseCode != FtErrReponses.ERR_NONE)
             {
                 bDownloadStarted = false;
                 this.Cursor = Cursors.Default;

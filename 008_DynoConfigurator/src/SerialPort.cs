@@ -94,6 +94,8 @@ namespace DynoConfigurator
             }            
         }
 
+        private bool bDisposing;
+
         /// <summary>
         /// Any exception from base.Close is swallowed, so closing an already-lost port reports
         /// nothing.
@@ -117,6 +119,10 @@ namespace DynoConfigurator
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            // SafeDisconnect closes the port, and a port whose stream is still marked open
+            // disposes again: only the outer call does the work.
+            if (bDisposing) return;
+            bDisposing = true;
             try
             {
                 SafeDisconnect(this, this.BaseStream);

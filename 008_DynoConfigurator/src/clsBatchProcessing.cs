@@ -170,6 +170,7 @@ namespace DynoConfigurator
             if (!bFlag)
             {
                 objLogger.LogToFile(ref strInput);
+                PerformBatchStop(ref eRetCode);
                 eRetCode = eExitCodes.EXIT_GENERAL_FAILURE;
                 return false;
             }
@@ -211,6 +212,7 @@ namespace DynoConfigurator
             if (!bFlag)
             {
                 objLogger.LogToFile(ref strInput);
+                PerformBatchStop(ref eRetCode);
                 eRetCode = eExitCodes.EXIT_GENERAL_FAILURE;
                 return false;
             }
@@ -252,6 +254,7 @@ namespace DynoConfigurator
             if (!bFlag)
             {
                 objLogger.LogToFile(ref strInput);
+                PerformBatchStop(ref eRetCode);
                 eRetCode = eExitCodes.EXIT_GENERAL_FAILURE;
                 return false;
             }
@@ -367,6 +370,7 @@ namespace DynoConfigurator
             if (!bFlag)
             {
                 objLogger.LogToFile(ref strInput);
+                PerformBatchStop(ref eRetCode);
                 eRetCode = eExitCodes.EXIT_GENERAL_FAILURE;
                 return false;
             }
@@ -421,6 +425,7 @@ namespace DynoConfigurator
             if (!bFlag)
             {
                 objLogger.LogToFile(ref strInput);
+                PerformBatchStop(ref eRetCode);
                 eRetCode = eExitCodes.EXIT_GENERAL_FAILURE;
                 return false;
             }
@@ -754,6 +759,12 @@ namespace DynoConfigurator
                         }
                         ClsDownLoadHolder.GlobalProgressMsg = "All Log Files have Transferred Successfully";
                         eHandlerRetCode = eExitCodes.EXIT_SUCCESS;
+                        break;
+                    case UserResponses.RESP_GET_CONFIGFILESONLY:
+                        // Sent after each file; only a failure ends the command.
+                        if (eResponseCode == FtErrReponses.ERR_NONE)
+                            return;
+                        eHandlerRetCode = eExitCodes.EXIT_GENERAL_FAILURE;
                         break;
                     case UserResponses.RESP_GET_FULLBACKUP:
                         if (eResponseCode != FtErrReponses.ERR_NONE)

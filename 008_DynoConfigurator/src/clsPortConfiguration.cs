@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.IO.Ports;
 using MiriTor.Serial;
+using Parity = System.IO.Ports.Parity;
+using StopBits = System.IO.Ports.StopBits;
+using Handshake = System.IO.Ports.Handshake;
+using SerialPort = System.IO.Ports.SerialPort;
 
 
 namespace DynoConfigurator

@@ -237,7 +237,7 @@ namespace DynoConfigurator
 				{
 					// Returns false when no pulse arrives within the time. A pulse given while
 					// nobody is waiting is not remembered, so this waits for the next one.
-					ret = Monitor.Wait(objPort.objSerial_RcvSignal, nTimeMillisec);
+					ret = objPort.strRcvDataLine.Count > 0 || Monitor.Wait(objPort.objSerial_RcvSignal, nTimeMillisec);
 
 					if (!ret)
 					{
@@ -300,7 +300,7 @@ namespace DynoConfigurator
 					// after the wait.
 					objPort.bBlock = false;
 
-					ret = Monitor.Wait(objPort.objSerial_RcvSignal, nTimeMillisec);
+					ret = objPort.strRcvDataLine.Count > 0 || Monitor.Wait(objPort.objSerial_RcvSignal, nTimeMillisec);
 
 					if (!ret)
 					{
@@ -357,7 +357,7 @@ namespace DynoConfigurator
 					ret = true;
 					objPort.bBlock = false;
 
-						ret = Monitor.Wait(objPort.objSerial_RcvSignal, nTimeMillisec);
+						ret = objPort.strRcvDataLine.Count > 0 || Monitor.Wait(objPort.objSerial_RcvSignal, nTimeMillisec);
 
 						if (!ret)
 						{
@@ -1130,7 +1130,7 @@ namespace DynoConfigurator
 				// with ERR_GENERAL.
 				if (ProcessedData != "Ok")
 				{
-					if (ProcessedData.Substring(1,6) == "ERROR!")
+					if (ProcessedData.StartsWith("ERROR!"))
 					{
 						strErrMsg = "REMOTE " + ProcessedData;
 					}

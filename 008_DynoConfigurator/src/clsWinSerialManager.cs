@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Serial_Lib;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -1445,9 +1444,7 @@ namespace DynoConfigurator
                 return false;
             }
             objDump.DisplayHexDumpToConsole(strRcvData);
-            // Substring(0, 9) throws if the reply is shorter than 9 characters; the exception
-            // passes to the caller because this method has no try block.
-            if (strRcvData.Substring(0, 9) != ReceiveData)
+            if (!strRcvData.StartsWith(ReceiveData))
             {
                 strErrMsg = "An unexpected Message has been received";
                 objLogger.LogToFile(ref strErrMsg);

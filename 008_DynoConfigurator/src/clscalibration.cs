@@ -1,4 +1,3 @@
-using dyno_CRC16;
 using System;
 using System.Windows.Forms;
 using System.Threading;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-using DynoDotNet;
 using System.IO;
-using Serial_Lib;
 using System.Threading;
 //************************************************************************************************************
 // Main form for Dyno Configurator
@@ -531,8 +529,8 @@ namespace DynoConfigurator
 				// repeated timeouts produce only one prompt.
 				if (clsGlobalDefinitions.bPutDynoInConsoleMode) { SetControlEnabled(this,true); return true; }
 
-				UserResponses Response = objMsg.eUserUpdateType;
-				switch (Response)
+				UserResponses FailedResponse = objMsg.eUserUpdateType;
+				switch (FailedResponse)
 				{
 				    case UserResponses.RESP_RAWINPUTSTART:
 				    case UserResponses.RESP_RAWINPUTCONTROL:
@@ -827,7 +825,7 @@ namespace DynoConfigurator
 			// While a reconnect is pending and the window state is APPSTATE_NONE, running modes
 			// are stopped first so the reconnect below does not race a data stream.
 			if ((bFrmClosing) || ((clsGlobalDefinitions.bPutDynoInConsoleMode) 
-				&& (!bFrmClosing) && (clsGlobalDefinitions.eWinState == WinStates.APPSTATE_NONE)))
+				&& (!bFrmClosing) && (clsGlobalDefinitions.eWinState == clsGlobalDefinitions.sWindowOpen.eMain)))
 			{
 				if (bRawStarted) bStopRawMode = true;
 				if (bCalibrationStarted) bStopCaliMode = true;
@@ -929,7 +927,7 @@ namespace DynoConfigurator
 				this.tabMain.Refresh();
 			}
 
-			if ((clsGlobalDefinitions.bPutDynoInConsoleMode) && (!bFrmClosing) && (clsGlobalDefinitions.eWinState == WinStates.APPSTATE_NONE))
+			if ((clsGlobalDefinitions.bPutDynoInConsoleMode) && (!bFrmClosing) && (clsGlobalDefinitions.eWinState == clsGlobalDefinitions.sWindowOpen.eMain))
 			{
 				bool bRet = false;
 				string strResult = "";

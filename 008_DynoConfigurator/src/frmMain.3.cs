@@ -5,9 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.IO;
-using Serial_Lib;
-using DALVORIX;
-using CommonFunctions;
 using System.Globalization;
 
 namespace DynoConfigurator
@@ -705,7 +702,8 @@ namespace DynoConfigurator
                 return;
             }
             TabControl.TabPageCollection objAllTabs = tabMain.TabPages;
-            foreach (TabPage objTP in objAllTabs)
+            // A copy is enumerated, since each page is moved out of the collection.
+            foreach (TabPage objTP in new System.Collections.ArrayList(objAllTabs))
             {
                 string strTest = objTP.Tag.ToString();
                 if (strTest == "tabCalibration")
@@ -735,7 +733,8 @@ namespace DynoConfigurator
             nOrigIndex = tabMain.SelectedIndex;
             tagRawSelected = tpNewTab.Tag.ToString();
             
-            foreach (TabPage objTP in objAllTabs)
+            // A copy is enumerated, since each page is moved out of the collection.
+            foreach (TabPage objTP in new System.Collections.ArrayList(objAllTabs))
             {
                 string strTest = objTP.Tag.ToString();
                 if (strTest != tagRawSelected)
@@ -754,7 +753,7 @@ namespace DynoConfigurator
         private void EnableTabControls(int nOrigIndex)
         {
             TabControl.TabPageCollection objInvControlpg = tbInv.TabPages;
-            foreach (TabPage objTP in objInvControlpg)
+            foreach (TabPage objTP in new System.Collections.ArrayList(objInvControlpg))
             {
                 tabMain.TabPages.Add(objTP);
             }
@@ -876,20 +875,6 @@ namespace DynoConfigurator
         /// The order must match the designer column order of dataGridCalAnalog, because column
         /// indexes are cast directly to this enum.
         /// </summary>
-        private enum eAnalogGridColumns
-        {
-            COLUMN_CHANNELNO,
-            COLUMN_CHANNELNAME,
-            COLUMN_VOLTAGE,
-            COLUMN_RESULT,
-            COLUMN_BTNZEROVOLTAGE,
-            COLUMN_ZEROVOLTAGE,
-            COLUMN_BTNHIGHVOLTAGE,
-            COLUMN_HIGHVOLTAGE,
-            COLUMN_HIGHVALUE,
-            COLUMN_CHECKBOX
-        }
-
         /// <summary>
         /// Fills one row per calibration entry. Hidden (unused) rows still add 25 to the height, so
         /// 16 entries give header + 400. The width is the sum of all column widths, which is the

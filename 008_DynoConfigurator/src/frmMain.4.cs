@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Collections.Generic;
 using System.Drawing;
 
-using Serial_Lib;
 using System.ComponentModel;
 
 

@@ -2,8 +2,6 @@ using System.Windows.Forms;
 using System.IO.Ports;
 using System.ServiceProcess;
 using System.Security.Principal;
-using DynoDotNet;
-using Serial;
 
 
 namespace DynoConfigurator

@@ -1,11 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
-using belnetor;
-using DynoDotNet;
 using MiriTor;
 using MiriTor.Serial;
 using System;
 using System.Windows.Forms;
 using System.IO.Ports;
+using Parity = System.IO.Ports.Parity;
+using StopBits = System.IO.Ports.StopBits;
 
 namespace DynoConfigurator
 {
@@ -394,9 +394,14 @@ namespace DynoConfigurator
                     Close();
                     return;
                 }
-                // Gives the controller time to finish its start sequence before calibration data
-                // is requested.
-                System.Threading.Thread.Sleep(3000);
+                // Waits (letting the start reply through to MessageHandler) until the controller
+                // has finished its start sequence, which reads the serial number, before
+                // calibration data is requested; at most 20 s.
+                for (int nWait = 0; nWait < 200 && strlblFtVersionNo == ""; nWait++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(100);
+                }
                 string strActCalibrationFileName = "";
                 bool bDriveUnitFake = false;
                 objCali = new clsCalibration(objManager, objLogger);

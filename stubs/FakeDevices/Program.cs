@@ -3,7 +3,8 @@
 // socat to give it a serial line:
 //   socat pty,link=/tmp/wstn,raw,echo=0 EXEC:"mono FakeDevices.exe wstn 21.5 45 1013.25"
 // Modes: wstn (weather station), fuel (fuel-flow meter), gas (gas analyser), sdyno (serial
-// dyno), usb (USB dyno), obd (ELM327 OBD-II adapter), ecu (SLCAN CAN adapter with an ECU). What a device receives and acts on is also written to stderr.
+// dyno), usb (USB dyno), obd (ELM327 OBD-II adapter), ecu (SLCAN CAN adapter with an ECU), dyno
+// (the dyno controller's text console, with its files kept in a folder). What a device receives and acts on is also written to stderr.
 // The values it sends come from its arguments or its own counters.
 using System;
 using System.Globalization;
@@ -12,7 +13,7 @@ using System.Threading;
 
 namespace FakeDevices
 {
-    static class Program
+    static partial class Program
     {
         static int Main(string[] args)
         {
@@ -40,6 +41,9 @@ namespace FakeDevices
                 case "ecu":
                     EcuAdapter(output, args);
                     return 0;
+                case "dyno":
+                    DynoConsole(output, args);
+                    return 0;
                 default:
                     Console.Error.WriteLine("Usage: FakeDevices wstn [tempC humidity% pressure]");
                     Console.Error.WriteLine("       FakeDevices fuel [freq1Hz freq2Hz]");
@@ -48,6 +52,7 @@ namespace FakeDevices
                     Console.Error.WriteLine("       FakeDevices usb [dynoType]");
                     Console.Error.WriteLine("       FakeDevices obd [startRpm]");
                     Console.Error.WriteLine("       FakeDevices ecu haltech1|motec1|motec3|haltech2 [channel0]");
+                    Console.Error.WriteLine("       FakeDevices dyno folder [serial [ftVersion [dynoVersion]]]");
                     return 1;
             }
         }

@@ -153,6 +153,47 @@ namespace MiriTor.Utilities
 		}
 
 		/// <summary>
+		/// The value of key in a KEY=VALUE file; false when the file or the key is missing.
+		/// </summary>
+		public static bool FindInDict(string fileName, string key, bool caseSensitive, ref string value)
+		{
+			string found;
+			if (!File.Exists(fileName) || !ParseDictFile(fileName, caseSensitive).TryGetValue(key, out found))
+				return false;
+			value = found;
+			return true;
+		}
+
+		/// <summary>
+		/// Rewrites the line of key in a KEY=VALUE file with value, or, when there is none and add is
+		/// set, appends one; other lines stay as they are. False when the key was not written.
+		/// </summary>
+		public static bool UpdateDictFile(string fileName, string key, bool caseSensitive, string value, bool add)
+		{
+			StringComparison comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+			List<string> lines = new List<string>(File.ReadAllLines(fileName));
+			bool written = false;
+			for (int i = 0; i < lines.Count; i++)
+			{
+				string line = lines[i].Trim();
+				int eq = line.IndexOf('=');
+				if (line.Length > 0 && line[0] != '*' && eq > 0 && string.Equals(line.Substring(0, eq).Trim(), key, comparison))
+				{
+					lines[i] = key + "=" + value;
+					written = true;
+				}
+			}
+			if (!written && add)
+			{
+				lines.Add(key + "=" + value);
+				written = true;
+			}
+			if (written)
+				File.WriteAllLines(fileName, lines.ToArray());
+			return written;
+		}
+
+		/// <summary>
 		/// Sets value and returns true only when the key is present and holds a number.
 		/// </summary>
 		public static bool FindDouble(Dictionary<string, string> dict, string key, ref double value)
