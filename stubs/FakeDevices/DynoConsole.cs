@@ -64,10 +64,14 @@ namespace FakeDevices
                         DynoSendFile(say, Encoding.ASCII.GetBytes(listing.ToString()), readLine);
                         break;
                     case "CD":
-                        if (arg.Length > 0 && Directory.Exists(DynoFile(cwd, arg)))
-                            cwd = Path.GetFullPath(DynoFile(cwd, arg));
-                        if (!cwd.StartsWith(folder)) cwd = folder;
-                        say("C:\\" + cwd.Substring(folder.Length).TrimStart('/').Replace('/', '\\').ToUpperInvariant());
+                        // The folder stands for C:\DYNO. As in DOS, only a bare CD answers (the
+                        // current directory); changing directory answers nothing.
+                        if (arg.Length == 0)
+                            say(("C:\\DYNO" + cwd.Substring(folder.Length).Replace('/', '\\')).ToUpperInvariant());
+                        else if (arg.ToUpperInvariant().TrimEnd('\\') == "C:\\DYNO")
+                            cwd = folder;
+                        else if (Directory.Exists(DynoFile(cwd, arg)) && Path.GetFullPath(DynoFile(cwd, arg)).StartsWith(folder))
+                            cwd = Path.GetFullPath(DynoFile(cwd, arg)).TrimEnd('/');
                         break;
                     case "PUT":
                         say("Receiving...");
