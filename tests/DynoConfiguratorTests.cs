@@ -79,8 +79,8 @@ namespace Dyno.Tests
         public void BatchGetConfigFetchesTheControllerFilesAndFailsOnAMissingOne()
         {
             Assert.Equal((int)eExitCodes.EXIT_SUCCESS, Batch("getconfig"));
-            Assert.Equal(File.ReadAllText(Path.Combine(root, "controller", "dyno.cal")), File.ReadAllText(Transfer("DYNO.CAL")));
-            Assert.True(File.Exists(Transfer("DYNO.OPT")));
+            Assert.Equal(File.ReadAllText(Path.Combine(root, "controller", "dyno.cal")), File.ReadAllText(Transfer("dyno.cal")));
+            Assert.True(File.Exists(Transfer("dyno.opt")));
 
             File.Delete(Path.Combine(root, "controller", "dyno.opt"));
             Assert.Equal((int)eExitCodes.EXIT_GENERAL_FAILURE, Batch("getconfig"));

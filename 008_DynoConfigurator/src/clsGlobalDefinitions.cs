@@ -130,14 +130,14 @@ namespace DynoConfigurator
         public const string FILE_TRANSFERFILENAME = "TempFile.$FT";
 
         /// <summary>
-        /// Upper-case forms of the FILE_DYNO_* names, listed for CRC requests.
+        /// The FILE_DYNO_* names, listed for CRC requests and config transfers.
         /// </summary>
         public static string [] strCRCConfigFiles = {
-													    "DYNO.CAL",
-                                                        "DYNO.ANL",
-                                                        "DYNO.DIG",
-                                                        "DYNO.MEC",
-                                                        "DYNO.OPT"
+													    FILE_DYNO_CALIBRATION,
+                                                        FILE_DYNO_ANALOG,
+                                                        FILE_DYNO_DIGITAL,
+                                                        FILE_DYNO_MECHANICAL,
+                                                        FILE_DYNO_OPT
 												    };
 
         public const string TEST_DUMMYSERIALNO = "DUMMY SERIAL NO.";

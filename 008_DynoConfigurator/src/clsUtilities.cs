@@ -11,7 +11,7 @@ namespace DynoConfigurator
         
         public static bool Registry_GetSerialId(ref string strSerialId)
         {
-            string sPathFile = clsConfiguration.GetDynoSerialConfigPath();
+            string sPathFile = clsConfiguration.GetDynoSerialConfigPathName();
             return ReadSerialNumberFromFile(sPathFile, ref strSerialId);
         }
 

@@ -2291,7 +2291,7 @@ namespace DynoConfigurator
                 }
                 else
                 {
-                    if (lpRcvDatab.Substring(0, 2) == ReceiveDataerr)
+                    if (lpRcvDatab.StartsWith(ReceiveDataerr))
                     {
                         strErrMsg = "REMOTE " + lpRcvDatab;
                     }
@@ -2348,7 +2348,7 @@ namespace DynoConfigurator
                     sInputData.ClassFunctionHandler.Invoke(sOutputResp);
                     return true;
                 }
-                if (lpRcvDatab.Substring(0, 2) == ReceiveDataerr)
+                if (lpRcvDatab.StartsWith(ReceiveDataerr))
                 {
                     strErrMsg = "REMOTE " + lpRcvDatab;
                 }

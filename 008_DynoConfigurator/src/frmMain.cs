@@ -719,7 +719,7 @@ namespace DynoConfigurator
                 case ("rawdata"):
                     eUserFunction = WinConsoleFunctions.FUNCTION_RAWINPUT;
                     break;
-                case ("PerformFirmwareUpgrade"):
+                case ("performfirmwareupgrade"):
                     eUserFunction = WinConsoleFunctions.FUNCTION_PERFORMFIRMWAREUPGRADE;
                     break;
                 case ("calibrate"):
@@ -773,12 +773,12 @@ namespace DynoConfigurator
                     strErr = "Get All Peripheral Version No .... ";
                     objLogger.LogToFile(ref strErr);
                     break;
-                case ("startComms"):
+                case ("startcomms"):
                     eUserFunction = WinConsoleFunctions.FUNCTION_STARTCOMMS;
                     strErr = "About to Start Comms .... ";
                     objLogger.LogToFile(ref strErr);
                     break;
-                case ("stopComms"):
+                case ("stopcomms"):
                     eUserFunction = WinConsoleFunctions.FUNCTION_STOPCOMMS;
                     strErr = "About to Stop Comms .... ";
                     objLogger.LogToFile(ref strErr);
