@@ -86,10 +86,13 @@ namespace Dyno.Tests
             try
             {
                 Assert.True(registered.WaitOne(30000));
-                byte[] reply = DynoServerFixture.Request(new ServerStatusRequestMessage());
-
-                Assert.True(ServerStatusReplyMessage.IsValid(reply, 2, reply.Length - 2));
-                Assert.True(new ServerStatusReplyMessage(reply, 2, reply.Length - 2).ProducerCount >= 1);
+                // The server may count the producer just after answering its registration.
+                Assert.True(DynoServerFixture.WaitFor(() =>
+                {
+                    byte[] reply = DynoServerFixture.Request(new ServerStatusRequestMessage());
+                    return ServerStatusReplyMessage.IsValid(reply, 2, reply.Length - 2)
+                        && new ServerStatusReplyMessage(reply, 2, reply.Length - 2).ProducerCount >= 1;
+                }, 10));
             }
             finally { producer.Stop(); }
         }
