@@ -45,6 +45,7 @@ namespace Dyno.Tests
         public void Dispose()
         {
             DynoServerFixture.Stop(device);
+            File.Delete(tty);
             try { Directory.Delete(root, true); } catch { }
         }
 
