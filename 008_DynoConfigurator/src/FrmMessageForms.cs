@@ -42,7 +42,11 @@ namespace DynoConfigurator
     {
         public string strErrorMsg = "";
 
-        public FrmErrorMsg() : base("Error")
+        public FrmErrorMsg() : this("Error")
+        {
+        }
+
+        protected FrmErrorMsg(string title) : base(title)
         {
             AcceptButton = AddButton("btnOK", "OK", (s, e) => { });
             Shown += (s, e) => lblMessage.Text = strErrorMsg;
@@ -52,14 +56,10 @@ namespace DynoConfigurator
     /// <summary>
     /// Shows that the program must be restarted.
     /// </summary>
-    public class FrmReboot : FrmMessageBase
+    public class FrmReboot : FrmErrorMsg
     {
-        public string strErrorMsg = "";
-
         public FrmReboot() : base("Restart Required")
         {
-            AcceptButton = AddButton("btnOK", "OK", (s, e) => { });
-            Shown += (s, e) => lblMessage.Text = strErrorMsg;
         }
     }
 
