@@ -3,42 +3,37 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Windows.Forms;
 using DynoConfigurator;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Dyno.Tests
 {
     /// <summary>
-    /// DynoConfigurator against the fake dyno controller (FakeDevices dyno) on a pty; batch
-    /// commands run as a user runs them, the GUI start in this process.
+    /// The fake dyno controller (FakeDevices dyno) on a pty, with its files and this computer's
+    /// data folder and registry in a temporary folder.
     /// </summary>
-    [Collection("WinForms")]
-    public class DynoConfiguratorTests : IDisposable
+    public sealed class FakeDynoController : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly string root = Path.Combine(Path.GetTempPath(), "dynoconf-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "dynoconf-" + Guid.NewGuid().ToString("N"));
         private readonly Process device;
         /// <summary>
         /// The pty link is named like a USB serial adapter so that the port list finds it.
         /// </summary>
         private readonly string tty = "/dev/ttyUSBdyno" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public DynoConfiguratorTests()
+        public FakeDynoController(string ftVersion)
         {
-            string files = Path.Combine(root, "controller");
+            string files = Path.Combine(Root, "controller");
             Directory.CreateDirectory(files);
             foreach (string file in Directory.GetFiles(Path.Combine(Bin, "dyno")))
                 File.Copy(file, Path.Combine(files, Path.GetFileName(file)));
-            Directory.CreateDirectory(Path.Combine(root, "data", "Common"));
-            File.WriteAllText(Path.Combine(root, "data", "Common", "DynoClientSerial.cfg"), "SERIAL_PORT=" + tty + "\r\nSERIAL_BAUD_RATE=57600\r\n");
-            string reg = Path.Combine(root, "reg", "LocalMachine", "software", "miritor", "dyno");
+            Directory.CreateDirectory(Path.Combine(Root, "data", "Common"));
+            File.WriteAllText(Path.Combine(Root, "data", "Common", "DynoClientSerial.cfg"), "SERIAL_PORT=" + tty + "\r\nSERIAL_BAUD_RATE=57600\r\n");
+            string reg = Path.Combine(Root, "reg", "LocalMachine", "software", "miritor", "dyno");
             Directory.CreateDirectory(reg);
-            File.WriteAllText(Path.Combine(reg, "values.xml"), "<values>\n<value name=\"Data Directory\" type=\"string\">" + root + "/data</value>\n</values>\n");
-            device = Process.Start(new ProcessStartInfo("socat", "pty,link=" + tty + ",raw,echo=0 \"EXEC:mono " + Path.Combine(Bin, "FakeDevices.exe") + " dyno " + files + " 4711 1.13.14 7.2.1\"") { UseShellExecute = false });
+            File.WriteAllText(Path.Combine(reg, "values.xml"), "<values>\n<value name=\"Data Directory\" type=\"string\">" + Root + "/data</value>\n</values>\n");
+            device = Process.Start(new ProcessStartInfo("socat", "pty,link=" + tty + ",raw,echo=0 \"EXEC:mono " + Path.Combine(Bin, "FakeDevices.exe") + " dyno " + files + " 4711 " + ftVersion + " 7.2.1\"") { UseShellExecute = false });
             Assert.True(DynoServerFixture.WaitFor(() => File.Exists(tty), 20), "no pty");
         }
 
@@ -46,7 +41,39 @@ namespace Dyno.Tests
         {
             DynoServerFixture.Stop(device);
             File.Delete(tty);
-            try { Directory.Delete(root, true); } catch { }
+            try { Directory.Delete(Root, true); } catch { }
+        }
+
+        public string Controller(string name)
+        {
+            return Path.Combine(Root, "controller", name);
+        }
+
+        public string Transfer(string name)
+        {
+            return Path.Combine(Root, "data", "SerialDynoConfigurator", "DataTransfer", name);
+        }
+    }
+
+    /// <summary>
+    /// DynoConfigurator's batch commands against the fake dyno controller, run as a user runs
+    /// them.
+    /// </summary>
+    [Collection("WinForms")]
+    public class DynoConfiguratorTests : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly FakeDynoController dyno = new FakeDynoController("1.13.14");
+        private readonly string root;
+
+        public DynoConfiguratorTests()
+        {
+            root = dyno.Root;
+        }
+
+        public void Dispose()
+        {
+            dyno.Dispose();
         }
 
         private int Batch(params string[] args)
@@ -64,7 +91,7 @@ namespace Dyno.Tests
 
         private string Transfer(string name)
         {
-            return Path.Combine(root, "data", "SerialDynoConfigurator", "DataTransfer", name);
+            return dyno.Transfer(name);
         }
 
         [Fact]
@@ -98,43 +125,6 @@ namespace Dyno.Tests
             Assert.Equal(40 * 14, new FileInfo(Path.Combine(root, "controller", "NEW.TXT")).Length);
             // A process exit code keeps its low 8 bits here (300 becomes 44).
             Assert.Equal((int)eExitCodes.EXIT_PUTZIP_FILEDOESNOTEXIST & 0xFF, Batch("putzip", "missing.zip"));
-        }
-
-        [Fact]
-        public void GuiStartConnectsAndFillsTheCalibrationGrids()
-        {
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "reg"));
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno", "Data Directory", root + "/data");
-            MethodInfo main = typeof(frmMain).Assembly.GetType("DynoConfigurator.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            var thread = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-
-            Func<string, Form> form = name => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == name);
-            Assert.True(DynoServerFixture.WaitFor(() => form("FrmPortConfig") != null, 30), "no port dialog");
-            Form dialog = form("FrmPortConfig");
-            dialog.Invoke((Action)(() => ((Button)dialog.Controls.Find("btnConnect", true)[0]).PerformClick()));
-
-            var main_ = (frmMain)form("frmMain");
-            Func<string, Control> control = name => main_.Controls.Find(name, true)[0];
-            Func<string, string> text = name => (string)main_.Invoke((Func<string>)(() => control(name).Text));
-            Func<DataGridView> grid = () => (DataGridView)control("dataGridCustCalAnalog");
-            try
-            {
-                Assert.True(DynoServerFixture.WaitFor(() => text("lblDynoSerialNo").Contains("4711"), 90), "no serial number shown");
-                Assert.True(DynoServerFixture.WaitFor(() => text("lblDynoVersionNo") == "7.2.1", 30), "no dyno version shown");
-                Assert.Equal("1.13.14", text("lblFtVersionNo"));
-                // Customer mode shows the customer calibration grids, filled from the controller's files.
-                Func<int, object> name = row => main_.Invoke((Func<object>)(() => grid().Rows.Count > row ? grid().Rows[row].Cells[1].Value : null));
-                Assert.True(DynoServerFixture.WaitFor(() => "SPEED".Equals(name(0)), 30), "analog grid not filled");
-                Assert.Equal("TORQUE", name(2));
-            }
-            finally
-            {
-                main_.Invoke((Action)(() => ((Button)control("btnClose")).PerformClick()));
-            }
-            Assert.True(thread.Join(60000), "DynoConfigurator did not close");
         }
 
         [Fact]

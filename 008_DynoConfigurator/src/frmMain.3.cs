@@ -288,6 +288,33 @@ namespace DynoConfigurator
             strCurrentTabValue.Trim();
         }
 
+        /// <summary>
+        /// btnSaveCal saves the calibration sub-page on show; pages without a save of their own
+        /// keep the analog save.
+        /// </summary>
+        private void tabCalibrate_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            switch (tabCalibrate.SelectedTab.Tag.ToString())
+            {
+                case ("tabAnalog"):
+                    btnSaveCal.Text = "Save Analog Calibration Files";
+                    btnSaveCal.Tag = "tabAnalog";
+                    break;
+                case ("tabMechanical"):
+                    btnSaveCal.Text = "Save Mechanical Calibration Files";
+                    btnSaveCal.Tag = "tabMechanical";
+                    break;
+                case ("tabMisc"):
+                    btnSaveCal.Text = "Save Miscellaneous Calibration Files";
+                    btnSaveCal.Tag = "tabMisc";
+                    break;
+                default:
+                    btnSaveCal.Text = "Save Analog Calibration Files";
+                    btnSaveCal.Tag = "tabAnalog";
+                    break;
+            }
+        }
+
         private void btnRawStartStop_Click(object sender, EventArgs e)
         {
             string strOutput = "";
@@ -331,6 +358,49 @@ namespace DynoConfigurator
             }
         }
         
+        /// <summary>
+        /// Like raw mode: the first click streams live voltages into the calibration grid
+        /// ("calibrate"), the next click, or tmrMain after an error, stops them. Save stays off
+        /// while they stream.
+        /// </summary>
+        private void btnCaliStartStop_Click(object sender, EventArgs e)
+        {
+            StartStopCalibration("calibrate", btnCaliStartStop, ref bCalibrationStarted);
+        }
+
+        /// <summary>
+        /// Live voltages for the customer's view-only grids ("custcalibrate").
+        /// </summary>
+        private void btnCustCaliStartStop_Click(object sender, EventArgs e)
+        {
+            StartStopCalibration("custcalibrate", btnCustCaliStartStop, ref bCustVoltageLevelsStarted);
+        }
+
+        private void StartStopCalibration(string strUserInput, Button btnStartStop, ref bool bStarted)
+        {
+            string strOutput = "";
+            bool bDummyArg = false;
+            if (bStarted == false)
+            {
+                objManager.bInterrupt = false;
+                if (!ProcessUserFunctionType(strUserInput, ref strOutput, ref bDummyArg))
+                {
+                    strOutput = "*** Error Cannot exceute " + strUserInput;
+                    objLogger.LogToFile(ref strOutput);
+                    return;
+                }
+                bStarted = true;
+                SetControlText(btnStartStop, "Stop - Live Voltages");
+            }
+            else
+            {
+                bStarted = false;
+                objManager.bInterrupt = true;
+                SetControlText(btnStartStop, "Start - Live Voltages");
+            }
+            SetControlEnabled(btnSaveCal, bLastSaveBtn && !bCalibrationStarted);
+        }
+
         private bool UpdateRawData(string strData, int nNoAnalLines, int nNoDigLines)
         {
             char[] charSepartators = new char[] {','};

@@ -958,6 +958,53 @@ namespace DynoConfigurator
         }
 
         /// <summary>
+        /// An edited roller diameter or retarder teeth count is stored for the bed of its row and
+        /// marks it modified, so SaveMechFile writes it; text that is not a number cancels the edit.
+        /// </summary>
+        private void dataGridCalMech_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
+        {
+            float fValue;
+            if (!IsEditedNumber(dataGridCalMech, e, out fValue)) return;
+            sMechData objMech = objCali.MechList[e.RowIndex];
+            if ((eMechanicalGridColumn)e.ColumnIndex == eMechanicalGridColumn.COLUMN_ROLLER_DIAMETER)
+                objMech.fRollDiameter = fValue;
+            else
+                objMech.fRetarderNoOfTeeth = fValue;
+            objMech.bModifiedFlag = true;
+            CalibrationEdited();
+        }
+
+        /// <summary>
+        /// An edited miscellaneous value is stored for the item of its row, for SaveMiscFile.
+        /// </summary>
+        private void dataGridCalMisc_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
+        {
+            float fValue;
+            if (!IsEditedNumber(dataGridCalMisc, e, out fValue)) return;
+            objCali.MiscList[e.RowIndex].fValue = fValue;
+            objCali.MiscList[e.RowIndex].bModifiedFlag = true;
+            CalibrationEdited();
+        }
+
+        /// <summary>
+        /// True for a writable cell whose text is a number; other text cancels the edit.
+        /// </summary>
+        private bool IsEditedNumber(DataGridView grd, DataGridViewCellValidatingEventArgs e, out float fValue)
+        {
+            fValue = 0;
+            if ((e.RowIndex < 0) || (e.ColumnIndex < 0) || grd.Rows[e.RowIndex].Cells[e.ColumnIndex].ReadOnly) return false;
+            if (float.TryParse(e.FormattedValue.ToString(), out fValue)) return true;
+            e.Cancel = true;
+            return false;
+        }
+
+        private void CalibrationEdited()
+        {
+            bLastSaveBtn = true;
+            if (!bCalibrationStarted) SetControlEnabled(btnSaveCal, true);
+        }
+
+        /// <summary>
         /// Returns true only for Yes; closing the box any other way cannot return No with these
         /// buttons.
         /// </summary>

@@ -37,6 +37,7 @@ namespace DynoConfigurator
             this.tbInv.Visible = false;
             this.tabMain.Selected += new System.Windows.Forms.TabControlEventHandler(this.tabMain_Selected);
             this.tabMain.ControlRemoved += new System.Windows.Forms.ControlEventHandler(this.tabMain_ControlRemoved);
+            this.tabCalibrate.SelectedIndexChanged += new System.EventHandler(this.tabCalibrate_SelectedIndexChanged);
             this.lblReturnData = new System.Windows.Forms.Label();
             this.lblReturnData.Name = "lblReturnData";
             this.lblReturnData.AutoSize = true;
@@ -88,6 +89,16 @@ namespace DynoConfigurator
             this.btnSaveCal.Text = "Save Analog Calibration Files";
             this.btnSaveCal.AutoSize = true;
             this.btnSaveCal.Click += new System.EventHandler(this.btnSaveCal_Click);
+            this.btnCaliStartStop = new System.Windows.Forms.Button();
+            this.btnCaliStartStop.Name = "btnCaliStartStop";
+            this.btnCaliStartStop.Text = "Start - Live Voltages";
+            this.btnCaliStartStop.AutoSize = true;
+            this.btnCaliStartStop.Click += new System.EventHandler(this.btnCaliStartStop_Click);
+            this.btnCustCaliStartStop = new System.Windows.Forms.Button();
+            this.btnCustCaliStartStop.Name = "btnCustCaliStartStop";
+            this.btnCustCaliStartStop.Text = "Start - Live Voltages";
+            this.btnCustCaliStartStop.AutoSize = true;
+            this.btnCustCaliStartStop.Click += new System.EventHandler(this.btnCustCaliStartStop_Click);
             this.btnRawStartStop = new System.Windows.Forms.Button();
             this.btnRawStartStop.Name = "btnRawStartStop";
             this.btnRawStartStop.Text = "Start - Raw Data Display";
@@ -248,6 +259,7 @@ namespace DynoConfigurator
             this.dataGridCalMech.AllowUserToDeleteRows = false;
             this.dataGridCalMech.RowHeadersVisible = false;
             this.dataGridCalMech.Size = new System.Drawing.Size(760, 420);
+            this.dataGridCalMech.CellValidating += new System.Windows.Forms.DataGridViewCellValidatingEventHandler(this.dataGridCalMech_CellValidating);
             this.dataGridCalMech.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "dataGridCalMechCol0", HeaderText = "Bed", Width = 80 });
             this.dataGridCalMech.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "dataGridCalMechCol1", HeaderText = "Name", Width = 80 });
             this.dataGridCalMech.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "dataGridCalMechCol2", HeaderText = "Roller Diameter", Width = 80 });
@@ -259,6 +271,7 @@ namespace DynoConfigurator
             this.dataGridCalMisc.AllowUserToDeleteRows = false;
             this.dataGridCalMisc.RowHeadersVisible = false;
             this.dataGridCalMisc.Size = new System.Drawing.Size(760, 420);
+            this.dataGridCalMisc.CellValidating += new System.Windows.Forms.DataGridViewCellValidatingEventHandler(this.dataGridCalMisc_CellValidating);
             this.dataGridCalMisc.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "dataGridCalMiscCol0", HeaderText = "Name", Width = 80 });
             this.dataGridCalMisc.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { Name = "dataGridCalMiscCol1", HeaderText = "Value", Width = 80 });
             this.dataGridCalMisc.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { Name = "dataGridCalMiscCol2", HeaderText = "Used", Width = 80 });
@@ -410,13 +423,13 @@ namespace DynoConfigurator
             this.tabCalibration.Name = "tabCalibration";
             this.tabCalibration.Tag = "tabCalibration";
             this.tabCalibration.Text = "Calibration";
-            this.tabCalibration.Controls.Add(NewFlow(new System.Windows.Forms.Control[] { this.tabCalibrate, this.btnSaveCal, this.RdoShowAll, this.RdoShowUsed, this.lblCalFileInfo }));
+            this.tabCalibration.Controls.Add(NewFlow(new System.Windows.Forms.Control[] { this.tabCalibrate, this.btnCaliStartStop, this.btnSaveCal, this.RdoShowAll, this.RdoShowUsed, this.lblCalFileInfo }));
             this.tabMain.TabPages.Add(this.tabCalibration);
             this.tabPageCustCalibration = new System.Windows.Forms.TabPage();
             this.tabPageCustCalibration.Name = "tabCustCalibration";
             this.tabPageCustCalibration.Tag = "tabCustCalibration";
             this.tabPageCustCalibration.Text = "Customer Calibration";
-            this.tabPageCustCalibration.Controls.Add(NewFlow(new System.Windows.Forms.Control[] { this.tabCustCalibration, this.lblCustCalFileInfo }));
+            this.tabPageCustCalibration.Controls.Add(NewFlow(new System.Windows.Forms.Control[] { this.tabCustCalibration, this.btnCustCaliStartStop, this.lblCustCalFileInfo }));
             this.tabMain.TabPages.Add(this.tabPageCustCalibration);
             this.tabPort = new System.Windows.Forms.TabPage();
             this.tabPort.Name = "tabPort";
@@ -559,6 +572,8 @@ namespace DynoConfigurator
         private System.Windows.Forms.Button btnGetAllVersionNos;
         private System.Windows.Forms.Button btnClose;
         private System.Windows.Forms.Button btnSaveCal;
+        private System.Windows.Forms.Button btnCaliStartStop;
+        private System.Windows.Forms.Button btnCustCaliStartStop;
         private System.Windows.Forms.Button btnRawStartStop;
         private System.Windows.Forms.Button btnDIR;
         private System.Windows.Forms.Button btnCD;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -69,6 +70,8 @@ namespace DynoConfigurator
             CurValue = Cursor;
             FrmMainMessageHandler = new DelegateMethod(MessageHandler);
             FrmMainRawEventHandler = new EventMethod(btnRawStartStop_Click);
+            FrmMainCaliEventHandler = new EventMethod(btnCaliStartStop_Click);
+            FrmMainCustCaliEventHandler = new EventMethod(btnCustCaliStartStop_Click);
             foreach (TabPage page in tabMain.TabPages)
                 allMainTabs[page.Tag.ToString()] = page;
         }
@@ -135,6 +138,24 @@ namespace DynoConfigurator
             if (selected && (bSelectionDisabled || (nMaxSelectionVal > 0 && SelectedCells.Count >= nMaxSelectionVal)))
                 return;
             base.SetSelectedCellCore(columnIndex, rowIndex, selected);
+        }
+
+        /// <summary>
+        /// The grids make whole rows read-only and then single cells writable. .NET then makes the
+        /// row writable and its other cells read-only; Mono keeps the row read-only and refuses
+        /// the edit, so the row is changed the .NET way here first.
+        /// </summary>
+        public override bool BeginEdit(bool selectAll)
+        {
+            DataGridViewCell cell = CurrentCell;
+            if (cell != null && cell.OwningRow.ReadOnly && !cell.ReadOnly)
+            {
+                bool[] readOnly = cell.OwningRow.Cells.Cast<DataGridViewCell>().Select(c => c.ReadOnly).ToArray();
+                cell.OwningRow.ReadOnly = false;
+                foreach (DataGridViewCell other in cell.OwningRow.Cells)
+                    other.ReadOnly = readOnly[other.ColumnIndex];
+            }
+            return base.BeginEdit(selectAll);
         }
     }
 

@@ -328,26 +328,8 @@ namespace DynoConfigurator
                 clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
                 tabCalibrate.SelectedIndex = 0;
-                switch (tabCalibrate.SelectedTab.Tag.ToString())
-                {
-                    case ("tabAnalog"):
-                        btnSaveCal.Text = "Save Analog Calibration Files";
-                        btnSaveCal.Tag = "tabAnalog";
-                        break;
-                    case ("tabMechanical"):
-                        btnSaveCal.Text = "Save Mechanical Calibration Files";
-                        btnSaveCal.Tag = "tabMechanical";
-                        break;
-                    case ("tabMisc"):
-                        btnSaveCal.Text = "Save Miscellaneous Calibration Files";
-                        btnSaveCal.Tag = "tabMisc";
-                        break;
-                    default:
-                        btnSaveCal.Text = "Save Analog Calibration Files";
-                        btnSaveCal.Tag = "tabAnalog";
-                        break;
-                }
-                
+                tabCalibrate_SelectedIndexChanged(tabCalibrate, EventArgs.Empty);
+
                 txtCommandEntry.Focus();
                 // The form stays disabled while the port is opened and the controller is started
                 // and calibrated, so the user cannot send commands mid-startup.

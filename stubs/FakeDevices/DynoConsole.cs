@@ -3,6 +3,7 @@
 // go both ways as "#<size>", base64 lines of 57 bytes, "*<checksum>" (XOR of the little-endian
 // int32 words, zero-padded), acknowledged by "Ok". The controller's files live in a folder given
 // on the command line and are looked up without regard to case, as on the controller.
+// A file named .bye put in that folder makes it say "BYE!".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +30,13 @@ namespace FakeDevices
             Func<string> readLine = () => DynoReadLine(input);
             Action<string> say = text => DynoSay(output, text);
             bool[] raw = { false };
+            // A file named .bye in the folder asks the controller to say "BYE!", as its dyno
+            // application does when it ends.
+            new Thread(() =>
+            {
+                for (string bye = Path.Combine(folder, ".bye"); ; Thread.Sleep(200))
+                    if (File.Exists(bye)) { File.Delete(bye); say("BYE!"); }
+            }) { IsBackground = true }.Start();
             string cmd;
             while ((cmd = readLine()) != null)
             {
