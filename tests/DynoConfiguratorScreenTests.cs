@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -33,6 +34,12 @@ namespace Dyno.Tests
             using (var w = new StreamWriter(zip.CreateEntry("FTHOST.EXE").Open()))
                 w.Write("ft host 1.13.20");
 
+            // "notepad" is the stand-in in stubs/, its editor a script that adds a line.
+            string editor = Path.Combine(Dyno.Root, "edit.sh");
+            File.WriteAllText(editor, "#!/bin/sh\necho '* edited' >> \"$1\"\n");
+            Process.Start("chmod", "+x " + editor).WaitForExit();
+            Environment.SetEnvironmentVariable("EDITOR", editor);
+            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH"));
             if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dyno.Root, "reg"));
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno", "Data Directory", Dyno.Root + "/data");
@@ -174,7 +181,7 @@ namespace Dyno.Tests
         }
 
         [Fact]
-        public void GetAndPutGoThroughTheDownloadDialog()
+        public void GetPutAndEditAFileOfTheController()
         {
             Action<string> command = line =>
             {
@@ -192,6 +199,12 @@ namespace Dyno.Tests
             File.WriteAllText(gui.Dyno.Transfer("dyno.opt"), "OPTION = 2\r\n");
             command("put dyno.opt");
             Assert.Equal("OPTION = 2\r\n", File.ReadAllText(gui.Dyno.Controller("dyno.opt")));
+
+            // edit fetches the file, waits for the editor and puts the edited file back.
+            gui.OnUi(() => gui.Control("txtCommandEntry").Text = "edit dyno.opt");
+            gui.Click("btnEntry");
+            Assert.True(DynoServerFixture.WaitFor(() => File.ReadAllText(gui.Dyno.Controller("dyno.opt")).EndsWith("* edited\n"), 60), "edit not put back");
+            gui.WaitUntilIdle();
         }
 
         [Fact]

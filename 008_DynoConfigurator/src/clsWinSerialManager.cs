@@ -2445,7 +2445,7 @@ namespace DynoConfigurator
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.EnableRaisingEvents = false;
                 process.StartInfo.FileName = "notepad";
-                process.StartInfo.Arguments = DataFile;
+                process.StartInfo.Arguments = "\"" + DataFile + "\"";
                 process.Start();
                 // This blocks the worker thread, so no other command runs until Notepad closes.
                 process.WaitForExit();
@@ -2545,7 +2545,7 @@ namespace DynoConfigurator
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.EnableRaisingEvents = false;
                 process.StartInfo.FileName = "notepad";
-                process.StartInfo.Arguments = DataFile;
+                process.StartInfo.Arguments = "\"" + DataFile + "\"";
                 process.Start();
                 process.WaitForExit();
 
@@ -2646,7 +2646,7 @@ namespace DynoConfigurator
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.EnableRaisingEvents = false;
                 process.StartInfo.FileName = "notepad";
-                process.StartInfo.Arguments = DataFile;
+                process.StartInfo.Arguments = "\"" + DataFile + "\"";
                 process.StartInfo.CreateNoWindow = false;
                 process.Start();
                 process.WaitForExit();
@@ -2708,7 +2708,7 @@ namespace DynoConfigurator
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.EnableRaisingEvents = false;
                 process.StartInfo.FileName = "notepad";
-                process.StartInfo.Arguments = DataFile;
+                process.StartInfo.Arguments = "\"" + DataFile + "\"";
                 process.Start();
                 process.WaitForExit();
 
