@@ -27,7 +27,7 @@ namespace Dyno.Tests
         public DynoConfiguratorSession()
         {
             Directory.CreateDirectory(Dyno.Transfer("Firmware"));
-            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Dyno.Controller("x"))))
+            foreach (string file in Directory.GetFiles(Dyno.Controller("")))
                 File.Copy(file, Dyno.Transfer(Path.GetFileName(file)));
             File.AppendAllText(Path.Combine(Dyno.Root, "data", "Common", "DynoClientSerial.cfg"), "DYNO_SERIAL_NUMBER=1\r\n");
             using (ZipArchive zip = ZipFile.Open(Dyno.Transfer("Firmware/FtHost_1_13_20.zip"), ZipArchiveMode.Create))
@@ -246,7 +246,7 @@ namespace Dyno.Tests
         [Fact]
         public void ControllerSayingByeMakesTheProgramReconnect()
         {
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(gui.Dyno.Controller("x")), ".bye"), "");
+            File.WriteAllText(gui.Dyno.Controller(".bye"), "");
             Assert.True(DynoServerFixture.WaitFor(() => gui.Text("lblReturnData").Contains("gone offline"), 30), "BYE! not noticed");
             Assert.True(DynoServerFixture.WaitFor(() => gui.OnUi(() => gui.Control("tabMain").Enabled) && gui.Text("lblCurrentPortStatus") == "Ready", 60), "no reconnect");
         }

@@ -64,12 +64,6 @@ namespace Dyno.Tests
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private readonly FakeDynoController dyno = new FakeDynoController("1.13.14");
-        private readonly string root;
-
-        public DynoConfiguratorTests()
-        {
-            root = dyno.Root;
-        }
 
         public void Dispose()
         {
@@ -79,7 +73,7 @@ namespace Dyno.Tests
         private int Batch(params string[] args)
         {
             var psi = new ProcessStartInfo("mono", Path.Combine(Bin, "DynoConfigurator.exe") + " batch " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dyno.Root, "reg");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process p = Process.Start(psi))
             {
@@ -89,10 +83,6 @@ namespace Dyno.Tests
             }
         }
 
-        private string Transfer(string name)
-        {
-            return dyno.Transfer(name);
-        }
 
         [Fact]
         public void BatchTestCommsAndVersionChecks()
@@ -107,22 +97,22 @@ namespace Dyno.Tests
         public void BatchGetConfigFetchesTheControllerFilesAndFailsOnAMissingOne()
         {
             Assert.Equal((int)eExitCodes.EXIT_SUCCESS, Batch("getconfig"));
-            Assert.Equal(File.ReadAllText(Path.Combine(root, "controller", "dyno.cal")), File.ReadAllText(Transfer("dyno.cal")));
-            Assert.True(File.Exists(Transfer("dyno.opt")));
+            Assert.Equal(File.ReadAllText(dyno.Controller("dyno.cal")), File.ReadAllText(dyno.Transfer("dyno.cal")));
+            Assert.True(File.Exists(dyno.Transfer("dyno.opt")));
 
-            File.Delete(Path.Combine(root, "controller", "dyno.opt"));
+            File.Delete(dyno.Controller("dyno.opt"));
             Assert.Equal((int)eExitCodes.EXIT_GENERAL_FAILURE, Batch("getconfig"));
         }
 
         [Fact]
         public void BatchPutZipSendsAndUnzipsOnTheController()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Transfer("x")));
-            using (ZipArchive zip = ZipFile.Open(Transfer("update.zip"), ZipArchiveMode.Create))
+            Directory.CreateDirectory(dyno.Transfer(""));
+            using (ZipArchive zip = ZipFile.Open(dyno.Transfer("update.zip"), ZipArchiveMode.Create))
             using (var w = new StreamWriter(zip.CreateEntry("NEW.TXT").Open()))
                 w.Write(string.Concat(Enumerable.Repeat("payload line\r\n", 40)));
             Assert.Equal((int)eExitCodes.EXIT_SUCCESS, Batch("putzip", "update.zip"));
-            Assert.Equal(40 * 14, new FileInfo(Path.Combine(root, "controller", "NEW.TXT")).Length);
+            Assert.Equal(40 * 14, new FileInfo(dyno.Controller("NEW.TXT")).Length);
             // A process exit code keeps its low 8 bits here (300 becomes 44).
             Assert.Equal((int)eExitCodes.EXIT_PUTZIP_FILEDOESNOTEXIST & 0xFF, Batch("putzip", "missing.zip"));
         }
@@ -139,7 +129,7 @@ namespace Dyno.Tests
             Assert.False(v("1.13").ConvertToVersionFormat());
 
             // XOR of little-endian int32 words, the last one zero-padded, as a signed value.
-            string file = Path.Combine(root, "sum.bin");
+            string file = Path.Combine(dyno.Root, "sum.bin");
             File.WriteAllBytes(file, new byte[] { 1, 0, 0, 0x80, 2, 3 });
             long sum = 0;
             new clsCheckSum().PerformCheckSum(file, ref sum);
