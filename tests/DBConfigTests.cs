@@ -12,20 +12,14 @@ using Xunit;
 namespace Dyno.Tests
 {
     /// <summary>
-    /// DBConfig against a database made from its schema.sql, with this process's registry (Mono
-    /// keeps it under MONO_REGISTRY_PATH, set here before anything reads it).
+    /// DBConfig against a database made from its schema.sql, with this process's registry (see
+    /// TestHostEnvironment).
     /// </summary>
     [Collection("WinForms")]
     public class DBConfigTests
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "dbconfig-" + Guid.NewGuid().ToString("N"));
         private const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno";
-
-        static DBConfigTests()
-        {
-            Directory.CreateDirectory(Root);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "reg"));
-        }
 
         /// <summary>
         /// A fresh database (two beds of one 2WD model; xref to an application table) and registry.

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -34,14 +33,6 @@ namespace Dyno.Tests
             using (var w = new StreamWriter(zip.CreateEntry("FTHOST.EXE").Open()))
                 w.Write("ft host 1.13.20");
 
-            // "notepad" is the stand-in in stubs/, its editor a script that adds a line.
-            string editor = Path.Combine(Dyno.Root, "edit.sh");
-            File.WriteAllText(editor, "#!/bin/sh\necho '* edited' >> \"$1\"\n");
-            Process.Start("chmod", "+x " + editor).WaitForExit();
-            Environment.SetEnvironmentVariable("EDITOR", editor);
-            Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH"));
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Dyno.Root, "reg"));
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno", "Data Directory", Dyno.Root + "/data");
             MethodInfo main = typeof(frmMain).Assembly.GetType("DynoConfigurator.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             thread = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
@@ -68,7 +59,7 @@ namespace Dyno.Tests
         public static Form Form(string type)
         {
             Form form = null;
-            DynoServerFixture.WaitFor(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type)) != null, 60);
+            DynoServerFixture.WaitFor(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type && f.Visible)) != null, 60);
             Assert.True(form != null, "no " + type);
             return form;
         }
@@ -191,6 +182,8 @@ namespace Dyno.Tests
                 Form download = DynoConfiguratorSession.Form("FrmDownLoad");
                 Assert.True(DynoServerFixture.WaitFor(() => ((string)download.Invoke((Func<string>)(() => download.Controls.Find("lblProgress", true)[0].Text))).EndsWith("Successfully"), 60), line + " failed");
                 DynoConfiguratorSession.Answer("FrmDownLoad", "btnClose");
+                Assert.True(DynoServerFixture.WaitFor(() => !download.Visible, 30), line + " dialog stays");
+                gui.WaitUntilIdle();
             };
             File.Delete(gui.Dyno.Transfer("dyno.opt"));
             command("get dyno.opt");
