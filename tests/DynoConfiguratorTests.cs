@@ -83,7 +83,6 @@ namespace Dyno.Tests
             }
         }
 
-
         [Fact]
         public void BatchTestCommsAndVersionChecks()
         {

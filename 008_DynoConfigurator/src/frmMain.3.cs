@@ -942,10 +942,6 @@ namespace DynoConfigurator
         }
 
         /// <summary>
-        /// The order must match the designer column order of dataGridCalAnalog, because column
-        /// indexes are cast directly to this enum.
-        /// </summary>
-        /// <summary>
         /// Fills one row per calibration entry. Hidden (unused) rows still add 25 to the height, so
         /// 16 entries give header + 400. The width is the sum of all column widths, which is the
         /// same for every row. Returns that width.

@@ -52,6 +52,10 @@ namespace DynoConfigurator
 		static string[] strRemoveSuperTabTags = { "tabCustCalibration", "tabPort" };
 		//------------------------------------------------------
 
+		/// <summary>
+		/// The order must match the designer column order of dataGridCalAnalog, because column
+		/// indexes are cast directly to this enum.
+		/// </summary>
 		private enum eAnalogGridColumns
 		{
 			/// <summary>

@@ -29,7 +29,7 @@ namespace FakeDevices
             Stream input = Console.OpenStandardInput();
             Func<string> readLine = () => DynoReadLine(input);
             Action<string> say = text => DynoSay(output, text);
-            bool[] raw = { false };
+            bool raw = false;
             // A file named .bye in the folder asks the controller to say "BYE!", as its dyno
             // application does when it ends.
             new Thread(() =>
@@ -41,7 +41,7 @@ namespace FakeDevices
             while ((cmd = readLine()) != null)
             {
                 Console.Error.WriteLine("dyno: {0}", cmd);
-                if (cmd.Length > 0 && cmd[0] == 0x1b) { raw[0] = false; continue; }
+                if (cmd.Length > 0 && cmd[0] == 0x1b) { raw = false; continue; }
                 string[] parts = cmd.Trim().Split(new[] { ' ' }, 2);
                 string arg = parts.Length > 1 ? parts[1].Trim() : "";
                 switch (parts[0].ToUpperInvariant())
@@ -99,10 +99,10 @@ namespace FakeDevices
                     case "RAWDATA":
                         say("Ok");
                         say("x,16,y,48");
-                        raw[0] = true;
+                        raw = true;
                         new Thread(() =>
                         {
-                            for (int n = 0; raw[0]; n++)
+                            for (int n = 0; raw; n++)
                             {
                                 var values = Enumerable.Range(0, 16).Select(i => ((i + n) % 50 / 10.0).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture))
                                     .Concat(Enumerable.Range(0, 48).Select(i => ((i + n) % 2).ToString()));

@@ -141,15 +141,29 @@ namespace MiriTor.Utilities
 		{
 			Dictionary<string, string> dict = new Dictionary<string, string>(
 				caseSensitive ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
+			string key, value;
 			foreach (string raw in File.ReadAllLines(fileName))
 			{
-				string line = raw.Trim();
-				int eq = line.IndexOf('=');
-				if (line.Length == 0 || line[0] == '*' || eq <= 0)
-					continue;
-				dict[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+				if (SplitDictLine(raw, out key, out value))
+					dict[key] = value;
 			}
 			return dict;
+		}
+
+		/// <summary>
+		/// The trimmed key and value of a KEY=VALUE line; false for a blank line, a line starting
+		/// with '*' or one without a key.
+		/// </summary>
+		private static bool SplitDictLine(string raw, out string key, out string value)
+		{
+			string line = raw.Trim();
+			int eq = line.IndexOf('=');
+			key = value = null;
+			if (line.Length == 0 || line[0] == '*' || eq <= 0)
+				return false;
+			key = line.Substring(0, eq).Trim();
+			value = line.Substring(eq + 1).Trim();
+			return true;
 		}
 
 		/// <summary>
@@ -173,11 +187,10 @@ namespace MiriTor.Utilities
 			StringComparison comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 			List<string> lines = new List<string>(File.ReadAllLines(fileName));
 			bool written = false;
+			string lineKey, lineValue;
 			for (int i = 0; i < lines.Count; i++)
 			{
-				string line = lines[i].Trim();
-				int eq = line.IndexOf('=');
-				if (line.Length > 0 && line[0] != '*' && eq > 0 && string.Equals(line.Substring(0, eq).Trim(), key, comparison))
+				if (SplitDictLine(lines[i], out lineKey, out lineValue) && string.Equals(lineKey, key, comparison))
 				{
 					lines[i] = key + "=" + value;
 					written = true;
