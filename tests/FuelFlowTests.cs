@@ -16,8 +16,13 @@ namespace Dyno.Tests
         {
             // A negative meter 1 frequency must be sent as rate 0, not break the line.
             using (var run = fx.StartClient("DynoClientFUEL", "fuel -12.5 30",
-                "FFM1_PULSES_PER_LITRE=1000\r\nFFM2_PULSES_PER_LITRE=1000\r\n", eProducerType.FuelFlow, eConnectMode.Controller))
+                "FUEL_PRESSURE_ZERO_POINT_V=0.5\r\nFUEL_PRESSURE_HIGH_POINT_KPA=1000\r\nFUEL_PRESSURE_HIGH_POINT_V=4.5\r\n"
+                + "ETHANOL_CONTENT_ZERO_POINT_HZ=50\r\nETHANOL_CONTENT_HIGH_POINT_HZ=150\r\nETHANOL_CONTENT_HIGH_POINT_PERCENT=100\r\n"
+                + "FFM1_PULSES_PER_LITRE=1000\r\nFFM1_ADC_RREF_OHMS=300\r\nFFM2_PULSES_PER_LITRE=1000\r\nFFM2_ADC_RREF_OHMS=300\r\n",
+                eProducerType.FuelFlow, eConnectMode.Controller))
             {
+                // The meter's 2.5 V is 500.0 kPa between 0.5 V and 1000 kPa at 4.5 V.
+                Assert.True(run.Seen(m => m.PacketParam == DeviceConnection.PKT_ID_FUEL_PRESSURE && m.PacketData() == 5000), "fuel pressure of 500.0 kPa");
                 Assert.True(run.Seen(m => m.PacketParam == DeviceConnection.PKT_ID_FUEL_RATE1 && m.PacketData() == 0), "meter 1 rate");
                 Assert.True(run.Seen(m => m.PacketParam == DeviceConnection.PKT_ID_FUEL_RATE2 && m.PacketData() == 1800), "meter 2 rate of 30 Hz at 1000 pulses/l");
                 Assert.True(run.Seen(m => m.PacketParam == DeviceConnection.PKT_ID_FUEL_MEASURED_M2_LOW && m.PacketData() >= 90), "meter 2 count");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using MiriTor.Connection;
 using MiriTor.GasAnalyzer;
@@ -13,13 +14,17 @@ namespace Dyno.Tests
     public class GasAnalyzerTests
     {
         [Fact]
-        public void AnalyserGetsReadyServesPumpRequestAndPublishesGasData()
+        public void AnalyserGetsReadyServesPumpRequestPublishesGasDataAndZeroesAfterPumping()
         {
             string dir = Path.Combine(Path.GetTempPath(), "gas-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string tty = Path.Combine(dir, "gas");
-            Process analyser = Process.Start("socat", "pty,link=" + tty + ",raw,echo=0 \"EXEC:mono "
-                + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FakeDevices.exe") + " gas 0 1450 120 230 2080\"");
+            var psi = new ProcessStartInfo("socat", "pty,link=" + tty + ",raw,echo=0 \"EXEC:mono "
+                + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FakeDevices.exe") + " gas 0 1450 120 230 2080\"") { UseShellExecute = false, RedirectStandardError = true };
+            Process analyser = Process.Start(psi);
+            var commands = new ConcurrentQueue<string>();
+            analyser.ErrorDataReceived += (s, e) => { if (e.Data != null) commands.Enqueue(e.Data); };
+            analyser.BeginErrorReadLine();
             var connection = new DeviceConnection();
             var packets = new BlockingCollection<GasData_Packet>();
             try
@@ -43,6 +48,19 @@ namespace Dyno.Tests
                 while (!co2 && sw.Elapsed.TotalSeconds < 60 && packets.TryTake(out p, 60000))
                     co2 = p.Param == DeviceConnection.CSTATE_CO2 && p.ValueUnsigned == 1450;
                 Assert.True(co2, "no CO2 reading of 1450");
+
+                // A zero asked for while pumping is kept through the status replies: data and
+                // pump stop (BD, A5), then the analyser is calibrated (A2).
+                var zero = new DynoCAN_Packet();
+                zero.SetId(eDeviceId.PC, eDeviceId.GAS_INTERFACE);
+                zero.Cmd = DynoCAN_Packet.eCmd.DEVICE_CONTROL_1;
+                zero.Param = DeviceConnection.CALIBRATE_CONTROL;
+                Assert.True(DynoServerFixture.WaitFor(() => commands.Contains("gas: command BC"), 5));
+                int before = commands.Count;
+                connection.ProcessRxServerReq(zero);
+                Assert.True(DynoServerFixture.WaitFor(() => commands.Skip(before).Contains("gas: command A2"), 15), "no calibrate command");
+                Assert.Equal(new[] { "gas: command BD", "gas: command A5", "gas: command A2" },
+                    commands.Skip(before).Where(c => c == "gas: command BD" || c == "gas: command A5" || c == "gas: command A2").Take(3));
             }
             finally
             {

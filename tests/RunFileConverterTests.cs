@@ -43,6 +43,8 @@ namespace Dyno.Tests
         [Fact]
         public void Converts2WDRunTo4WD()
         {
+            // A 2WD run that already holds 4WD data fails to convert and is not counted.
+            File.Move(WriteRun("2WD", "55,12,0000"), Path.Combine(dir, "failed.run"));
             string file = WriteRun("2WD", "37,12,abcd", "0a,13,ef", "0d,1,2", "0e,1,2", "99,1,2");
 
             new Converter().ConvertFiles(dir);
@@ -57,7 +59,9 @@ namespace Dyno.Tests
             Assert.Equal("key=" + Key(lines), lines[lines.IndexOf("[SIGN]") + 1]);
             Assert.Equal(new[] { "37,12,abcd", "55,12,0000", "0a,13,ef", "5b,13,0000", "0d,1,2", "57,1,0000", "0e,1,2", "58,1,0000", "99,1,2" },
                 lines.Skip(lines.IndexOf("[PACKET_DATA]") + 1));
-            Assert.Contains("1 Files Converted", File.ReadAllText(Path.Combine(dir, "convert.log")));
+            string log = File.ReadAllText(Path.Combine(dir, "convert.log"));
+            Assert.Contains("Error converting file 'failed.run'", log);
+            Assert.Contains(Environment.NewLine + "1 Files Converted", log);
         }
 
         [Theory]

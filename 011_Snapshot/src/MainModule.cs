@@ -165,7 +165,12 @@ namespace Snapshot
 				}
 				ProjectData.ClearProjectError();
 			}
-			MainModule.CloseMain();
+			finally
+			{
+				// A cancel's abort is raised again at the end of its catch, so the form is
+				// closed here.
+				MainModule.CloseMain();
+			}
 		}
 
 		/// <summary>

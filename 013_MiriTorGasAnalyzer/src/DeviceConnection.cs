@@ -714,7 +714,7 @@ namespace MiriTor.GasAnalyzer
                         errorFlagSet = (es1 == 0) && ((es2 & 0xC0) == 0) ? false : true;
 
                         Byte YS1 = rxData[4];
-                        zeroRequired = ((YS1 & 0x60) != 0);
+                        zeroRequired |= ((YS1 & 0x60) != 0);
 
                         if (zeroInterval != (YS1 & 0x1F))  // when zero timer  changes
                         {
@@ -814,7 +814,7 @@ namespace MiriTor.GasAnalyzer
 
                         // check for zero required based on timer up
                         Byte YS1 = rxData[4];
-                        zeroRequired = (YS1 & 0x60) != 0;
+                        zeroRequired |= (YS1 & 0x60) != 0;
 
                         if (zeroInterval != (YS1 & 0x1F))  // when zero timer  changes
                         {

@@ -328,9 +328,7 @@ public class Converter
                 continue;
             }
 
-            converted++;
-
-            s = string.Format("Converting #{0:d} : '{1}'", converted, name);
+            s = string.Format("Converting #{0:d} : '{1}'", converted + 1, name);
             File.AppendAllText(log, s + Environment.NewLine);
 
             ShowMessage(startLine, startCol, s);
@@ -376,6 +374,7 @@ public class Converter
 
             // Reached only when every step succeeded.
             File.WriteAllLines(file, lines.ToArray());
+            converted++;
         }
 
         s = string.Format("{0:d} Files Converted", converted);
