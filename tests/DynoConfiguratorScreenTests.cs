@@ -172,19 +172,29 @@ namespace Dyno.Tests
         }
 
         [Fact]
-        public void GetPutAndEditAFileOfTheController()
+        public void GetConfigFilesThenGetPutViewAndEditAFileOfTheController()
         {
-            Action<string> command = line =>
+            Action<string, Action> transfer = (name, start) =>
+            {
+                start();
+                DynoConfiguratorSession.Answer("FrmDownLoad", "btnStart");
+                Form download = DynoConfiguratorSession.Form("FrmDownLoad");
+                // A whole-set transfer shows each file's success on the way; Close comes back at the end.
+                Assert.True(DynoServerFixture.WaitFor(() => (bool)download.Invoke((Func<bool>)(() => download.Controls.Find("btnClose", true)[0].Enabled
+                    && download.Controls.Find("lblProgress", true)[0].Text.EndsWith("Successfully"))), 60), name + " failed");
+                DynoConfiguratorSession.Answer("FrmDownLoad", "btnClose");
+                Assert.True(DynoServerFixture.WaitFor(() => !download.Visible, 30), name + " dialog stays");
+                gui.WaitUntilIdle();
+            };
+            Action<string> command = line => transfer(line, () =>
             {
                 gui.OnUi(() => gui.Control("txtCommandEntry").Text = line);
                 gui.Click("btnEntry");
-                DynoConfiguratorSession.Answer("FrmDownLoad", "btnStart");
-                Form download = DynoConfiguratorSession.Form("FrmDownLoad");
-                Assert.True(DynoServerFixture.WaitFor(() => ((string)download.Invoke((Func<string>)(() => download.Controls.Find("lblProgress", true)[0].Text))).EndsWith("Successfully"), 60), line + " failed");
-                DynoConfiguratorSession.Answer("FrmDownLoad", "btnClose");
-                Assert.True(DynoServerFixture.WaitFor(() => !download.Visible, 30), line + " dialog stays");
-                gui.WaitUntilIdle();
-            };
+            });
+            File.Delete(gui.Dyno.Transfer("dyno.mec"));
+            transfer("Get Config Files", () => gui.Click("btnGetConfigFiles"));
+            Assert.Equal(File.ReadAllText(gui.Dyno.Controller("dyno.mec")), File.ReadAllText(gui.Dyno.Transfer("dyno.mec")));
+
             File.Delete(gui.Dyno.Transfer("dyno.opt"));
             command("get dyno.opt");
             Assert.Equal(File.ReadAllText(gui.Dyno.Controller("dyno.opt")), File.ReadAllText(gui.Dyno.Transfer("dyno.opt")));
@@ -192,6 +202,13 @@ namespace Dyno.Tests
             File.WriteAllText(gui.Dyno.Transfer("dyno.opt"), "OPTION = 2\r\n");
             command("put dyno.opt");
             Assert.Equal("OPTION = 2\r\n", File.ReadAllText(gui.Dyno.Controller("dyno.opt")));
+
+            // view shows a fetched copy in the editor and leaves the local file as it was.
+            gui.OnUi(() => gui.Control("txtCommandEntry").Text = "view dyno.opt");
+            gui.Click("btnEntry");
+            Assert.True(DynoServerFixture.WaitFor(() => gui.OnUi(() => gui.Main.Enabled), 60), "view did not end");
+            gui.WaitUntilIdle();
+            Assert.Equal("OPTION = 2\r\n", File.ReadAllText(gui.Dyno.Transfer("dyno.opt")));
 
             // edit fetches the file, waits for the editor and puts the edited file back.
             gui.OnUi(() => gui.Control("txtCommandEntry").Text = "edit dyno.opt");

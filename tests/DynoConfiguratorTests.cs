@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
 using DynoConfigurator;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Dyno.Tests
@@ -114,6 +119,92 @@ namespace Dyno.Tests
             Assert.Equal(40 * 14, new FileInfo(dyno.Controller("NEW.TXT")).Length);
             // A process exit code keeps its low 8 bits here (300 becomes 44).
             Assert.Equal((int)eExitCodes.EXIT_PUTZIP_FILEDOESNOTEXIST & 0xFF, Batch("putzip", "missing.zip"));
+        }
+
+        /// <summary>
+        /// A controller sends a file's lines back to back, so the receive may find several of them
+        /// queued at once: here a short file comes whole in one piece, and a longer file's last
+        /// data line comes with its checksum.
+        /// </summary>
+        [Fact]
+        public void FileLinesThatArriveTogetherAreReceivedWhole()
+        {
+            string program = Path.Combine(dyno.Root, "program"), device = Path.Combine(dyno.Root, "device");
+            Process pair = Process.Start(new ProcessStartInfo("socat", "pty,link=" + program + ",raw,echo=0 pty,link=" + device + ",raw,echo=0") { UseShellExecute = false });
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno", "Data Directory", dyno.Root + "/data");
+            Directory.CreateDirectory(dyno.Transfer(""));
+            var logger = new clsLogger(Path.Combine(dyno.Root, "logs"));
+            var control = new clsSerialComControl(ref logger);
+            try
+            {
+                Assert.True(DynoServerFixture.WaitFor(() => File.Exists(device), 10), "no pty");
+                var config = new sSerialConfig { strPortName = program, nSerialBaudRate = 57600, nDataBits = 8 };
+                control.objPort.SetSerialCOMPortAvailable(true);
+                control.startSerialComms(ref config);
+                Assert.True(DynoServerFixture.WaitFor(control.IsSerialCommsOpen, 10), "port not open");
+                using (var line = new FileStream(device, FileMode.Open, FileAccess.Write))
+                {
+                    Action<IEnumerable<string>> send = lines =>
+                    {
+                        byte[] bytes = Encoding.ASCII.GetBytes(string.Concat(lines.Select(l => l + "\r")));
+                        line.Write(bytes, 0, bytes.Length);
+                        line.Flush();
+                    };
+                    foreach (int size in new[] { 11, 100 })
+                    {
+                        byte[] data = Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
+                        File.WriteAllBytes(dyno.Transfer("sent"), data);
+                        long sum = 0;
+                        new clsCheckSum().PerformCheckSum(dyno.Transfer("sent"), ref sum);
+                        var lines = new List<string> { "# " + size };
+                        for (int pos = 0; pos < size; pos += 57)
+                            lines.Add(Convert.ToBase64String(data, pos, Math.Min(57, size - pos)));
+                        lines.Add("*" + sum);
+
+                        // The short file is queued whole before the receive starts; of the longer one the
+                        // size and first data line are, and the rest comes in one piece while it waits.
+                        int first = size < 57 ? lines.Count : 2;
+                        send(lines.Take(first));
+                        Assert.True(DynoServerFixture.WaitFor(() => control.objPort.strRcvDataLine.Count == first, 10));
+                        FtErrReponses resp = FtErrReponses.ERR_NONE;
+                        string error = "";
+                        bool interrupted = false, received = false;
+                        var receive = new Thread(() => received = control.DoRecvFileMulti(ref resp, ref error, ref interrupted, false));
+                        receive.Start();
+                        if (first < lines.Count)
+                        {
+                            Assert.True(DynoServerFixture.WaitFor(() => control.objPort.strRcvDataLine.Count == 0, 10));
+                            send(lines.Skip(first));
+                        }
+                        Assert.True(receive.Join(30000) && received, size + " bytes: " + error);
+                        Assert.Equal(data, File.ReadAllBytes(clsConfiguration.GetInterimTransferFile()));
+                    }
+                }
+            }
+            finally
+            {
+                control.StopSerialComms();
+                DynoServerFixture.Stop(pair);
+            }
+        }
+
+        /// <summary>
+        /// The .cfg names a port that does not exist: after its message the start fails and the
+        /// program ends.
+        /// </summary>
+        [Fact]
+        public void StartWithAMissingPortEndsAfterTheMessage()
+        {
+            File.WriteAllText(Path.Combine(dyno.Root, "data", "Common", "DynoClientSerial.cfg"), "SERIAL_PORT=/dev/ttyUSBmissing\r\nSERIAL_BAUD_RATE=57600\r\n");
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno", "Data Directory", dyno.Root + "/data");
+            MethodInfo doMain = typeof(frmMain).Assembly.GetType("DynoConfigurator.Program").GetMethod("DoMain", BindingFlags.NonPublic | BindingFlags.Static);
+            var program = new Thread(() => doMain.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+            program.SetApartmentState(ApartmentState.STA);
+            program.Start();
+            DynoConfiguratorSession.Answer("FrmPortConfig", "btnConnect");
+            Assert.Contains("[/dev/ttyUSBmissing] is not available", ((FrmErrorMsg)DynoConfiguratorSession.Form("FrmErrorMsg")).strErrorMsg);
+            DynoConfiguratorSession.Answer("FrmErrorMsg", "btnOK");
+            Assert.True(program.Join(60000), "the program did not end");
         }
 
         [Fact]

@@ -767,7 +767,7 @@ namespace DynoConfigurator
 					}
 
 					
-					if (! SerialComm_RecvData(ref strData, 3000, ref nNoPackets))		// receive data packets
+					if (strData.Count == 0 && ! SerialComm_RecvData(ref strData, 3000, ref nNoPackets))		// receive data packets
 					{
 						strErrMsg = "DoRecvFileMulti.2: Timeout has occured Whilst Receiving Data";
 						objLogger.LogToFile(ref strErrMsg);
@@ -782,9 +782,9 @@ namespace DynoConfigurator
 
 					objPort.bBlock = true;		// if this is not the last packet
 
-				// Drains every line from one wait. A single wait may therefore push nLen past
-				// nSize, which the size checks below catch.
-				while (strData.Count > 0)
+				// Decodes the queued lines until the file's size is reached; a checksum line that
+				// came with the last data line stays queued.
+				while (strData.Count > 0 && nLen < nSize)
 				{
 					strInData = strData[0];
 					strData.RemoveAt(0);
@@ -848,7 +848,7 @@ namespace DynoConfigurator
 
 				// The checksum line gets a longer wait of 10 seconds. The stream stays open until
 				// this wait is over.
-				if (! SerialComm_RecvData(ref strData, 10000, ref nNoPackets))		// receive the *CheckSum packet
+				if (strData.Count == 0 && ! SerialComm_RecvData(ref strData, 10000, ref nNoPackets))		// receive the *CheckSum packet
 				{
 					strErrMsg = "DoRecvFileMulti.3: Timeout has occured Whilst Receiving Data : Expected CRC";
 					objLogger.LogToFile(ref strErrMsg);
@@ -858,7 +858,8 @@ namespace DynoConfigurator
 					objPort.bBlock = false;
 					return false;
 				}
-
+				// A checksum line taken from the queue skipped the wait, which clears the block.
+				objPort.bBlock = false;
 
 				outStream.Close(); 
 

@@ -1608,9 +1608,9 @@ namespace DynoConfigurator
                     strBackUpFile = strDstFilename + ".bak";
                 }
 
-                // An existing target is kept as NAME.bak, replacing an older backup, before the
-                // new file takes its place.
-                if (System.IO.File.Exists(strDestinationFile))
+                // An existing target that the new file replaces is kept as NAME.bak, replacing an
+                // older backup; view keeps the interim file and leaves the target alone.
+                if (bKeepInterim == false && System.IO.File.Exists(strDestinationFile))
                 {
                     System.IO.File.Delete(strBackUpFile);
                     System.IO.File.Move(strDestinationFile, strBackUpFile);

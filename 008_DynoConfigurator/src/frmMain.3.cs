@@ -213,6 +213,13 @@ namespace DynoConfigurator
 
         private void btnGetConfigFiles_Click(object sender, EventArgs e)
         {
+            if (!objManager.bConsoleMode)
+            {
+                DisplayErrorMsg("Dyno Application Running. Please revert to Console Mode");
+                return;
+            }
+
+            startDownLoadDispatcher("getconfig");
         }
 
         private void txtCommandEntry_TextChanged(object sender, EventArgs e)

@@ -572,6 +572,17 @@ namespace DynoConfigurator
  
         }
 
+        /// <summary>
+        /// Startup disables the form while the port is opened, and Mono ignores a close of a
+        /// disabled window, so the form is enabled first: a failed start then ends the program
+        /// as under .NET.
+        /// </summary>
+        private new void Close()
+        {
+            Enabled = true;
+            base.Close();
+        }
+
         private void btnClose_Click(object sender, EventArgs e)
         {
             Close();

@@ -174,7 +174,6 @@ namespace FakeDevices
             say("# " + data.Length);
             for (int pos = 0; pos < data.Length; pos += 57)
                 say(Convert.ToBase64String(data, pos, Math.Min(57, data.Length - pos)));
-            Thread.Sleep(100);  // the controller reads the file again for its checksum
             say("*" + DynoChecksum(data));
             Console.Error.WriteLine("dyno: sent {0} bytes, host answered {1}", data.Length, readLine());
         }
