@@ -35,10 +35,15 @@ namespace Dyno.Tests
                 connection.sendGasData = packet => packets.Add(packet);
                 new Thread(() => connection.Run(null)) { IsBackground = true }.Start();
 
-                var pump = new DynoCAN_Packet();
-                pump.SetId(eDeviceId.PC, eDeviceId.GAS_INTERFACE);
-                pump.Cmd = DynoCAN_Packet.eCmd.DEVICE_CONTROL_1;
-                pump.Param = DeviceConnection.PUMP_CONTROL;
+                Func<byte, DynoCAN_Packet> request = param =>
+                {
+                    var packet = new DynoCAN_Packet();
+                    packet.SetId(eDeviceId.PC, eDeviceId.GAS_INTERFACE);
+                    packet.Cmd = DynoCAN_Packet.eCmd.DEVICE_CONTROL_1;
+                    packet.Param = param;
+                    return packet;
+                };
+                var pump = request(DeviceConnection.PUMP_CONTROL);
                 pump.Sub = DeviceConnection.CMD_ON;
                 connection.ProcessRxServerReq(pump);
 
@@ -51,16 +56,12 @@ namespace Dyno.Tests
 
                 // A zero asked for while pumping is kept through the status replies: data and
                 // pump stop (BD, A5), then the analyser is calibrated (A2).
-                var zero = new DynoCAN_Packet();
-                zero.SetId(eDeviceId.PC, eDeviceId.GAS_INTERFACE);
-                zero.Cmd = DynoCAN_Packet.eCmd.DEVICE_CONTROL_1;
-                zero.Param = DeviceConnection.CALIBRATE_CONTROL;
                 Assert.True(DynoServerFixture.WaitFor(() => commands.Contains("gas: command BC"), 5));
                 int before = commands.Count;
-                connection.ProcessRxServerReq(zero);
+                connection.ProcessRxServerReq(request(DeviceConnection.CALIBRATE_CONTROL));
                 Assert.True(DynoServerFixture.WaitFor(() => commands.Skip(before).Contains("gas: command A2"), 15), "no calibrate command");
-                Assert.Equal(new[] { "gas: command BD", "gas: command A5", "gas: command A2" },
-                    commands.Skip(before).Where(c => c == "gas: command BD" || c == "gas: command A5" || c == "gas: command A2").Take(3));
+                string[] stopAndZero = { "gas: command BD", "gas: command A5", "gas: command A2" };
+                Assert.Equal(stopAndZero, commands.Skip(before).Where(stopAndZero.Contains).Take(3));
             }
             finally
             {
