@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Windows.Forms;
 
 using SqlLiteWrapper;
@@ -342,7 +343,7 @@ namespace DBConfig
             const string insertStr = "INSERT INTO sys_bed_config VALUES ({0},'{1}','{2:g8}')";
             foreach (BedItem item in items)
             {
-                sql = string.Format(insertStr,
+                sql = string.Format(CultureInfo.InvariantCulture, insertStr,
                     bedNumber,
                     item.Field,
                     item.Value);
@@ -393,7 +394,7 @@ namespace DBConfig
 
                             // The value is written with the "g" format, the shortest round-trip
                             // general form. For example, 0.5 is written as '0.5'.
-                            string updateSql = string.Format(
+                            string updateSql = string.Format(CultureInfo.InvariantCulture,
                                 "UPDATE {0} SET {1}='{2:g}' WHERE {3}",
                                 tableName,
                                 fieldName,
@@ -437,7 +438,7 @@ namespace DBConfig
                         {
                             double value = Convert.ToDouble(dt.Rows[0][0]);
 
-                            string insertSql = string.Format(
+                            string insertSql = string.Format(CultureInfo.InvariantCulture,
                                 "INSERT INTO sys_bed_config VALUES ({0},'{1}',{2:g})",
                                 bedNumber,
                                 field,
