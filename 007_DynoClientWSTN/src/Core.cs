@@ -61,12 +61,16 @@ namespace DynoClientWSTN
         }
 
         /// <summary>
-        /// The one-shot timer passes itself as state, so it disposes of itself after starting.
+        /// The one-shot timer passes itself as state, so it disposes of itself; Core then starts
+        /// unless it already runs.
         /// </summary>
         private void DelayedStart(Object state)
         {
-            this.Start();
             (state as Timer).Dispose();
+            if (!this.isRunning)
+            {
+                this.Start();
+            }
         }
 
         /// <summary>
