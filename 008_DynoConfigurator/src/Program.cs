@@ -37,6 +37,7 @@ namespace DynoConfigurator
             }
             catch (Exception e)
             {
+                Environment.ExitCode = (int)eExitCodes.EXIT_GENERAL_FAILURE;
                 ShowFatalError(e.Message);
             }
         }
@@ -51,6 +52,7 @@ namespace DynoConfigurator
             if (!objConfig.CheckDependencies(ref strErrorMsg) || !clsConfiguration.CreateDirectories(ref strErrorMsg) ||
                 !clsConfiguration.CreateConfig(false, ref strErrorMsg))
             {
+                Environment.ExitCode = (int)eExitCodes.EXIT_GENERAL_FAILURE;
                 ShowFatalError(strErrorMsg);
                 return;
             }
