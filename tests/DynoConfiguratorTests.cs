@@ -95,6 +95,11 @@ namespace Dyno.Tests
             Assert.Equal((int)eExitCodes.EXIT_DYNO_VERSION_EARLIER, Batch("testdynoversion", "7.10.0"));
             Assert.Equal((int)eExitCodes.EXIT_DYNO_VERSION_INPUTSYNTAX, Batch("testdynoversion", "7.2"));
             Assert.Equal((int)eExitCodes.EXIT_UNKNOWNBATCHCOMMAND, Batch("frobnicate"));
+
+            // A line of blanks in the settings file is skipped like an empty one.
+            string cfg = Path.Combine(dyno.Root, "data", "Common", "DynoClientSerial.cfg");
+            File.WriteAllText(cfg, " \t\r\n" + File.ReadAllText(cfg));
+            Assert.Equal((int)eExitCodes.EXIT_SUCCESS, Batch("testcomms"));
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace DynoConfigurator
                 while ((strConfigString = objReadWrite.ReadLine()) != null)
                 {
 
-                    if (strConfigString.Length == 0)
+                    if (strConfigString.Trim().Length == 0)
                     {
                         continue;
                     }
@@ -147,7 +147,7 @@ namespace DynoConfigurator
                 
                 while ((strData = objReadOrig.ReadLine()) != null)
                 {
-                    if (strData.Length == 0)
+                    if (strData.Trim().Length == 0)
                     {
                         // Blank lines are kept so the layout survives the rewrite.
                         objWrite.WriteLine("");
@@ -157,7 +157,7 @@ namespace DynoConfigurator
                     strData = strData.Trim();
                     
                     // Copy blindly
-                    if (strData[0] == '*')
+                    if (strData[0] == '*' || strData[0] == '#')
                     {
                         objWrite.WriteLine(strData);                      
                         continue;
