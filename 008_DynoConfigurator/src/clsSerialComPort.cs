@@ -603,11 +603,9 @@ namespace DynoConfigurator
 
 
                                         object objTemp;
-                                        // If the 30 ms wait for the lock runs out, the line is
-                                        // still added, and the Pulse and Exit that follow throw
-                                        // SynchronizationLockException because the lock is not
-                                        // held; the general catch then ends the thread.
-                                        Monitor.TryEnter(objTemp = objSerial_RcvSignal, 30);
+                                        // The line is added only while the lock is held, so the
+                                        // Pulse and Exit that follow run under that lock.
+                                        Monitor.Enter(objTemp = objSerial_RcvSignal);
 
                                         strRcvDataLine.Add(strRda);
 
@@ -1060,7 +1058,7 @@ namespace DynoConfigurator
             nStartTime = nStartTime.AddMilliseconds(nMaxMilliTimeSecs);
 
 			DateTime nEndIdle = DateTime.Now;
-			nEndIdle = nEndIdle.AddMilliseconds(nMaxMilliTimeSecs);
+			nEndIdle = nEndIdle.AddMilliseconds(nIdleTime);
 			DateTime nTimeNow;
 			try
 			{
@@ -1081,7 +1079,7 @@ namespace DynoConfigurator
 							strRcvDataLine.Clear();
 
 							nEndIdle = DateTime.Now;
-							nEndIdle = nEndIdle.AddMilliseconds(nMaxMilliTimeSecs);
+							nEndIdle = nEndIdle.AddMilliseconds(nIdleTime);
 						}
 
 						nTimeNow = DateTime.Now;
@@ -1090,8 +1088,8 @@ namespace DynoConfigurator
 					objSerialPort.DiscardInBuffer();
 					strRcvDataLine.Clear();
 
-					// An idle deadline left untouched equals the overall deadline, so true comes
-					// back only when no data arrived during the whole wait.
+					// True comes back only when no data arrived for the idle time before the
+					// overall deadline.
 					if (nTimeNow >= nEndIdle)
 					{
 						return true;
