@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Threading;
 using System.IO;
+using System.Globalization;
 
 namespace DynoConfigurator
 {
@@ -451,9 +452,16 @@ namespace DynoConfigurator
             {
                 strCalFileInfo = "** Local Calibration Files have been loaded  **";
             }
-            // The result of DoCalibration is not checked; the method goes on to save the serial ID
-            // and returns true even when a file failed to parse.
+            // When DoCalibration fails, the form is closed and false is returned without saving
+            // the serial ID.
             status = DoCalibration(ref strErrMsg);
+            if (!status)
+            {
+                strCalFileInfo = "Calibration File load Failure";
+                frm.Cursor = Prevcursor;
+                frm.Close();
+                return false;
+            }
 
             // The customer ID is stored only after the files have been loaded.
             if (bIdtHasBeenUpdated == true)
@@ -610,9 +618,14 @@ namespace DynoConfigurator
             {
                 strCalFileInfo = "** Local Calibration Files have been loaded  **";
             }
-            // As in PerformCustomerCalibration, a parse failure in DoCalibration is not passed
-            // back; the method still returns true.
+            // As in PerformCustomerCalibration, a failure in DoCalibration is passed back as
+            // false.
             bstatus = DoCalibration(ref strErrMsg);
+            if (!bstatus)
+            {
+                strCalFileInfo = "Calibration File load Failure";
+                return false;
+            }
             return true;
         }
 
@@ -1220,8 +1233,9 @@ namespace DynoConfigurator
         public bool GetAnalogTableDisplay(ref System.Collections.Generic.List<sCalibration> Data)
         {
             // Clearing the caller's old list before the assignment also empties it wherever else
-            // it is still referenced.
-            Data.Clear();
+            // it is still referenced, unless it already is the class's own list.
+            if (Data != CalibrateList)
+                Data.Clear();
             CalibrateList.Sort();
             Data  = CalibrateList;
             return true;
@@ -1229,7 +1243,8 @@ namespace DynoConfigurator
        
         public bool GetDigitalTableDisplay(ref System.Collections.Generic.List<sDigitalChannels> Data)
         {
-            Data.Clear();
+            if (Data != DigitalList)
+                Data.Clear();
             DigitalList.Sort();
             Data = DigitalList;
             return true;
@@ -1237,7 +1252,8 @@ namespace DynoConfigurator
         
         public bool GetMechanicalTableDisplay(ref System.Collections.Generic.List<sMechData> Data)
         {
-            Data.Clear();
+            if (Data != MechList)
+                Data.Clear();
             MechList.Sort();
             Data = MechList;
             return true;
@@ -1245,7 +1261,8 @@ namespace DynoConfigurator
 
         public bool GetMiscTableDisplay(ref System.Collections.Generic.List<sMiscellaneous> Data)
         {
-            Data.Clear();
+            if (Data != MiscList)
+                Data.Clear();
             MiscList.Sort();
             Data = MiscList;
             return true;
@@ -1473,10 +1490,10 @@ namespace DynoConfigurator
                                     fsRead.Close();
                                     return false;
                                 }
-                                // N1 formatting gives one decimal place and uses group separators,
-                                // so 1234.56 is written as "1,234.6" under a culture that uses
-                                // commas for groups.
-                                strFRollerDia = String.Format("{0:N1}", fRollerDia);
+                                // F1 formatting with the invariant culture gives one decimal
+                                // place and no group separators, so 1234.56 is written as
+                                // "1234.6".
+                                strFRollerDia = String.Format(CultureInfo.InvariantCulture, "{0:F1}", fRollerDia);
                                 strPut = strAr[0].PadRight(19, ' ') + " = " + strFRollerDia.PadRight(9, ' ');
                                 bUpdateRqd = true;
                             }
@@ -1489,11 +1506,11 @@ namespace DynoConfigurator
                                 // bed's value instead of stopping the save.
                                 if (fRollerDia <= 0)
                                 {
-                                    strFRollerDia = String.Format("{0:N1}", MechList[0].fRollDiameter);
+                                    strFRollerDia = String.Format(CultureInfo.InvariantCulture, "{0:F1}", MechList[0].fRollDiameter);
                                 }
                                 else
                                 {
-                                    strFRollerDia = String.Format("{0:N1}", MechList[1].fRollDiameter);
+                                    strFRollerDia = String.Format(CultureInfo.InvariantCulture, "{0:F1}", MechList[1].fRollDiameter);
                                 }
 
                                 strPut = strAr[0].PadRight(19, ' ') + " = " + strFRollerDia.PadRight(9, ' ');
@@ -1512,7 +1529,7 @@ namespace DynoConfigurator
                                     return false;
                                 }
                                 strFNoOfTeeth = "";
-                                strFNoOfTeeth = String.Format("{0:N1}", fNoOfTeeth);
+                                strFNoOfTeeth = String.Format(CultureInfo.InvariantCulture, "{0:F1}", fNoOfTeeth);
                                 strPut = strAr[0].PadRight(19, ' ') + " = " + strFNoOfTeeth.PadRight(9, ' ');
                                 bUpdateRqd = true;
                             }
@@ -1523,11 +1540,11 @@ namespace DynoConfigurator
                                 fNoOfTeeth = MechList[1].fRetarderNoOfTeeth;
                                 if (fNoOfTeeth <= 0)
                                 {
-                                    strFNoOfTeeth = String.Format("{0:N1}", MechList[0].fRetarderNoOfTeeth);
+                                    strFNoOfTeeth = String.Format(CultureInfo.InvariantCulture, "{0:F1}", MechList[0].fRetarderNoOfTeeth);
                                 }
                                 else
                                 {
-                                    strFNoOfTeeth = String.Format("{0:N1}", MechList[1].fRetarderNoOfTeeth);
+                                    strFNoOfTeeth = String.Format(CultureInfo.InvariantCulture, "{0:F1}", MechList[1].fRetarderNoOfTeeth);
                                 }
                                 strPut = strAr[0].PadRight(19, ' ') + " = " + strFNoOfTeeth.PadRight(9, ' ');
                                 bUpdateRqd = true;
