@@ -892,6 +892,7 @@ namespace DynoConfigurator
                         string strMesg = objVoltCell.Value.ToString() + " to Voltage at Zero Value" ;
                         if (!RequestConfirmation(strMesg))
                         {
+                            bUpdateGridValue = true;
                             return;                        
                         }
 
@@ -915,6 +916,7 @@ namespace DynoConfigurator
                         string strMesg2 = objVoltCell.Value.ToString() + " to the High Voltage Value";
                         if (!RequestConfirmation(strMesg2))
                         {
+                            bUpdateGridValue = true;
                             return;
                         }
 
