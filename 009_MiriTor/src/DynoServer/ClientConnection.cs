@@ -354,7 +354,7 @@ namespace MiriTor.DynoServer
         {
             reply = null;
             ServerMessage msg = new DiscoveryMessage(ident);
-            IOStatus status = SendUDPCommand(out localEndPoint, msg, address, port, false);
+            IOStatus status = SendUDPCommand(out localEndPoint, msg, address, port, address.Equals(IPAddress.Broadcast));
             if (status != IOStatus.Succeeded) return status;
             IPEndPoint remoteEndPoint;
 
@@ -871,6 +871,8 @@ namespace MiriTor.DynoServer
                     // With an empty queue the loop just waits for the next Send.
                     case 4:
                     case 5:
+                        // A pending write drains the queue on completion via txEvent.
+                        if (index == 5 && txInProg) break;
                         // Send from sendQ
                         Monitor.Enter(sendQ);
                         try
