@@ -180,7 +180,7 @@ namespace MiriTor.DynoServer
 				p.Serial = Encoding.ASCII.GetString(data, pos + ID_OFFSET + ID_GENERATION_SIZE, ID_SERIAL_SIZE).TrimEnd(zeroCharArray);
 				p.DynoType = Parser.GetUInt16(data, pos + ID_OFFSET + ID_GENERATION_SIZE + ID_SERIAL_SIZE);
 				// Chop off trailing NUL characters from ID string
-				p.IDString = Encoding.ASCII.GetString(data, pos + ID_OFFSET + IDLength, ID_STRING_SIZE).TrimEnd(zeroCharArray);
+				p.IDString = Encoding.UTF8.GetString(data, pos + ID_OFFSET + IDLength, ID_STRING_SIZE).TrimEnd(zeroCharArray);
 				// HASCON follows the 32-byte identifier; any nonzero byte means true.
 				Byte b = data[pos + IDLENGTH_SIZE + HANDLE_SIZE + IDLength + ID_STRING_SIZE];
 				p.HasController = ( b != 0 ? true : false);
