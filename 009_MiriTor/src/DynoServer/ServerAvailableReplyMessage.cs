@@ -108,8 +108,8 @@ namespace MiriTor.DynoServer
 			{
 				get
 				{
-					// The setter writes 4 bytes but the getter reads only 2 of them.
-					return Parser.GetUInt16(data, SERVERCONNECTIONS_POS);
+					// The setter writes 4 bytes and the getter reads all 4 of them.
+					return (Int32)Parser.GetUInt32(data, SERVERCONNECTIONS_POS);
 				}
 				set
 				{
