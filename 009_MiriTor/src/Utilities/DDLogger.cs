@@ -367,8 +367,8 @@ namespace MiriTor.Utilities
 		private void AddHexToLog(DDLogger.eLogLevel level, string message, char[] data, int offset, int length)
 		{
 			// Clamps length to what remains past offset. Example: with 10 chars, offset 4 and
-			// length 20, 4 + 10 < 20, so length becomes 6.
-			if (data.Length + offset < length)
+			// length 20, 10 - 4 < 20, so length becomes 6.
+			if (data.Length - offset < length)
 				length = data.Length - offset;
 
 			byte[] bytes = new byte[length];
@@ -381,9 +381,8 @@ namespace MiriTor.Utilities
 
 		private void AddHexToLog(DDLogger.eLogLevel level, string message, byte[] data, int offset, int length)
 		{
-			// The length is clamped against data.Length, not against data.Length minus offset. A
-			// nonzero offset with a full length can therefore index past the end of the array.
-			int len = (length < data.Length) ? length : data.Length;
+			// The length is clamped to what remains past offset, as in the char overload.
+			int len = (length < data.Length - offset) ? length : data.Length - offset;
 			int extraLines = len % 16;
 			int numberOfLines = (len / 16) + ((extraLines > 0) ? 1 : 0);
 			// This is only a capacity hint: one line per 16 bytes, plus one line for the message.
@@ -560,7 +559,8 @@ namespace MiriTor.Utilities
 
 			lock (openCloseLock) {
 				lock (sw) {
-					sw.item = new StreamWriter(fileName, true);
+					try { sw.item = new StreamWriter(fileName, true); }
+					catch (Exception ex) { Console.WriteLine("DDLogger - Error creating writer ({0})", ex.Message); }
 				}
 			}
 			
