@@ -205,7 +205,7 @@ namespace MiriTor.Utilities
                     // Drops the last two characters, the string terminator and the list
                     // terminator, before splitting on NUL; an empty entry still appears if the
                     // data holds fewer than two characters or an inner empty string.
-                    obj = s.Substring(0, s.Length-2).Split (tc);
+                    obj = s.Substring(0, Math.Max(0, s.Length-2)).Split (tc);
                     break;
                 case eValueType.QWORD:
                     obj = BitConverter.ToInt64(buffer, 0);
@@ -554,7 +554,7 @@ namespace MiriTor.Utilities
                     }
                 else
                     {
-                    sb.Append("\"" + name + "\"=");
+                    sb.Append("\"" + name.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"=");
                     start = name.Length + 2;
                     }
                 sb.Append(GetRegString(valueType, obj));
