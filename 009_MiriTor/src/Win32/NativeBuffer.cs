@@ -263,6 +263,7 @@ namespace MiriTor.Win32
                 if (this.ovlPtr != IntPtr.Zero)
                 {
                     Marshal.DestroyStructure(this.ovlPtr, typeof(System.Threading.NativeOverlapped));
+                    Marshal.FreeHGlobal(this.ovlPtr);
                     this.ovlPtr = IntPtr.Zero;
                 }
 
