@@ -116,6 +116,17 @@ namespace MiriTor.Win32
 						// The pending read is cancelled before Stopped or Timeout is reported, so
 						// it is not left outstanding on the device.
 						iOverlapped.CancelIo();
+						// Wait for the cancelled read to finish so the buffer is no longer in use;
+						// bytes that arrived before the cancel are still handed back.
+						if (iOverlapped.GetOverlappedResult(
+							nativeBuffer.OvlPtr,
+							out numberOfBytesRead,
+							true) == true && numberOfBytesRead > 0)
+						{
+							nRead = (int)numberOfBytesRead;
+							nativeBuffer.GetData(buffer, offset, nRead);
+							return IOStatus.Succeeded;
+						}
 						return retStatus;
 					}
 
