@@ -64,7 +64,7 @@ namespace MiriTor.Win32
 			uint numberOfBytesToWrite = (uint)((nBytes > nativeBuffer.Size) ? nativeBuffer.Size : nBytes);
 
 			nWritten = 0;
-			nativeBuffer.SetData(buffer, offset, nBytes);
+			nativeBuffer.SetData(buffer, offset, (int)numberOfBytesToWrite);
 
 			uint numberOfBytesWritten = 0;
 			if (iOverlapped.Write(
