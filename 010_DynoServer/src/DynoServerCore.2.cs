@@ -204,7 +204,9 @@ namespace DynoServer
             }
             catch
             {
-                // ignore exception at this step
+                // ignore exception at this step, let the core thread start a new receive
+                UDP_RxPacket = new byte[0];
+                UDP_messageReceived = true;
             }
         }
 
