@@ -107,8 +107,9 @@ namespace Dyno.Tests
 
         /// <summary>
         /// Sends one request over a fresh registration connection and returns the reply frame.
+        /// With split set, the request goes out in two halves, a moment apart.
         /// </summary>
-        public static byte[] Request(ServerMessage request)
+        public static byte[] Request(ServerMessage request, bool split = false)
         {
             IPEndPoint local;
             ClientConnection.DiscoveryReply reply;
@@ -118,7 +119,10 @@ namespace Dyno.Tests
                 tcp.Connect(IPAddress.Loopback, reply.message.PortNumber);
                 tcp.ReceiveTimeout = 5000;
                 byte[] frame = TCPPacket.ToByteArray(request);
-                tcp.GetStream().Write(frame, 0, frame.Length);
+                int first = split ? frame.Length / 2 : frame.Length;
+                tcp.GetStream().Write(frame, 0, first);
+                if (split) Thread.Sleep(200);
+                tcp.GetStream().Write(frame, first, frame.Length - first);
                 byte[] buffer = new byte[1032];
                 int n = 0;
                 while (n < 2 || n < (buffer[0] << 8 | buffer[1]))

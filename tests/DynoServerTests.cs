@@ -98,6 +98,14 @@ namespace Dyno.Tests
         }
 
         [Fact]
+        public void RequestThatArrivesInPiecesIsAnswered()
+        {
+            fx.WaitForServer();
+            byte[] reply = DynoServerFixture.Request(new ServerStatusRequestMessage(), true);
+            Assert.True(ServerStatusReplyMessage.IsValid(reply, 2, reply.Length - 2));
+        }
+
+        [Fact]
         public void TorpedoMakesServerStandDownAndComeBack()
         {
             fx.WaitForServer();

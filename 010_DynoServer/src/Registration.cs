@@ -333,14 +333,14 @@ namespace DynoServer
 			{
                 //get message length
                 byte[] pktLength = new byte[2];
-                incomingSocket.Receive(pktLength, 2, SocketFlags.None);
+                receiveAll(pktLength, 0, 2);
 				int length = (ushort)(IPAddress.NetworkToHostOrder(BitConverter.ToInt16(pktLength, 0)));
 				
                 //whole message now
                 buffer = new byte[length];
                 buffer[0] = pktLength[0];
                 buffer[1] = pktLength[1];
-                incomingSocket.Receive(buffer, 2, length - 2, SocketFlags.None);
+                receiveAll(buffer, 2, length - 2);
 			}
 			catch
             {
@@ -350,6 +350,19 @@ namespace DynoServer
 
             return buffer;
 		}
+
+        //reads exactly size bytes into buffer starting at offset
+        private void receiveAll(byte[] buffer, int offset, int size)
+        {
+            while (size > 0)
+            {
+                int received = incomingSocket.Receive(buffer, offset, size, SocketFlags.None);
+                if (received == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                offset += received;
+                size -= received;
+            }
+        }
 
 		private bool initialiseSocket()
 		{
