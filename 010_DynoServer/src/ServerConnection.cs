@@ -140,12 +140,12 @@ namespace DynoServer
 
 		/// <summary>
 		/// Reads two bytes at offsets 9 and 10 of the client ID and swaps their order; IDs shorter
-		/// than 10 bytes give -1, which neither IsDyno nor IsService accepts.
+		/// than 11 bytes give -1, which neither IsDyno nor IsService accepts.
 		/// </summary>
 		public short getClientIDType()
 		{
 			if( this.serverConnectionData.discoveryData.clientID != null
-				&& this.serverConnectionData.discoveryData.clientID.Length >= 10 )
+				&& this.serverConnectionData.discoveryData.clientID.Length >= 11 )
 			{
 				return System.Net.IPAddress.HostToNetworkOrder( System.BitConverter.ToInt16(serverConnectionData.discoveryData.clientID,9));
 			}
