@@ -375,7 +375,15 @@ namespace Snapshot
 					{
 						true
 					};
-					object foundStyle = NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Styles", styleArgs, null, null, styleCopyBack);
+					object foundStyle = null;
+					try
+					{
+						foundStyle = NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Styles", styleArgs, null, null, styleCopyBack);
+					}
+					catch (Exception)
+					{
+						foundStyle = null;
+					}
 					if (styleCopyBack[0])
 					{
 						lineDefinition.Style = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(styleArgs[0]), typeof(string));
@@ -596,7 +604,8 @@ namespace Snapshot
 						// Before tables 13 and 14 are placed, the document content is pulled back
 						// by two characters so that the new table attaches to the end of the
 						// existing text.
-						NewLateBinding.LateCall(RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null)), null, "MoveEnd", new object[]
+						range = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null));
+						NewLateBinding.LateCall(RuntimeHelpers.GetObjectValue(range), null, "MoveEnd", new object[]
 						{
 							MSWORD.WdUnits.wdCharacter,
 							-2
@@ -605,7 +614,7 @@ namespace Snapshot
 							"Unit",
 							"Count"
 						}, null, null, true);
-						table = RuntimeHelpers.GetObjectValue(Snapshot.SnapWrite.CreateTable(RuntimeHelpers.GetObjectValue(document), RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null)), tableDefinition));
+						table = RuntimeHelpers.GetObjectValue(Snapshot.SnapWrite.CreateTable(RuntimeHelpers.GetObjectValue(document), RuntimeHelpers.GetObjectValue(range), tableDefinition));
 						Snapshot.SnapWrite.SetColumnWidths(pageWidth, RuntimeHelpers.GetObjectValue(table), tableDefinition.ColumnWidths, true);
 						// At most two rows are marked as heading rows that repeat on each page. A
 						// table with fewer rows marks only the rows it has.
@@ -676,7 +685,8 @@ namespace Snapshot
 					}
 					else if (tableType == 14)
 					{
-						NewLateBinding.LateCall(RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null)), null, "MoveEnd", new object[]
+						range = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null));
+						NewLateBinding.LateCall(RuntimeHelpers.GetObjectValue(range), null, "MoveEnd", new object[]
 						{
 							MSWORD.WdUnits.wdCharacter,
 							-2
@@ -685,7 +695,7 @@ namespace Snapshot
 							"Unit",
 							"Count"
 						}, null, null, true);
-						table = RuntimeHelpers.GetObjectValue(Snapshot.SnapWrite.CreateTable(RuntimeHelpers.GetObjectValue(document), RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(RuntimeHelpers.GetObjectValue(document), null, "Content", new object[0], null, null, null)), tableDefinition));
+						table = RuntimeHelpers.GetObjectValue(Snapshot.SnapWrite.CreateTable(RuntimeHelpers.GetObjectValue(document), RuntimeHelpers.GetObjectValue(range), tableDefinition));
 						Snapshot.SnapWrite.SetColumnWidths(pageWidth, RuntimeHelpers.GetObjectValue(table), tableDefinition.ColumnWidths, true);
 					}
 					else if (tableType == 51)
