@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.Text;using MiriTor.Utilities;
+using System;using System.Collections.Generic;using System.Globalization;using System.Text;using MiriTor.Utilities;
 namespace MiriTor.FuelFlow{
 	public class DeviceMessage	{
 		public enum ParseStatus
@@ -32,7 +32,7 @@ namespace MiriTor.FuelFlow{
 		public float injectorFreq;
 		public float injectorDuty_percent;
 		public float injectorOnTime_ms;
-		private int injectorDutyErrorCnt = 0;
+		private static int injectorDutyErrorCnt = 0;
 
 		private readonly char[] comma = new char[] { ',' };
 
@@ -50,23 +50,23 @@ namespace MiriTor.FuelFlow{
 			if (values.Length <= NUM_OF_PARAMS)
 				throw new ApplicationException("too few parameters");
 
-			// float.Parse uses the current culture, so a decimal-comma locale would misread these
+			// float.Parse uses the invariant culture, so a decimal-comma locale does not misread these
 			// fields.
-			fuelFreqM1 = float.Parse(values[1]);
+			fuelFreqM1 = float.Parse(values[1], CultureInfo.InvariantCulture);
 			fuelPulsesM1 = UInt32.Parse(values[2]);
 			// The field order on the line differs from the declaration order: temperature comes
 			// third in each meter group, and pressure before ethanol.
 			fuelTemperatureM1_raw = UInt16.Parse(values[3]);
 
-			fuelFreqM2 = float.Parse(values[4]);
+			fuelFreqM2 = float.Parse(values[4], CultureInfo.InvariantCulture);
 			fuelPulsesM2 = UInt32.Parse(values[5]);
 			fuelTemperatureM2_raw = UInt16.Parse(values[6]);
 
-			fuelPressure_V = float.Parse(values[7]);
-			ethanolFreq = float.Parse(values[8]);
-			injectorFreq = float.Parse(values[9]);
-			injectorDuty_percent = float.Parse(values[10]);						
-			injectorOnTime_ms = float.Parse(values[NUM_OF_PARAMS]);
+			fuelPressure_V = float.Parse(values[7], CultureInfo.InvariantCulture);
+			ethanolFreq = float.Parse(values[8], CultureInfo.InvariantCulture);
+			injectorFreq = float.Parse(values[9], CultureInfo.InvariantCulture);
+			injectorDuty_percent = float.Parse(values[10], CultureInfo.InvariantCulture);						
+			injectorOnTime_ms = float.Parse(values[NUM_OF_PARAMS], CultureInfo.InvariantCulture);
 
 			////////////////////
 			// Detect 100% duty issue
