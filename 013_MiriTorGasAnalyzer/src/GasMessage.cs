@@ -199,7 +199,7 @@ namespace MiriTor.GasAnalyzer
 
 				if (cmdIndex != -1)
 				{
-					if ((cmdIndex - offset) + 5 - 1 > data.Length - cmdIndex)
+					if ((cmdIndex - offset) + 5 > length)
 					{
 						return ParseStatus.MoreData;
 					}
@@ -208,9 +208,9 @@ namespace MiriTor.GasAnalyzer
 					// counts any bytes skipped before it, so the caller drops that leading data
 					// together with the reply.
 					nUsed = (cmdIndex - offset) + 5;
-					msg = new Byte[nUsed - 1];
+					msg = new Byte[5];
 
-					for (i = 0; i < (nUsed - 1); i++)
+					for (i = 0; i < 5; i++)
 					{
 						msg[i] = data[cmdIndex + i];
 					}
@@ -310,9 +310,9 @@ namespace MiriTor.GasAnalyzer
 			// The copied message starts at the acknowledge byte and includes the checksum byte.
 			if (testCrc == data[endIndex])
 			{
-				msg = new Byte[nUsed - 1];
+				msg = new Byte[msgLen];
 
-				for (i = 0; i < (nUsed-1); i++)
+				for (i = 0; i < msgLen; i++)
 				{
 					msg[i] = data[cmdIndex + i];
 				}
