@@ -19,7 +19,7 @@ namespace Dyno.Tests
         public void HaltechFrameIsFoundCheckedAndUnpacked()
         {
             var ecu = new EcuMessage();
-            CAN_Packet last = Packet(0x14, 0xFB, 0xFA, 0);
+            CAN_Packet last = Packet(0x14, 0xFB, 0xFA, 2, 0);
             Assert.False(ecu.EcuTypeFound(Packet(0x10, 1, 2), EcuMessage.ECU_HALTECH_V1));
             Assert.False(ecu.EcuTypeFound(last, EcuMessage.ECU_HALTECH_V1));
             Assert.Equal(EcuMessage.ECU_HALTECH_V1, ecu.ecuType);
@@ -29,17 +29,19 @@ namespace Dyno.Tests
                 Packet(0x10, 0x12, 0x34, 0, 1, 0, 2, 9, 9), Packet(0x11, 0, 3, 0, 4, 0, 5, 0, 6),
                 Packet(0x12, 0, 7, 0, 8, 9, 9, 0, 10), Packet(0x13, 0, 11, 0, 12, 0, 13, 30, 0xFC), last
             };
-            byte sum = unchecked((byte)(0xFB + 0xFA));
+            byte sum = unchecked((byte)(0xFB + 0xFA + 2));
             for (int i = 0; i < 4; i++) for (int j = 0; j < 8; j++) sum += frame[i].data[j];
-            frame[4].data.b2 = (byte)(sum + 1);
+            frame[4].data.b3 = (byte)(sum + 1);
             for (int i = 0; i < 4; i++) Assert.Equal(EcuMessage.PacketStatus.Ok, ecu.ProcessPacket(frame[i]));
             Assert.Equal(EcuMessage.PacketStatus.BadChecksum, ecu.ProcessPacket(frame[4]));
 
             ecu = new EcuMessage();
             ecu.EcuTypeFound(last, EcuMessage.ECU_HALTECH_V1);
-            frame[4].data.b2 = sum;
+            frame[4].data.b3 = sum;
             for (int i = 0; i < 4; i++) ecu.ProcessPacket(frame[i]);
             Assert.Equal(EcuMessage.PacketStatus.NewFrame, ecu.ProcessPacket(frame[4]));
+            // The next frame's first packet arrives before the queued frame is unpacked.
+            ecu.ProcessPacket(Packet(0x10, 0x56, 0x78));
             ushort[] channels = ecu.UnpackFrame();
             Assert.Equal(13, channels.Length);
             Assert.Equal(0x1234, channels[0]);
@@ -75,7 +77,7 @@ namespace Dyno.Tests
         {
             var ecu = new EcuMessage();
             Assert.Equal(new ushort[] { 0x0FFF, 0x0234, 0, 0x0102 }, ecu.UnpackIOExpData(Packet(0x2C0, 0xFF, 0xFF, 0x12, 0x34, 0, 0, 1, 2)));
-            Assert.Equal(new ushort[] { 0x3FF, 0x1234, 0, 0 }, ecu.UnpackIOExpData(Packet(0x2C2, 0xFF, 0xC0, 0x12, 0x34, 0, 0, 0, 0)));
+            Assert.Equal(new ushort[] { 0x3FF, 0x48, 0, 0 }, ecu.UnpackIOExpData(Packet(0x2C2, 0xFF, 0xC0, 0x12, 0x34, 0, 0, 0, 0)));
             Assert.Equal(new ushort[] { 0x1234, 0x5678, 0, 0xFFFF }, ecu.UnpackHaltechV2Data(Packet(0x3E4, 0x12, 0x34, 0x56, 0x78, 0, 0, 0xFF, 0xFF)));
             Assert.Equal(4, ecu.UnpackTCData(Packet(0x2DC, 0, 1, 0, 2, 0, 3, 0, 4)).Length);
         }

@@ -208,10 +208,10 @@ namespace MiriTor.ECU
 
             if (ecuType == ECU_HALTECH_V1)
             {
-                // Last packet of the frame is only 2 bytes in length: active config index byte and the checksum
-                chksum += (byte)(ecuFrame[i].data.b0 + ecuFrame[i].data.b1);
+                // Last packet of the frame holds the two markers, the active config index byte and the checksum
+                chksum += (byte)(ecuFrame[i].data.b0 + ecuFrame[i].data.b1 + ecuFrame[i].data.b2);
 
-                return (chksum == ecuFrame[i].data.b2);
+                return (chksum == ecuFrame[i].data.b3);
             }
             else
             {
@@ -274,7 +274,7 @@ namespace MiriTor.ECU
                 return PacketStatus.BadChecksum;
 
             // Frames are queued only after both the marker check and the checksum pass.
-            SaveFrame(ecuFrame);
+            SaveFrame((CAN_Packet[])ecuFrame.Clone());
             frameIndex = 0;
             return PacketStatus.NewFrame;
         }
@@ -386,7 +386,7 @@ namespace MiriTor.ECU
             if (!DoMotecSet3Checksum())
                 return PacketStatus.BadChecksum;
 
-            SaveFrame(MotecSet3Frame);
+            SaveFrame((CAN_Packet[])MotecSet3Frame.Clone());
             MotecSet3_FrameIndex = 0;
             return PacketStatus.NewFrame;
         }
@@ -699,9 +699,9 @@ namespace MiriTor.ECU
             {
                 // 4 inputs with range of 0 to 10vdc, shift off 6-bits to remove remainder
                 us[0] =(ushort)(((pkt.data.b0 << 8) | pkt.data.b1)>>6);
-                us[1] =(ushort)((pkt.data.b2 << 8 | pkt.data.b3));
+                us[1] =(ushort)((pkt.data.b2 << 8 | pkt.data.b3)>>6);
                 us[2] =(ushort)(((pkt.data.b4 << 8) | pkt.data.b5)>>6);
-                us[3] =(ushort)((pkt.data.b6 << 8 | pkt.data.b7));
+                us[3] =(ushort)((pkt.data.b6 << 8 | pkt.data.b7)>>6);
             }
             else if (pkt.id == IOEXP_A_STS || pkt.id == IOEXP_B_STS)
             {

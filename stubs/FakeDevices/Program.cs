@@ -408,8 +408,8 @@ namespace FakeDevices
                 {
                     byte[][] p = packets(5, n);
                     p[3][6] = 30; p[3][7] = 0xFC;
-                    p[4] = new byte[] { 0xFB, 0xFA, 0 };
-                    p[4][2] = sum(p, 4, 2);
+                    p[4] = new byte[] { 0xFB, 0xFA, 0, 0 };
+                    p[4][3] = sum(p, 4, 3);
                     for (int i = 0; i < 5; i++) frame((uint)(0x10 + i), p[i]);
                 }
                 else if (type == "motec1")
