@@ -587,7 +587,7 @@ namespace MiriTor.OBD2
                     {
                         // Each stored code takes two bytes after the mode byte; a reply of only
                         // mode and one byte sends that byte alone as the LSB.
-                        for( int i = 1; i < rxResponse[respIdx].Length; i+=2 )
+                        for( int i = 1; (i < rxResponse[respIdx].Length) && ((i+1 < rxResponse[respIdx].Length) || (i == 1)); i+=2 )
                         {
                             int lastIndex = rxResponse[respIdx].Length-1;
                             if(lastIndex == 1)
