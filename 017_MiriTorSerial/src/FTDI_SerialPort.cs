@@ -763,9 +763,10 @@ namespace MiriTor.Serial
 
         public long GetComPortNumber()
         {
-            long portNumber;
+            long portNumber = 0;
             ThrowFTFail(FT_GetComPortNumber(hOpenFile, out portNumber));
-            return (portNumber);
+            // The driver writes a 32-bit value, so only the low 32 bits are meaningful.
+            return (unchecked((int)portNumber));
         }
 
         public void ResetPort()
