@@ -335,9 +335,9 @@ namespace MiriTor.SerialDyno {
 		
 		public override int CopyToArray(byte[] buffer, int offset, int length) {
 			buffer[offset] = (byte)MSG_TYPE;
-			byte[] nums = Utilities.Parser.GetBytes((uint)COMMAND_VALUE);
+			byte[] nums = Utilities.Parser.GetBytes_LE((uint)COMMAND_VALUE);
 			nums.CopyTo(buffer, offset + COMMAND_POS);
-			nums = Utilities.Parser.GetBytes(dynoType);
+			nums = Utilities.Parser.GetBytes_LE(dynoType);
 			// Only the low two bytes of the converted value are kept.
 			Array.Resize(ref nums, DYNOTYPE_SIZE);
 			nums.CopyTo(buffer, DYNOTYPE_POS + offset);
@@ -376,9 +376,9 @@ namespace MiriTor.SerialDyno {
 		
 		public override int CopyToArray(byte[] buffer, int offset, int length) {
 			buffer[offset] = (byte)MSG_TYPE;
-			byte[] nums = Utilities.Parser.GetBytes(COMMAND_VALUE);
+			byte[] nums = Utilities.Parser.GetBytes_LE(COMMAND_VALUE);
 			nums.CopyTo(buffer, offset + COMMAND_POS);
-			nums = Utilities.Parser.GetBytes(timeStamp);
+			nums = Utilities.Parser.GetBytes_LE(timeStamp);
 			Array.Resize(ref nums, TIMESTAMP_SIZE);
 			nums.CopyTo(buffer, TIMESTAMP_POS + offset);
 			return TOTAL_SIZE;
