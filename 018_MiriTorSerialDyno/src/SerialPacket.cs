@@ -59,7 +59,7 @@ namespace MiriTor.SerialDyno {
 			if (data.Length - offset < length || length < HEADER_SIZE)
 				throw new ArgumentException("Invalid Length", "data");
 			byte len = data[LENGTH_POS + offset];
-			if (len > length || len < HEADER_SIZE)
+			if (len < 1 || HEADER_SIZE + len + CHECK_SIZE > length)
 				throw new ArgumentException("Invalid length in packet");
 			byte chksum = 0xff;
 			int i;
@@ -68,8 +68,8 @@ namespace MiriTor.SerialDyno {
 			if (chksum != data[HEADER_SIZE + offset + len])
 				throw new ArgumentException("Invalid checksum");
 			DeviceMessage msg = DeviceMessage.Create(data, offset + HEADER_SIZE, len);
-			// bytesUsed leaves out the checksum byte.
-			bytesUsed = len + HEADER_SIZE;
+			// bytesUsed includes the checksum byte.
+			bytesUsed = len + HEADER_SIZE + CHECK_SIZE;
 			return (msg);
 		}
 		
