@@ -334,7 +334,7 @@ namespace MiriTor.USBDyno
 
                         // After a CRC failure Parse has advanced only one byte past the sync, so
                         // the loop rescans the rest of the packet for a real sync byte.
-                        if (!msg.IsPktValid)
+                        if (!msg.IsPktValid && log != null)
                         {
                             log.LogDebug("BAD PACKET");
                             // Dumps all the bytes still unprocessed from this packet's offset, not
