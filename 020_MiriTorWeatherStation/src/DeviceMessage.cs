@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using MiriTor.Utilities;
 
 namespace MiriTor.WeatherStation
@@ -73,11 +74,11 @@ namespace MiriTor.WeatherStation
                 throw new ApplicationException("invalid major version");
             }
 
-            // float.Parse uses the current culture, so a locale with a comma decimal separator
-            // changes how these fields read.
-            temperature = float.Parse(sa[1]);
-            humidity = float.Parse(sa[2]);
-            pressure = float.Parse(sa[3]);
+            // float.Parse uses the invariant culture, so the dot decimal separator reads the
+            // same under any locale.
+            temperature = float.Parse(sa[1], CultureInfo.InvariantCulture);
+            humidity = float.Parse(sa[2], CultureInfo.InvariantCulture);
+            pressure = float.Parse(sa[3], CultureInfo.InvariantCulture);
         }
 
         public static DeviceMessage GetMessage(byte[] buffer, int offset, int length, out int nUsed)
