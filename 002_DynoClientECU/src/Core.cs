@@ -63,7 +63,8 @@ namespace DynoClientECU
         {
             // The timer disposes itself after firing once; if Start throws, the dispose line is
             // never reached.
-            Start();
+            if (!isRunning)
+                Start();
             (state as Timer).Dispose();
         }
 

@@ -151,7 +151,8 @@ namespace DynoClientFUEL
         /// </summary>
         private void DelayedStart(object state)
         {
-            Start();
+            if (!isRunning)
+                Start();
             ((Timer)state).Dispose();
         }
 

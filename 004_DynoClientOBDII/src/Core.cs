@@ -69,7 +69,8 @@ namespace DynoClientOBDII
       private void DelayedStart(object state)
       {
          // Dispose runs only after Start returns; if Start throws, the timer is not disposed here.
-         Start();
+         if (!isRunning)
+            Start();
 
          ((Timer)state).Dispose();  // Release delayed start timer
       }

@@ -53,7 +53,8 @@ namespace DynoClientSerial
         /// </summary>
         void DelayedStart(object state)
         {
-            Start();
+            if (!isRunning)
+                Start();
             (state as Timer).Dispose();
         }
 

@@ -58,7 +58,8 @@ namespace DynoClientUSB
         /// </summary>
         private void DoStart(Object state)
         {
-            Start();
+            if (!isRunning)
+                Start();
             (state as Timer).Dispose();
         }
 
