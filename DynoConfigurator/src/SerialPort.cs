@@ -15,7 +15,7 @@ namespace DynoConfigurator
     /// Open and Close hide the base methods with new, so a call through a SerialPort-typed
     /// reference reaches the base versions, not these.
     /// </summary>
-    public class EvdaRen : SerialPort
+    public class DynoSerialPort : SerialPort
     {
         public struct sPortConfig
         {
@@ -29,25 +29,25 @@ namespace DynoConfigurator
 
         public SerialHandler.SerialPortClosure ObjSerialClosure = new SerialHandler.SerialPortClosure();
         
-        public EvdaRen() : base()
+        public DynoSerialPort() : base()
         {
         }
-        public EvdaRen(IContainer container) : base(container)
+        public DynoSerialPort(IContainer container) : base(container)
         {
         }
-        public EvdaRen(String portName) : base(portName)
+        public DynoSerialPort(String portName) : base(portName)
         {
         }
-        public EvdaRen(String portName, int baudRate) : base(portName, baudRate)
+        public DynoSerialPort(String portName, int baudRate) : base(portName, baudRate)
         {
         }
-        public EvdaRen(String portName, int baudRate, Parity parity) : base(portName, baudRate, parity)
+        public DynoSerialPort(String portName, int baudRate, Parity parity) : base(portName, baudRate, parity)
         {
         }
-        public EvdaRen(String portName, int baudRate, Parity parity, int dataBits) : base(portName, baudRate, parity, dataBits)
+        public DynoSerialPort(String portName, int baudRate, Parity parity, int dataBits) : base(portName, baudRate, parity, dataBits)
         {
         }
-        public EvdaRen(String portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) : base(portName, baudRate, parity, dataBits, stopBits)
+        public DynoSerialPort(String portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) : base(portName, baudRate, parity, dataBits, stopBits)
         {
         }
 
@@ -148,7 +148,7 @@ namespace DynoConfigurator
         /// specific code designed to work around the design flaws in .NET 1.1. In .NET 2.0, this workaround
         /// might not be necessary because the newer version checks a "closed" flag before shutting down
         /// the worker thread.
-        public static void SafeDisconnect(EvdaRen port, Stream internalSerialStream)
+        public static void SafeDisconnect(DynoSerialPort port, Stream internalSerialStream)
         {
             // Both finalizers are suppressed first, so the GC cannot finalize either object
             // halfway through this shutdown.
@@ -423,8 +423,8 @@ namespace SerialHandler
                 const int ERROR_IO_PENDING = 997;
                 const int ERROR_INVALID_PARAMETER = 87;
 
-                // objData must be a EvdaRen. The cast throws otherwise, outside any try.
-                EvdaRen objPort = (EvdaRen)objData;
+                // objData must be a DynoSerialPort. The cast throws otherwise, outside any try.
+                DynoSerialPort objPort = (DynoSerialPort)objData;
 
                 if ( string.IsNullOrEmpty(objPort.PortName))
                 {
@@ -570,7 +570,7 @@ namespace SerialHandler
             /// start leaves the first thread running untracked. Background threads do not keep the
             /// process alive.
             /// </summary>
-            public bool startSerialMonitorThread(EvdaRen objData)
+            public bool startSerialMonitorThread(DynoSerialPort objData)
             {
                 string errMsg = "";
 

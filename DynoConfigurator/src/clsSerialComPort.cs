@@ -64,7 +64,7 @@ namespace DynoConfigurator
         /// </summary>
         public List<string> strRcvDataLine = new List<string>();
 
-        EvdaRen objSerialPort = new EvdaRen();    // Serial port object
+        DynoSerialPort objSerialPort = new DynoSerialPort();    // Serial port object
         private char[] strRcvData = new char[MAX_RCV_BUFFER_SIZE];    // Local Buffer Containing serial data [Receive]
         private bool bContinueThread = true;    // True - If Serial thread is running. False when the thread needs to go down
         /// <summary>
@@ -342,7 +342,7 @@ namespace DynoConfigurator
         {
             if (objSerialPort == null)
             {
-                objSerialPort = new EvdaRen();
+                objSerialPort = new DynoSerialPort();
             }
 
             if (objSerialPort.IsOpen)
@@ -425,9 +425,9 @@ namespace DynoConfigurator
         /// Returns true both when the port was closed here and when it was already closed; the only
         /// false results are a null port object and an exception.
         /// </summary>
-        public bool CloseComPort(EvdaRen objSer)
+        public bool CloseComPort(DynoSerialPort objSer)
         {
-            EvdaRen objLocalPort = objSer;
+            DynoSerialPort objLocalPort = objSer;
             try
             {
                 if (objLocalPort != null)
@@ -534,7 +534,7 @@ namespace DynoConfigurator
             }
             try
             {
-                EvdaRen objSer = pObj.objSerialPort;
+                DynoSerialPort objSer = pObj.objSerialPort;
 
                 if(pObj.OpenComPort()==false)
                 {
@@ -795,7 +795,7 @@ namespace DynoConfigurator
         {
             try
             {
-                EvdaRen objSer = this.objSerialPort;
+                DynoSerialPort objSer = this.objSerialPort;
                 if (objSer == null)
                 {
                     strErrMsg = strModuleName + ": WritetoComPort : Serial Port Object is null\n";
@@ -909,7 +909,7 @@ namespace DynoConfigurator
         {
             try
             {
-                EvdaRen objSer = this.objSerialPort;
+                DynoSerialPort objSer = this.objSerialPort;
                 if (objSer == null)
                 {
                     strErrMsg = strModuleName + ": WritetoComPort : Serial Port Object is null\n";
