@@ -602,10 +602,9 @@ namespace DynoConfigurator
                                         }
 
 
-                                        object objTemp;
                                         // The line is added only while the lock is held, so the
                                         // Pulse and Exit that follow run under that lock.
-                                        Monitor.Enter(objTemp = objSerial_RcvSignal);
+                                        Monitor.Enter(objSerial_RcvSignal);
 
                                         strRcvDataLine.Add(strRda);
 

@@ -207,7 +207,7 @@ namespace MiriTor.SerialDyno {
 	}
 		
 	public class SerialNumberReqMessage : Group5ReqMessage {
-		public const uint COMMAND_VALUE = (uint)0;
+		public const uint COMMAND_VALUE = 0;
 	
 		public SerialNumberReqMessage() : base(COMMAND_VALUE) {}
 		
@@ -222,7 +222,7 @@ namespace MiriTor.SerialDyno {
 	}
 	
 	public class DynoTypeReqMessage : Group5ReqMessage {
-		public const uint COMMAND_VALUE = (uint)1;
+		public const uint COMMAND_VALUE = 1;
 	
 		public DynoTypeReqMessage() : base(COMMAND_VALUE) {}
 		
@@ -237,7 +237,7 @@ namespace MiriTor.SerialDyno {
 	}
 	
 	public class DynoTimeReqMessage : Group5ReqMessage {
-		public const uint COMMAND_VALUE = (uint)2;
+		public const uint COMMAND_VALUE = 2;
 	
 		public DynoTimeReqMessage() : base(COMMAND_VALUE) {}
 		
@@ -254,7 +254,7 @@ namespace MiriTor.SerialDyno {
 	public class SerialNumberMessage : DeviceMessage {
 		public const int MSG_TYPE = 6;
 
-		public const uint COMMAND_VALUE = (uint)0;
+		public const uint COMMAND_VALUE = 0;
 
 		public const int COMMAND_SIZE = 4;	
 		public const int SERIAL_SIZE = 8;
@@ -307,7 +307,7 @@ namespace MiriTor.SerialDyno {
 	public class DynoTypeMessage : DeviceMessage {
 		public const int MSG_TYPE = 6;
 
-		public const uint COMMAND_VALUE = (uint)1;
+		public const uint COMMAND_VALUE = 1;
 
 		public const int COMMAND_SIZE = 4;	
 		public const int DYNOTYPE_SIZE = 2;
@@ -335,7 +335,7 @@ namespace MiriTor.SerialDyno {
 		
 		public override int CopyToArray(byte[] buffer, int offset, int length) {
 			buffer[offset] = (byte)MSG_TYPE;
-			byte[] nums = Utilities.Parser.GetBytes_LE((uint)COMMAND_VALUE);
+			byte[] nums = Utilities.Parser.GetBytes_LE(COMMAND_VALUE);
 			nums.CopyTo(buffer, offset + COMMAND_POS);
 			nums = Utilities.Parser.GetBytes_LE(dynoType);
 			// Only the low two bytes of the converted value are kept.
@@ -348,7 +348,7 @@ namespace MiriTor.SerialDyno {
 	public class DynoTimeMessage : DeviceMessage {
 		public const int MSG_TYPE = 6;
 
-		public const uint COMMAND_VALUE = (uint)2;
+		public const uint COMMAND_VALUE = 2;
 
 		public const int COMMAND_SIZE = 4;	
 		public const int TIMESTAMP_SIZE = 4;

@@ -100,9 +100,7 @@ namespace MiriTor.Win32
 						{
 							case 0: retStatus = IOStatus.Succeeded; break;
 							case 1: retStatus = IOStatus.Stopped; break;
-							// 258 is WaitHandle.WaitTimeout, which WaitAny returns when timeoutMS
-							// elapses.
-							case 258: retStatus = IOStatus.Timeout; break;
+							case WaitHandle.WaitTimeout: retStatus = IOStatus.Timeout; break;
 							default: Debug.Assert(false, "handle it plz!", "WaitAny gave us anther valid value"); break;
 						}
 					} else {
