@@ -163,8 +163,10 @@ namespace DynoServer
                                     break;
 
                                 case ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_COMMAND:
+                                    // only a client on this computer may stop the service
                                     if (rxVersion == ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_VERSION &&
-                                        rxBuffer.Length == ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_LENGTH)
+                                        rxBuffer.Length == ServerCommands.TCP_SERVER_KILL_SERVER_VALUE_LENGTH &&
+                                        IPAddress.IsLoopback(((IPEndPoint)incomingSocket.RemoteEndPoint).Address))
                                     {
                                         string[] serviceArgs = new string[] { "e" };
 

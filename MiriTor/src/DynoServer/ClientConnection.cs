@@ -198,12 +198,13 @@ namespace MiriTor.DynoServer
         #region single methods
 
         /// <summary>
-        /// Sends one datagram from a throwaway socket. It reports the local endpoint so the caller
-        /// can listen for the reply on the same port.
+        /// Sends one datagram from a throwaway socket, or from replyClient, which is left open to
+        /// take the reply once the send succeeds. It reports the local endpoint so the caller can
+        /// listen for the reply on the same port.
         /// </summary>
-        public IOStatus SendUDPCommand(out IPEndPoint localEndPoint, ServerMessage msg, IPAddress toAddress, ushort toPort, bool multicast)
+        public IOStatus SendUDPCommand(out IPEndPoint localEndPoint, ServerMessage msg, IPAddress toAddress, ushort toPort, bool multicast, UdpClient replyClient = null)
         {
-            UdpClient client = new UdpClient();
+            UdpClient client = replyClient ?? new UdpClient();
             client.ExclusiveAddressUse = false;
             client.EnableBroadcast = multicast;
             client.DontFragment = true;
@@ -238,7 +239,7 @@ namespace MiriTor.DynoServer
             {
                 try
                 {
-                    client.Close();
+                    if (replyClient == null || status != IOStatus.Succeeded) client.Close();
                 }
                 catch
                 {
@@ -250,23 +251,26 @@ namespace MiriTor.DynoServer
             return status;
         }
         /// <summary>
-        /// Binds fromAddress:fromPort and waits for one datagram, for at most waitMS, or until Stop
-        /// is called.
+        /// Binds fromAddress:fromPort, unless given the client that sent the request from there,
+        /// and waits for one datagram, for at most waitMS, or until Stop is called.
         /// </summary>
-        public IOStatus RecvUDPReply(out ServerMessage msg, out IPEndPoint remoteEndPoint, IPAddress fromAddress, ushort fromPort, int waitMS)
+        public IOStatus RecvUDPReply(out ServerMessage msg, out IPEndPoint remoteEndPoint, IPAddress fromAddress, ushort fromPort, int waitMS, UdpClient udpClient = null)
         {
             msg = null;
             remoteEndPoint = null;
             EventWaitHandle rxEvent = new AutoResetEvent(false);
 
             IPEndPoint udpEndPoint = new IPEndPoint(fromAddress, fromPort);
-            UdpClient udpClient = new UdpClient();
-            udpClient.ExclusiveAddressUse = false;
-            udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            udpClient.Client.ReceiveTimeout = 1000;
-            // Binding the port the request came from catches a reply the server sends back to that
-            // source port.
-            udpClient.Client.Bind(udpEndPoint);
+            if (udpClient == null)
+            {
+                udpClient = new UdpClient();
+                udpClient.ExclusiveAddressUse = false;
+                udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                udpClient.Client.ReceiveTimeout = 1000;
+                // Binding the port the request came from catches a reply the server sends back to
+                // that source port.
+                udpClient.Client.Bind(udpEndPoint);
+            }
 
 
             IOStatus rxStatus = IOStatus.None;
@@ -354,12 +358,15 @@ namespace MiriTor.DynoServer
         {
             reply = null;
             ServerMessage msg = new DiscoveryMessage(ident);
-            IOStatus status = SendUDPCommand(out localEndPoint, msg, address, port, address.Equals(IPAddress.Broadcast));
+            // The socket that sends the request also takes the reply, so a quick reply cannot
+            // come while no socket is open on that port.
+            UdpClient client = new UdpClient();
+            IOStatus status = SendUDPCommand(out localEndPoint, msg, address, port, address.Equals(IPAddress.Broadcast), client);
             if (status != IOStatus.Succeeded) return status;
             IPEndPoint remoteEndPoint;
 
             // Listens on every local address at the port just used for sending.
-            status = RecvUDPReply(out msg, out remoteEndPoint, IPAddress.Any, (ushort)localEndPoint.Port, waitMS);
+            status = RecvUDPReply(out msg, out remoteEndPoint, IPAddress.Any, (ushort)localEndPoint.Port, waitMS, client);
             if (status != IOStatus.Succeeded) return status;
             if (msg is DiscoveryReplyMessage)
             {
