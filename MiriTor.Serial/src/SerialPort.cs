@@ -478,10 +478,10 @@ namespace MiriTor.Serial
             switch (config.handshake)
             {
                 case Handshake.RequestToSend:
-                    dcb.Flags |= DCBFlags.fRtsControl_ENABLE;
+                    dcb.Flags |= DCBFlags.fRtsControl_HANDSHAKE | DCBFlags.fOutxCtsFlow;
                     break;
                 case Handshake.RequestToSendXOnXOff:
-                    dcb.Flags |= DCBFlags.fDtrControl_HANDSHAKE;
+                    dcb.Flags |= DCBFlags.fRtsControl_HANDSHAKE | DCBFlags.fOutxCtsFlow | DCBFlags.fOutX | DCBFlags.fInX;
                     break;
                 case Handshake.XOnXOff:
                     dcb.Flags |= DCBFlags.fOutX | DCBFlags.fInX;

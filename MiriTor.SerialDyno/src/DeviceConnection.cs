@@ -43,7 +43,7 @@ namespace MiriTor.SerialDyno
 	    private volatile ushort msgTimeOffset = 0;
         
         public ushort DynoType {
-            get {return Convert.ToUInt16(dynoType);}
+            get {return (ushort)dynoType;} // 0xFFFF until the dyno has sent its type
         }
         
         private volatile int dynoType = -1;
