@@ -559,7 +559,8 @@ namespace Snapshot
 		public static void WaitForClose(object document)
 		{
 			string str = Conversions.ToString(NewLateBinding.LateGet(document, null, "Name", new object[0], null, null, null));
-			bool isOpen = false;
+			// Open until a poll finds otherwise, so a busy first poll is retried.
+			bool isOpen = true;
 
 			do
 			{
