@@ -139,6 +139,7 @@ namespace Dyno.Tests
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\MiriTor\Dyno", "Data Directory", dyno.Root + "/data");
             Directory.CreateDirectory(dyno.Transfer(""));
             var logger = new clsLogger(Path.Combine(dyno.Root, "logs"));
+            logger.startLogger();
             var control = new clsSerialComControl(ref logger);
             try
             {
@@ -189,6 +190,8 @@ namespace Dyno.Tests
             finally
             {
                 control.StopSerialComms();
+                // Stopping a started logger closes the writer that all loggers share.
+                logger.stopLogging();
                 DynoServerFixture.Stop(pair);
             }
         }
@@ -210,6 +213,18 @@ namespace Dyno.Tests
             Assert.Contains("[/dev/ttyUSBmissing] is not available", ((FrmErrorMsg)DynoConfiguratorSession.Form("FrmErrorMsg")).strErrorMsg);
             DynoConfiguratorSession.Answer("FrmErrorMsg", "btnOK");
             Assert.True(program.Join(60000), "the program did not end");
+        }
+
+        [Fact]
+        public void LoggerWritesWhatIsStillQueuedWhenStopped()
+        {
+            string logs = Path.Combine(dyno.Root, "logs");
+            var logger = new clsLogger(logs);
+            logger.startLogger();
+            for (int i = 0; i < 500; i++)
+                logger.LogToFileNew("entry " + i);
+            logger.stopLogging();
+            Assert.Equal(500, File.ReadAllLines(Path.Combine(logs, "LogFile_SerialTestApp.log")).Length);
         }
 
         [Fact]

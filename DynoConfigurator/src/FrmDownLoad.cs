@@ -10,7 +10,7 @@ namespace DynoConfigurator
         public const int SC_CLOSE      = 0xF060;
         /// <summary>
         /// Static, so it is shared by every instance of this form. Only MessageHandler sets it, and
-        /// FrmDownLoad_FormClosing waits on it.
+        /// FrmDownLoad_FormClosing resets it and then waits on it.
         /// </summary>
         private static ManualResetEvent AbortScreenSignal = new ManualResetEvent(false);
         private static ManualResetEvent Mre = new ManualResetEvent(false);
@@ -1014,8 +1014,10 @@ namespace DynoConfigurator
                 lblProgress.Text = "Terminating Transfer .....";
                 // Tells MessageHandler that the interrupt comes from closing the form. The
                 // interrupt response then sets AbortScreenSignal for the wait below, instead of
-                // setting bInterrupted for the timer.
+                // setting bInterrupted for the timer. The signal is cleared first, so only the
+                // answer to this interrupt ends the wait below.
                 bAbortScreen = true;
+                AbortScreenSignal.Reset();
                 Thread.Sleep(900);
                 string strtemp;
                 strtemp = "";
@@ -1027,13 +1029,15 @@ namespace DynoConfigurator
                     return;
                 }
 
-                // Polls on the UI thread every 100 ms until AbortScreenSignal is set. Only
-                // MessageHandler sets it, after an interrupt response or a connect or receive
-                // timeout, and there is no timeout here.
+                // Polls on the UI thread every 100 ms until AbortScreenSignal is set, pumping
+                // messages so that MessageHandler's Invoke calls can run. Only MessageHandler sets
+                // it, after an interrupt response or a connect or receive timeout, and there is no
+                // timeout here.
                 while (true)
                 {
                     if (AbortScreenSignal.WaitOne(0))
                         break;
+                    Application.DoEvents();
                     Thread.Sleep(100);
                 }
                 tmrDownLoad.Enabled = false;

@@ -341,7 +341,7 @@ namespace SerialHandler
                 public UIntPtr InternalHigh;
                 public uint Offset;
                 public uint OffsetHigh;
-                public Microsoft.Win32.SafeHandles.SafeWaitHandle EventHandle;
+                public IntPtr EventHandle;
             }
 
 
@@ -354,10 +354,13 @@ namespace SerialHandler
             private const uint SERIAL_EV_EVENT2 = 0x1000;
 
             [DllImport("kernel32.dll", SetLastError = true)]
-            private static extern bool WaitCommEvent(Microsoft.Win32.SafeHandles.SafeFileHandle hFile, out uint lpEvtMask, OVERLAPPED lpOverlapped);
+            private static extern bool WaitCommEvent(Microsoft.Win32.SafeHandles.SafeFileHandle hFile, out uint lpEvtMask, IntPtr lpOverlapped);
 
             [DllImport("kernel32.dll", SetLastError = true)]
             private static extern bool SetCommMask(Microsoft.Win32.SafeHandles.SafeFileHandle hFile, UInt32 dwEvtMask);    // Set Event Mask
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            private static extern bool GetCommMask(Microsoft.Win32.SafeHandles.SafeFileHandle hFile, out UInt32 lpEvtMask);
 
             [DllImport("kernel32.dll")]
             private static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
@@ -462,7 +465,10 @@ namespace SerialHandler
                 
                 try 
                 {
-                    bool bStatus = SetCommMask(hFile, SERIAL_EV_EVENT2);
+                    // The flag is added to the port's own mask, so its data, pin and error
+                    // events go on.
+                    uint dwEvtMask;
+                    bool bStatus = GetCommMask(hFile, out dwEvtMask) && SetCommMask(hFile, dwEvtMask | SERIAL_EV_EVENT2);
                     if (!bStatus)
                     {
                         Console.WriteLine("SetCommMask failed with error {0}.\n", Marshal.GetLastWin32Error());
@@ -490,7 +496,11 @@ namespace SerialHandler
                 ovc.InternalHigh = System.UIntPtr.Zero;
                 ovc.Offset = 0;
                 ovc.OffsetHigh = 0;
-                ovc.EventHandle = myAutoResetEvent.SafeWaitHandle ;
+                ovc.EventHandle = myAutoResetEvent.SafeWaitHandle.DangerousGetHandle();
+                // The system writes to the OVERLAPPED until the wait completes, so it is kept in
+                // native memory that does not move.
+                IntPtr pOvc = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(OVERLAPPED)));
+                Marshal.StructureToPtr(ovc, pOvc, false);
 
                 try 
                 {
@@ -500,16 +510,17 @@ namespace SerialHandler
                         // WaitCommEvent is issued until its event fires.
                         if ( false == resetEvent )
                         {
-                            bResult = WaitCommEvent(hFile, out dwOvCom, ovc);
+                            bResult = WaitCommEvent(hFile, out dwOvCom, pOvc);
                             if (false == bResult)
                             {
-                                Console.WriteLine(" Error : {0}", GetMessage(Marshal.GetLastWin32Error()));
-
+                                // Read before GetMessage, whose FormatMessage call sets the last
+                                // error again.
                                 int errRes = Marshal.GetLastWin32Error() ;
-                                // Both 997 and 87 are treated as a pending wait. Any other error
-                                // ends the monitor.
-                                if ( ( ERROR_IO_PENDING == errRes ) 
-                                    || ( ERROR_INVALID_PARAMETER == errRes) )
+                                Console.WriteLine(" Error : {0}", GetMessage(errRes));
+
+                                // Only 997 is a pending wait. Any other error, such as 87 when a
+                                // wait is already posted on the port, ends the monitor.
+                                if ( ERROR_IO_PENDING == errRes )
                                 {
                                     Console.Write("Got Error {0}\n", errRes);
                                     resetEvent = true ;
@@ -557,6 +568,14 @@ namespace SerialHandler
                 {
                     string errMsg = ex.Message;
                     Console.WriteLine("Terminating Com {0} Ex {1}", objPort.PortName, errMsg);
+                }
+                finally
+                {
+                    // A wait still posted may yet write to it, so it is then left allocated.
+                    if (!resetEvent)
+                    {
+                        Marshal.FreeHGlobal(pOvc);
+                    }
                 }
             }
 

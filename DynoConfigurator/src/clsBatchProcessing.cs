@@ -628,10 +628,11 @@ namespace DynoConfigurator
         private bool PerformBatchStop(ref eExitCodes eRetCode)
         {
             string strLog = "";
-            bool bFlag;
+            bool bFlag = true;
             bool bPermFailure = false;
             
-            // The "exit" command is sent only in console mode, and it is not waited on.
+            // The "exit" command is sent only in console mode, and it is not waited on. If it
+            // fails, comms, logging and the service are still stopped and restarted below.
             if (objManager.bConsoleMode)
             {
                 bFlag = ProcessUserFunctionType("exit", ref strLog, ref bPermFailure);
@@ -639,7 +640,6 @@ namespace DynoConfigurator
                 {
                     strLog = "*** Error In Stopping Serial Comms ****";
                     objLogger.LogToFile(ref strLog);
-                    return false;
                 }
                 Thread.Sleep(100);
             }
@@ -662,7 +662,7 @@ namespace DynoConfigurator
             // The service is always restarted on a normal stop, to undo the stop made at start.
             objServices.PerformStart();
 
-            return true;
+            return bFlag;
         }
        
         #endregion
@@ -910,33 +910,36 @@ namespace DynoConfigurator
 
 
             // Now setup the message for the UI Thread here...
-            lock (objManager.objUIInputSignal)
+            // The return lock is taken first, so the handler's pulse cannot come before the wait.
+            lock (objReturnSignal)
             {
-                objManager.dataUserInput.eFunctNo = eFunctType;
-                objManager.dataUserInput.strData = strData;
-                objManager.dataUserInput.strParts = strWordParts;
-                objManager.dataUserInput.bInterruptable = bInterruptable;
-                objManager.dataUserInput.ClassFunctionHandler = BatchMessageHandler;
-
-                Monitor.Pulse(objManager.objUIInputSignal);
-            }
-
-            // The wait has no timeout. If no final response is pulsed, this call blocks.
-            if (eFunctType != WinConsoleFunctions.FUNCTION_EXIT_CONSOLE)
-                lock (objReturnSignal)
+                lock (objManager.objUIInputSignal)
                 {
-                        bWaitFlag = Monitor.Wait(objReturnSignal);
-                        if ( ! bWaitFlag) 
-                        {
-                            eHandlerRetCode = eExitCodes.EXIT_CONNECTIONFAILURE;
-                            return false;
-                        }
+                    objManager.dataUserInput.eFunctNo = eFunctType;
+                    objManager.dataUserInput.strData = strData;
+                    objManager.dataUserInput.strParts = strWordParts;
+                    objManager.dataUserInput.bInterruptable = bInterruptable;
+                    objManager.dataUserInput.ClassFunctionHandler = BatchMessageHandler;
 
-                        if (eHandlerRetCode == eExitCodes.EXIT_SUCCESS)
-                            return true;
-                        else
-                            return false;
+                    Monitor.Pulse(objManager.objUIInputSignal);
                 }
+
+                // The wait has no timeout. If no final response is pulsed, this call blocks.
+                if (eFunctType != WinConsoleFunctions.FUNCTION_EXIT_CONSOLE)
+                {
+                    bWaitFlag = Monitor.Wait(objReturnSignal);
+                    if ( ! bWaitFlag) 
+                    {
+                        eHandlerRetCode = eExitCodes.EXIT_CONNECTIONFAILURE;
+                        return false;
+                    }
+
+                    if (eHandlerRetCode == eExitCodes.EXIT_SUCCESS)
+                        return true;
+                    else
+                        return false;
+                }
+            }
             return true;
         }
 

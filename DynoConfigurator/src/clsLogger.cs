@@ -135,8 +135,8 @@ namespace DynoConfigurator
          }
 
         /// <summary>
-        /// Clears bContinueThread and waits for the thread; queued entries not yet written when the
-        /// loop sees the flag are dropped.
+        /// Clears bContinueThread and waits for the thread, which first writes the entries still
+        /// queued.
         /// </summary>
         public void stopLogging()
         {
@@ -304,7 +304,7 @@ namespace DynoConfigurator
 
         /// <summary>
         /// Drains the queue oldest first, one entry per pass, sleeping 10 ms when empty, then
-        /// closes the shared writer when asked to stop.
+        /// closes the shared writer once asked to stop and the queue is empty.
         /// </summary>
         private void LoggerMain()
        {
@@ -313,7 +313,7 @@ namespace DynoConfigurator
             
             try
             {   
-                while (bContinueThread)
+                while (bContinueThread || LoggerData.Count > 0)
                 {
                     // Count is read outside the lock; an entry that arrives during the check is
                     // picked up on the next pass.

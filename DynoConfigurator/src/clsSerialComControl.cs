@@ -544,7 +544,7 @@ namespace DynoConfigurator
 						nLen = nLen + outStrm.Length;
 
 						clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-						clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+						clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
 						if (bVerbose)
 						{
@@ -733,7 +733,7 @@ namespace DynoConfigurator
 				ClsDownLoadHolder.GlobalErrMsg = "";
 
 				clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-				clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+				clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
 				outStream = File.Open(clsConfiguration.GetInterimTransferFile(), FileMode.Create);
 				nLen = 0;
@@ -818,7 +818,7 @@ namespace DynoConfigurator
 						nLen = nLen + outStrm.Length;
 
 						clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-						clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+						clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
 						string strCount = string.Format("{0,12:N0}",nPacketCounter );
 						string strBytes = string.Format("{0,12:N0}",nLen);
@@ -1015,7 +1015,7 @@ namespace DynoConfigurator
 					pos += read;				// 57
 
 					clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-					clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+					clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
 					string strtmpPos = string.Format("{0,12:N0}",pos );
 					string strtmpLength = string.Format("{0,12:N0}",length);
@@ -1147,7 +1147,7 @@ namespace DynoConfigurator
 				}
 			
 				clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-				clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+				clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
 				strErrMsg = "";
 				strErrMsg = "PUT " + strFile + ",CheckSum = " + strTmp;

@@ -2303,8 +2303,7 @@ namespace DynoConfigurator
                     return false;
                 }
             }
-            // A timeout returns true here, so callers treat a run with no reply as successful.
-            return true;
+            return false;
         }
 
         /// <summary>

@@ -981,9 +981,7 @@ namespace DynoConfigurator
 				}
 				
 				clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-				// AddSeconds returns a new DateTime that is discarded here, so dtCheckTime keeps
-				// the value Now.
-				clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+				clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 				
 				// 26/10/11. This is to compensate for machines running linux
 				System.Threading.Thread.Sleep(3000);

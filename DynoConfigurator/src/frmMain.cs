@@ -325,7 +325,7 @@ namespace DynoConfigurator
                 }
 
                 clsGlobalDefinitions.dtCheckTime = DateTime.Now;
-                clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
+                clsGlobalDefinitions.dtCheckTime = clsGlobalDefinitions.dtCheckTime.AddSeconds(clsGlobalDefinitions.TIMEOUTDYNOCHECK);
 
                 tabCalibrate.SelectedIndex = 0;
                 tabCalibrate_SelectedIndexChanged(tabCalibrate, EventArgs.Empty);
