@@ -100,6 +100,11 @@ namespace Dyno.Tests
             string cfg = Path.Combine(dyno.Root, "data", "Common", "DynoClientSerial.cfg");
             File.WriteAllText(cfg, " \t\r\n" + File.ReadAllText(cfg));
             Assert.Equal((int)eExitCodes.EXIT_SUCCESS, Batch("testcomms"));
+
+            // Setting a value where no settings file exists yet writes a new one and succeeds.
+            string fresh = Path.Combine(dyno.Root, "fresh.cfg");
+            Assert.True(new clsPortConfiguration(fresh).WriteSerialPortConfig("SERIAL_PORT", "/dev/ttyS0"));
+            Assert.Equal("SERIAL_PORT=/dev/ttyS0", File.ReadAllText(fresh).Trim());
         }
 
         [Fact]
@@ -124,6 +129,15 @@ namespace Dyno.Tests
             Assert.Equal(40 * 14, new FileInfo(dyno.Controller("NEW.TXT")).Length);
             // A process exit code keeps its low 8 bits here (300 becomes 44).
             Assert.Equal((int)eExitCodes.EXIT_PUTZIP_FILEDOESNOTEXIST & 0xFF, Batch("putzip", "missing.zip"));
+
+            // Of two firmware packages the later version goes to the controller.
+            Directory.CreateDirectory(dyno.Transfer("Firmware"));
+            foreach (string version in new[] { "1.3.6", "1.3.5" })
+                using (ZipArchive zip = ZipFile.Open(dyno.Transfer("Firmware/Dyno_FT_" + version + ".zip"), ZipArchiveMode.Create))
+                using (var w = new StreamWriter(zip.CreateEntry("FIRM.TXT").Open()))
+                    w.Write(version);
+            Assert.Equal((int)eExitCodes.EXIT_SUCCESS, Batch("putfirmzip"));
+            Assert.Equal("1.3.6", File.ReadAllText(dyno.Controller("FIRM.TXT")));
         }
 
         /// <summary>
@@ -185,6 +199,15 @@ namespace Dyno.Tests
                         Assert.True(receive.Join(30000) && received, size + " bytes: " + error);
                         Assert.Equal(data, File.ReadAllBytes(clsConfiguration.GetInterimTransferFile()));
                     }
+
+                    // The port closes part way through a file: the receive fails.
+                    send(new[] { "# 100", Convert.ToBase64String(new byte[57]) });
+                    Assert.True(DynoServerFixture.WaitFor(() => control.objPort.strRcvDataLine.Count == 2, 10));
+                    control.StopSerialComms();
+                    FtErrReponses closedResp = FtErrReponses.ERR_NONE;
+                    string closedError = "";
+                    bool closedInterrupted = false;
+                    Assert.False(control.DoRecvFileMulti(ref closedResp, ref closedError, ref closedInterrupted, false));
                 }
             }
             finally
@@ -220,6 +243,9 @@ namespace Dyno.Tests
         {
             string logs = Path.Combine(dyno.Root, "logs");
             var logger = new clsLogger(logs);
+            // An entry written before the clear is gone from the file.
+            logger.LogToFileNew("before the clear");
+            logger.ClearLogFile();
             logger.startLogger();
             for (int i = 0; i < 500; i++)
                 logger.LogToFileNew("entry " + i);

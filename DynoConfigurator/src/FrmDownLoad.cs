@@ -190,9 +190,9 @@ namespace DynoConfigurator
 
             string[] parts = strCommandLine.Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
 
-            // A non-empty display name replaces the second token for display only. The command
-            // that is sent is unchanged.
-            if (strDisplayFileName != "")
+            // A non-empty display name replaces the second token, when there is one, for display
+            // only. The command that is sent is unchanged.
+            if (strDisplayFileName != "" && parts.Length > 1)
             {
                 parts[1] = strDisplayFileName;
             }
@@ -339,6 +339,9 @@ namespace DynoConfigurator
                         strParts[0] = parts1[0];
                         strParts[1] = parts1[1] + " " + parts1[2];
                         break;
+                    default:
+                        lblErrorMsg.Text = "Invalid no of Arguments ";
+                        return (false);
                 }
             }
             else
@@ -382,6 +385,9 @@ namespace DynoConfigurator
                                 strParts[0] = parts1[0];
                             }
                             break;
+                        default:
+                            lblErrorMsg.Text = "Invalid no of Arguments ";
+                            return (false);
                     }
                 }
                 else

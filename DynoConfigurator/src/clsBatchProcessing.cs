@@ -947,8 +947,8 @@ namespace DynoConfigurator
 
         /// <summary>
         /// Chooses the "Dyno*.zip" file with the greatest ordinal name. Any file after the first
-        /// whose full path does not split into exactly three parts on spaces and dots makes it
-        /// return false.
+        /// whose name without extension does not split into exactly three parts on spaces and dots
+        /// makes it return false.
         /// </summary>
         public bool GetLatestAndSetUpFirmwareFile(ref string strLatestFirmwareFile)
         {
@@ -972,7 +972,7 @@ namespace DynoConfigurator
                 for (int i = 1; i < arrFiles.Length; i++)
                 {
                     char[] delimiterChars = { ' ', '.' };
-                    string[] strWordParts = arrFiles[i].Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
+                    string[] strWordParts = Path.GetFileNameWithoutExtension(arrFiles[i]).Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
                     if (strWordParts.Length != 3)
                     {
                         return false;

@@ -292,14 +292,19 @@ namespace DynoConfigurator
         }
 
         /// <summary>
-        /// Deletes the file by name; the shared writer stays open.
+        /// Deletes the file by name; an open shared writer is closed for the delete and opened
+        /// again on the new, empty file.
         /// </summary>
         public void ClearLogFile()
         {
+            if (objWrite != null)
+                objWrite.Close();
             if (File.Exists(strFileName))
             {
                 File.Delete(strFileName);
             }
+            if (objWrite != null)
+                objWrite = new StreamWriter(strFileName, true);
         }
 
         /// <summary>

@@ -136,8 +136,7 @@ namespace DynoConfigurator
                     strData = strTagToFind + "=" + strPortData;
                     objWrite.WriteLine(strData);
                     objWrite.Close();
-                    // A newly created file still returns false, although the value was written.
-                    return false;
+                    return true;
                 }
 
                 objReadOrig = File.OpenText(strFullPathName);

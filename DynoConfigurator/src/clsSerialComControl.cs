@@ -496,9 +496,7 @@ namespace DynoConfigurator
 						objLogger.LogToFile(ref strErrMsg);
 						eResp = FtErrReponses.ERR_GENERAL;
 						objPort.bBlock = false;
-						// A closed port sets bInterrupted and reports ERR_GENERAL, but the method
-						// returns true, so callers must check eResp as well.
-						return true;
+						return false;
 					}
 
 					
@@ -763,7 +761,7 @@ namespace DynoConfigurator
 						objPort.bBlock = false;
 						strErrMsg = "DoRecvFileMulti: Block set to false";
 						objLogger.LogToFile(ref strErrMsg);
-						return true;
+						return false;
 					}
 
 					
